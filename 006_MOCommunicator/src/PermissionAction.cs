@@ -1,0 +1,13 @@
+namespace MOCommunicator
+{
+    /// <summary>
+    /// Action to apply to a permission; NoChange leaves it unchanged.
+    /// </summary>
+    public enum PermissionAction
+    {
+        Add,
+        Remove,
+        Update,
+        NoChange
+    }
+}

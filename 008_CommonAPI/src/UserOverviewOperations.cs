@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Xml.Linq;
+using System.Data.SQLite;
+using System.Threading;
+
+namespace CommonAPI
+{
+    /// <summary>
+    /// Keeps a running total of users across jobs in its own file; shares the named mutex with
+    /// JobsOverviewOperations.
+    /// </summary>
+    public class UserOverviewOperations
+    {
+        private Mutex m_objMutex = new Mutex(false, "MTXUO");
+        public void SaveIntValue(Int32 value)
+        {
+            try
+            {
+                // The stored total is read under its own lock before this method takes the mutex
+                // again for the write.
+                value = value + GetIntValue();
+                m_objMutex.WaitOne();
+                string filePath = PathHelper.GetTotalUsersInAllJobsFilePath();
+                XDocument doc;
+
+                if (File.Exists(filePath))
+                    doc = XDocument.Load(filePath);
+                else
+                    doc = new XDocument(new XElement("Settings"));
+
+                // The element is named RetryCount but holds the user total; GetIntValue reads the
+                // same name.
+                var element = doc.Root.Element("RetryCount");
+                if (element != null)
+                    element.Value = value.ToString();
+                else
+                    doc.Root.Add(new XElement("RetryCount", value));
+
+                // Example: stored 12, value 5, file now holds 17.
+                doc.Save(filePath);
+            }
+            catch (Exception ex)
+            {
+
+            }
+            finally
+            {
+                try
+                {
+                    m_objMutex.ReleaseMutex();
+                }
+                catch (Exception ex) { }
+            }
+        }
+
+        public int GetIntValue()
+        {
+            int nDefaultRetryCount = 0;
+            try
+            {
+                string filePath = PathHelper.GetTotalUsersInAllJobsFilePath();
+                m_objMutex.WaitOne();
+                if (!File.Exists(filePath))
+                    return 0;
+
+                XDocument doc = XDocument.Load(filePath);
+                // A missing element or root makes this throw, and the method returns 0.
+                nDefaultRetryCount = (int)doc.Root.Element("RetryCount");
+                return nDefaultRetryCount;
+            }
+            catch (Exception ex)
+            {
+            }
+            finally
+            {
+                try 
+                { 
+                    m_objMutex.ReleaseMutex(); 
+                }
+                catch (Exception ex){ }
+            }
+            return nDefaultRetryCount;
+        }
+    }
+}
