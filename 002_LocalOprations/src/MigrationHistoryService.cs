@@ -30,7 +30,7 @@ namespace LocalOprations
             _directory = PathHelper.GetMigrationDetailsDirectoryPath(jobId, sessionId, type, userId);
             // Backslashes are replaced because a named mutex may not contain one after the
             // "Global\\" prefix.
-            var safeMutexName = "Global\\MigrationHistory_" + _directory.Replace("\\", "_");
+            var safeMutexName = "Global\\MigrationHistory_" + _directory.Replace("\\", "_").Replace("/", "_");
             _mutex = new Mutex(false, safeMutexName);
         }
 

@@ -49,7 +49,7 @@ namespace LocalOprations
         /// Upserts or removes one file record and rewrites the whole job file, returning the file
         /// path, or null on lock timeout or error.
         /// </summary>
-        public string Write(FileProgressStatus status, bool isCompleted)
+        public string Write(FileProgressStatus status, bool isCompleted = false)
         {
             try
             {

@@ -64,7 +64,8 @@ namespace LocalOprations
                     isMailFolExe = jobObj.isMailFolExe,
                     isMailFolInc = jobObj.isMailFolInc,
                     ListExeIncMailFolder = jobObj.ListExeIncMailFolder,
-                    isModifiedFileSelectedD=jobObj.isModifiedFileSelectedD
+                    isModifiedFileSelectedD=jobObj.isModifiedFileSelectedD,
+                    isDrivePermissions = jobObj.isDrivePermissions
                    
 
                 };

@@ -26,7 +26,7 @@ namespace LocalOprations
                 _filePath = PathHelper.GetSessionsListFilePath(jobId);
                 // Backslashes and the colon are stripped so that the full path can be used as a
                 // single mutex name.
-                var safeMutexName = "Global\\XmlSession_" + _filePath.Replace("\\", "_").Replace(":", "");
+                var safeMutexName = "Global\\XmlSession_" + _filePath.Replace("\\", "_").Replace("/", "_").Replace(":", "");
                 _mutex = new Mutex(false, safeMutexName);
             }
             catch

@@ -118,7 +118,7 @@ namespace LocalOprations
                                 entry.Remark = Remark;
 
                             }
-                            if (type == TypeEnum.Mail && entry.SourceUser.isMail)
+                            if (type == TypeEnum.Mailbox && entry.SourceUser.isMail)
                             {
                                 entry.status = newStatus;
                                 entry.Remark = Remark;
@@ -176,7 +176,7 @@ namespace LocalOprations
             try
             {
                 MappingCollection data = Load(jobId);
-                List<UserMapping> mappings = data.Mappings.FindAll(x => x.status == StatusEnum.Running || x.status == StatusEnum.Initializing || x.status == StatusEnum.Pending || x.status == StatusEnum.Scheduled);
+                List<UserMapping> mappings = data.Mappings.FindAll(x => x.status == StatusEnum.Running || x.status == StatusEnum.Waiting);
                 for(int i = 0; i < mappings.Count();i++)
                 {
                     mappings.ElementAt(i).status=StatusEnum.Stopped;

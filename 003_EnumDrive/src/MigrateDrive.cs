@@ -209,9 +209,9 @@ namespace EnumDrive
                 // From here on each user gets their own log, keyed by source user id plus "Drive".
                 logger = new CommonAPI.LogGenerator(user.srcUserId + "Drive", m_jobId);
 
-                objMappingService.UpdateStatus(m_jobId, user.srcUserId, CommonAPI.TypeEnum.Drive, CommonAPI.StatusEnum.Queued, "");
+                objMappingService.UpdateStatus(m_jobId, user.srcUserId, CommonAPI.TypeEnum.Drive, CommonAPI.StatusEnum.Waiting, "");
                 m_SemaphoreForUsersControl.WaitOne();
-                objMappingService.UpdateStatus(m_jobId, user.srcUserId, CommonAPI.TypeEnum.Drive, CommonAPI.StatusEnum.InProgress, "");
+                objMappingService.UpdateStatus(m_jobId, user.srcUserId, CommonAPI.TypeEnum.Drive, CommonAPI.StatusEnum.Running, "");
 
 
 
@@ -231,13 +231,13 @@ namespace EnumDrive
                     return;
                 }
 
-                MOCommunicator.OneDriveOperations srcOps = new MOCommunicator.OneDriveOperations(client: sourceTokkenHandler, logger: logger, objExecutionHandler: m_objExecutionHandler);
-                MOCommunicator.OneDriveOperations desOps = new MOCommunicator.OneDriveOperations(client: destinationTokkenHandler, logger: logger, objExecutionHandler: m_objExecutionHandler);
+                MOCommunicator.OneDriveOperations srcOps = new MOCommunicator.OneDriveOperations(objTokenHandler: sourceTokkenHandler, objLogger: logger, exutionHandler: m_objExecutionHandler);
+                MOCommunicator.OneDriveOperations desOps = new MOCommunicator.OneDriveOperations(objTokenHandler: destinationTokkenHandler, objLogger: logger, exutionHandler: m_objExecutionHandler);
 
                 string sourceRootId = "";
                 string destinationRootId = "";
 
-                List<ItemDetails> sourceItems = srcOps.GetItems(parentId: sourceRootId, user.srcUserId, ref Error);
+                List<ItemDetails> sourceItems = srcOps.GetItems(folderId: sourceRootId, user.srcUserId, ref Error);
                 if (string.IsNullOrEmpty(Error) == false)
                 {
                     logger.WriteLog("[Error]:Unable to read source root " + Error, 282, "MigrateUser");
@@ -276,7 +276,7 @@ namespace EnumDrive
                 }
                 else
                 {
-                    destinationRootFolderId = desOps.CreateFolder(name: user.srcUserId, parent: "", owneruserId: user.desUserId, ref Error);
+                    destinationRootFolderId = desOps.CreateFolder(Name: user.srcUserId, ParentFolderId: "", UserId: user.desUserId, ref Error);
                     // If folder creation fails, the run goes on with an empty parent id, and the
                     // listing that follows uses the same empty id.
                     if (string.IsNullOrEmpty(destinationRootFolderId))
@@ -286,7 +286,7 @@ namespace EnumDrive
                 }
                 // The map is rebuilt from the per-user folder's contents, so top-level source
                 // items are compared against that folder and not the drive root.
-                destinationItem = desOps.GetItems(parentId: destinationRootFolderId, user.desUserId, ref Error);
+                destinationItem = desOps.GetItems(folderId: destinationRootFolderId, user.desUserId, ref Error);
                 if (string.IsNullOrEmpty(Error) == false)
                 {
                     logger.WriteLog("[Error] Fetching items :" + Error, 326, "MigrateUser");
@@ -519,7 +519,7 @@ namespace EnumDrive
                 CommonAPI.FileProgressStatus fileProgressStatus = LocalOprations.XmlFileProgressService.InitProgressStatus(srcUser, m_jobId, migrationStats, SrcPath, DesPath, "Fetching data", logger, "Drive");
                 this.fileProgressStatusService.Write(fileProgressStatus);
 
-                List<ItemDetails> sourceItems = srcOps.GetItems(parentId: folder.Id, srcUser, ref error);
+                List<ItemDetails> sourceItems = srcOps.GetItems(folderId: folder.Id, srcUser, ref error);
                 if (!string.IsNullOrEmpty(error))
                 {
                     logger.WriteLog($"[Error] getting source items for folder '{folder.Name}': {error}", 578, "EnumerateFolder");
@@ -527,7 +527,7 @@ namespace EnumDrive
                 }
                 logger.WriteLog(string.Format("Source items found: {0}", sourceItems.Count), 581, "EnumerateFolder");
 
-                List<ItemDetails> destinationItems = desOps.GetItems(parentId: destParent, desUser, ref error);
+                List<ItemDetails> destinationItems = desOps.GetItems(folderId: destParent, desUser, ref error);
                 if (!string.IsNullOrEmpty(error))
                 {
                     logger.WriteLog($"[Error] getting destination items for folder '{folder.Name}': {error}", 589, "EnumerateFolder");
@@ -613,7 +613,7 @@ namespace EnumDrive
             {
                 if (m_isDemo)
                 {
-                    if (demoLimitResult == LocalOprations.DemoLimitResult.MaxItemsReached)
+                    if (demoLimitResult == LocalOprations.DemoLimitResult.MaxFileLimitReached)
                     {
                         logger.WriteLog("File Count limit reached for : " + file.Name, 682, "MigrateFile");
                         // This flag is shared by all users and folders, so once it is set every
@@ -646,7 +646,7 @@ namespace EnumDrive
                 if (file.Size > m_chunkSize)
                 {
                     logger.WriteLog("Large file detected. Using chunk upload for: " + file.Name, 715, "MigrateFile");
-                    string uploadUrl = desOps.GetUploadSession(file.Name, destParent, userId: desUser, ref error);
+                    string uploadUrl = desOps.GetUploadSession(file.Name, destParent, UserId: desUser, ref error);
                     if (!string.IsNullOrEmpty(error))
                     {
                         logger.WriteLog($"[Error] getting upload session for file '{file.Name}': {error}", 720, "MigrateFile");
@@ -688,14 +688,14 @@ namespace EnumDrive
                     logger.WriteLog("Small file detected. Uploading directly: " + file.Name, 768, "MigrateFile");
                     // The read range is inclusive, 0 to Size-1. A zero-byte file gives the range
                     // 0..-1.
-                    byte[] content = srcOps.GetBytesFromFile(userMailAddress: srcUser, file.Id, file.Size, 0L, file.Size - 1L, ref error);
+                    byte[] content = srcOps.GetBytesFromFile(UserId: srcUser, file.Id, file.Size, 0L, file.Size - 1L, ref error);
                     if (!string.IsNullOrEmpty(error))
                     {
                         fileProgressStatusModel.Status = "Failed";
                         logger.WriteLog($"[Error] reading source file '{file.Name}': {error}", 775, "MigrateFile");
                         return;
                     }
-                    string fileId = desOps.UploadFileWithoutChunk(parentId: destParent, userMailAddress: desUser, name: file.Name, content, ref error);
+                    string fileId = desOps.UploadFileWithoutChunk(ParentFolderId: destParent, UserId: desUser, FileName: file.Name, content, ref error);
                     if (!string.IsNullOrEmpty(error))
                     {
                         fileProgressStatusModel.Status = "Failed";
@@ -704,7 +704,7 @@ namespace EnumDrive
                     }
                     // The progress model is rebuilt here, so the remark and status set earlier for
                     // this file are discarded.
-                    fileProgressStatusModel = LocalOprations.XmlFileProgressService.InitProgressStatus(userMailAddress: srcUser, m_jobId, migrationStatsModel, srcPath, desPath, remark: null, logger, "Drive");
+                    fileProgressStatusModel = LocalOprations.XmlFileProgressService.InitProgressStatus(srcUser: srcUser, m_jobId, migrationStatsModel, srcPath, desPath, status: null, logger, "Drive");
                     fileProgressStatusModel.Status = "Completed";
                     fileProgressStatusModel.FileSize = CommonAPI.SizeConverter.FormatBytes(file.Size);
                     fileProgressStatusModel.UploadedBytes = CommonAPI.SizeConverter.FormatBytes(file.Size);
@@ -752,7 +752,7 @@ namespace EnumDrive
                     }
                     if (m_isDemo)
                     {
-                        if (demoLimitResult == LocalOprations.DemoLimitResult.MaxItemsReached)
+                        if (demoLimitResult == LocalOprations.DemoLimitResult.MaxFileLimitReached)
                         {
                             fileProgressStatusModel.Status = "Demo limit Reached";
                             fileProgressStatusModel.Remark = "File Size exceed the size limit in Demo ";
@@ -831,7 +831,7 @@ namespace EnumDrive
                         long startOffSet = objChunk.startOffset;
                         long endOffset = objChunk.endOffset;
 
-                        res = desOps.UploadFileChunk(parentFolderId, uploadUrl, desUser, fileSize, startOffSet, endOffset, content: objChunk.Content, ref resBodyError);
+                        res = desOps.UploadFileChunk(parentFolderId, uploadUrl, desUser, fileSize, startOffSet, endOffset, ContentArray: objChunk.Content, ref resBodyError);
 
 
                         if (!res.IsUploaded)
@@ -1039,7 +1039,7 @@ namespace EnumDrive
                 List<PermissionDiff> diffs = DiffPermissions(mappedSource, destinationPermissions, logger);
 
                 List<PermissionDiff> adds = diffs.Where(d => d.Action == PermissionAction.Add).ToList();
-                List<PermissionDiff> deletes = diffs.Where(d => d.Action == PermissionAction.Delete).ToList();
+                List<PermissionDiff> deletes = diffs.Where(d => d.Action == PermissionAction.Remove).ToList();
                 List<PermissionDiff> updates = diffs.Where(d => d.Action == PermissionAction.Update).ToList();
 
                 logger.WriteLog(
@@ -1186,7 +1186,7 @@ namespace EnumDrive
                     {
                         diffs.Add(new PermissionDiff
                         {
-                            Action = PermissionAction.Delete,
+                            Action = PermissionAction.Remove,
                             UserId = kvp.Value.UserId,
                             Id = kvp.Value.Id
                         });

@@ -90,7 +90,7 @@ namespace EnumMailBox
                 // The job status is checked again at each folder level, before each folder and
                 // before each event. A stopped job therefore ends at the next check, and the rest
                 // of the tree is left unvisited.
-                if (executionStatus == StatusEnum.Process_Stopped || executionStatus == StatusEnum.Done_With_Errors)
+                if (executionStatus == StatusEnum.Stopping || executionStatus == StatusEnum.Failed)
                 {
                     return;
                 }
@@ -160,7 +160,7 @@ namespace EnumMailBox
             try
             {
                 StatusEnum executionStatus = m_objExecutionHandler.GetCurrentJobStatus();
-                if (executionStatus == StatusEnum.Process_Stopped || executionStatus == StatusEnum.Done_With_Errors)
+                if (executionStatus == StatusEnum.Stopping || executionStatus == StatusEnum.Failed)
                 {
                     return;
                 }
@@ -222,7 +222,7 @@ namespace EnumMailBox
                         fileProgress.FileSize = "0 Events";
 
                         executionStatus = m_objExecutionHandler.GetCurrentJobStatus();
-                        if (executionStatus == StatusEnum.Process_Stopped || executionStatus == StatusEnum.Done_With_Errors)
+                        if (executionStatus == StatusEnum.Stopping || executionStatus == StatusEnum.Failed)
                         {
                             // Returning here abandons the remaining sibling folders as well as
                             // this one.
@@ -337,7 +337,7 @@ namespace EnumMailBox
                 string errorString = "";
 
                 StatusEnum executionStatus = m_objExecutionHandler.GetCurrentJobStatus();
-                if (executionStatus == StatusEnum.Process_Stopped || executionStatus == StatusEnum.Done_With_Errors)
+                if (executionStatus == StatusEnum.Stopping || executionStatus == StatusEnum.Failed)
                 {
                     return;
                 }
@@ -464,7 +464,7 @@ namespace EnumMailBox
                         }
 
                         StatusEnum executionStatus = m_objExecutionHandler.GetCurrentJobStatus();
-                        if (executionStatus == StatusEnum.Process_Stopped || executionStatus == StatusEnum.Done_With_Errors)
+                        if (executionStatus == StatusEnum.Stopping || executionStatus == StatusEnum.Failed)
                         {
                             errList.Add("Process Stopped");
                             return;

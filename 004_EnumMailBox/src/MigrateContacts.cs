@@ -78,7 +78,7 @@ namespace EnumMailBox
                 // again before each folder and each contact so that a stop takes effect partway
                 // through.
                 StatusEnum status = m_objExecutionHandler.GetCurrentJobStatus();
-                if (status == StatusEnum.STOPPED || status == StatusEnum.COMPLETED)
+                if (status == StatusEnum.Stopping || status == StatusEnum.Completed)
                 {
                     return;
                 }
@@ -163,7 +163,7 @@ namespace EnumMailBox
             // The progress entry is created before the try block, so the finally block and the
             // early returns always have an entry to update.
             var CalLogInit = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), "Fetching Data", "Fetching Data", "Uploading Folders", logger, "Contacts");
-            MigrationHistoryService MigrationHisObj = new MigrationHistoryService(m_JobId, m_sessionId, TypeEnum.Mail, desUserId);
+            MigrationHistoryService MigrationHisObj = new MigrationHistoryService(m_JobId, m_sessionId, TypeEnum.Mailbox, desUserId);
             CalLogInit.Type = "Contact";
             CalLogInit.UploadedBytes = "0 Contacts";
             CalLogInit.FileSize = "0 Contacts";
@@ -172,7 +172,7 @@ namespace EnumMailBox
                 //Get Src Folder list
                 string ErrorForFetchingContacts = "";
                 StatusEnum status = m_objExecutionHandler.GetCurrentJobStatus();
-                if (status == StatusEnum.STOPPED || status == StatusEnum.COMPLETED)
+                if (status == StatusEnum.Stopping || status == StatusEnum.Completed)
                 {
                     return;
                 }
@@ -238,7 +238,7 @@ namespace EnumMailBox
                         MailLogInit.UploadedBytes = "0 Contacts";
                         MailLogInit.FileSize = "0 Contacts";
                         status = m_objExecutionHandler.GetCurrentJobStatus();
-                        if (status == StatusEnum.STOPPED || status == StatusEnum.COMPLETED)
+                        if (status == StatusEnum.Stopping || status == StatusEnum.Completed)
                         {
                             return;
                         }
@@ -345,7 +345,7 @@ namespace EnumMailBox
         private void MigrateContact(List<Contact> contacts, string sourceParentId, string destinationParentId, LogGenerator logger, ContactOprations srcService, ContactOprations desService, string srcUserId, string desUserId, string SrcPath, string DesPath)
         {
             var CalLogInit = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "Processing folder", logger, "Contacts");
-            MigrationHistoryService MigrationHisObj = new MigrationHistoryService(m_JobId, m_sessionId, TypeEnum.Mail, desUserId);
+            MigrationHistoryService MigrationHisObj = new MigrationHistoryService(m_JobId, m_sessionId, TypeEnum.Mailbox, desUserId);
             HashSet<string> errors = new HashSet<string>();
             var TotalStat = new MigrationStats();
             ItemsDb CalendarMem = null;
@@ -388,7 +388,7 @@ namespace EnumMailBox
                             continue;
                         }
                         var status = m_objExecutionHandler.GetCurrentJobStatus();
-                        if (status == StatusEnum.STOPPED || status == StatusEnum.COMPLETED)
+                        if (status == StatusEnum.Stopping || status == StatusEnum.Completed)
                         {
                             // A stop is recorded as an error so that it appears in the folder's
                             // history remark, and the finally block still writes the counts

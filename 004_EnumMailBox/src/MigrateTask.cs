@@ -8,8 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TaskInfo = MOCommunicator.TaskInfo;
 using Microsoft.Exchange.WebServices.Data;
-using _FileStatusEnum = CommonAPI.FileStatusEnum;
-using static Aspose.Email.Mapi.MapiPropertyTag;
 using Microsoft.Exchange.WebServices.Autodiscover;
 
 namespace EnumMailBox
@@ -104,7 +102,7 @@ namespace EnumMailBox
                 CommonAPI.StatusEnum statusofProcess = m_objExecutionHandler.GetCurrentJobStatus();
                 // A paused or stopped job returns before any token is requested.
                 // errorForFetchingTasks stays untouched, so the caller sees no error.
-                if (statusofProcess == StatusEnum.Pause || statusofProcess == StatusEnum.Stop)
+                if (statusofProcess == StatusEnum.Paused || statusofProcess == StatusEnum.Stopping)
                 {
                     return;
                 }
@@ -180,7 +178,7 @@ namespace EnumMailBox
                 // Folders" status, even on an early return.
                 FileProgressStatus status = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), "Fetching Data", "Fetching Data", "Uploading Folders", logger, "Tasks");
                 CommonAPI.StatusEnum statusofProcess = m_objExecutionHandler.GetCurrentJobStatus();
-                if (statusofProcess == StatusEnum.Pause || statusofProcess == StatusEnum.Stop)
+                if (statusofProcess == StatusEnum.Paused || statusofProcess == StatusEnum.Stopping)
                     return;
 
                 m_objUserProgressService.Write(status, false);
@@ -248,7 +246,7 @@ namespace EnumMailBox
                         statusofProcess = m_objExecutionHandler.GetCurrentJobStatus();
                         // Pause or stop is checked before each folder, so a running job stops
                         // between folders rather than part-way through a folder.
-                        if (statusofProcess == StatusEnum.Pause || statusofProcess == StatusEnum.Stop)
+                        if (statusofProcess == StatusEnum.Paused || statusofProcess == StatusEnum.Stopping)
                             return;
 
 
@@ -335,7 +333,7 @@ namespace EnumMailBox
                 FileProgressStatus status = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "Uploading Folders", logger, "Tasks");
 
                 CommonAPI.StatusEnum statusofProcess = m_objExecutionHandler.GetCurrentJobStatus();
-                if (statusofProcess == StatusEnum.Pause || statusofProcess == StatusEnum.Stop)
+                if (statusofProcess == StatusEnum.Paused || statusofProcess == StatusEnum.Stopping)
                     return;
 
 
@@ -362,7 +360,7 @@ namespace EnumMailBox
                 // on.
                 if (m_licenseVersion == ToolVersion.Trial)
                 {
-                    ItemsDb itemDB1 = new ItemsDb(m_DomainName, srcUserId, desUserId, TypeEnum.Task, srcFolderId, logger);
+                    ItemsDb itemDB1 = new ItemsDb(m_DomainName, srcUserId, desUserId, TypeEnum.Tasks, srcFolderId, logger);
 
                     int existingItems = itemDB1.GetItemCount();
                     int remainingBudget = MAX_Item_DEMO - existingItems;
@@ -415,7 +413,7 @@ namespace EnumMailBox
 
                 // ItemsDb records migrated source task ids per domain, user pair and source
                 // folder. It lets a rerun skip tasks it has already copied.
-                ItemsDb itemDB = new ItemsDb(m_DomainName, srcUserId, desUserId, TypeEnum.Task, sourceParentFolderId, logger);
+                ItemsDb itemDB = new ItemsDb(m_DomainName, srcUserId, desUserId, TypeEnum.Tasks, sourceParentFolderId, logger);
 
                 if (tasks == null || tasks.Count == 0) return;
                 stats.Total = tasks.Count;
@@ -444,7 +442,7 @@ namespace EnumMailBox
                             continue;
                         }
                         CommonAPI.StatusEnum statusofProcess = m_objExecutionHandler.GetCurrentJobStatus();
-                        if (statusofProcess == StatusEnum.Pause || statusofProcess == StatusEnum.Stop)
+                        if (statusofProcess == StatusEnum.Paused || statusofProcess == StatusEnum.Stopping)
                         {
                             progressRemarks.Add("Process stopped");
                             // Returning here still runs the finally block, so the partial counts

@@ -102,7 +102,7 @@ namespace Backend
 
                         recentJobData.Status = "Inactive";
 
-                        if (currentStatus == StatusEnum.Cancelled)
+                        if (currentStatus == StatusEnum.Stopping)
                         {
                             objLogger.WriteLog("Process Stopped by User", 87, "StartMigration");
                             objSessionService.EndSession(sessionID, "Process Stopped by User");

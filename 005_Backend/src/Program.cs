@@ -59,7 +59,8 @@ namespace Backend
                 ListExeIncMailFolder = jobData.ListExeIncMailFolder,
                 StartDateForM = jobData.StartDateForM,
                 EndDateForM = jobData.EndDateForM,
-                isModifiedFileSelectedD = jobData.isModifiedFileSelectedD
+                isModifiedFileSelectedD = jobData.isModifiedFileSelectedD,
+                isDrivePermissions = jobData.isDrivePermissions
             };
 
             // Logs go to the fixed folder name together with the job id.

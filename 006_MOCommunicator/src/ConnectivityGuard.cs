@@ -36,7 +36,7 @@ namespace MOCommunicator
 
                     }
                     // ✅ Check stop request while waiting
-                    if (m_CExeHandler != null && m_CExeHandler.GetCurrentJobStatus() == StatusEnum.STOPREQUESTED)
+                    if (m_CExeHandler != null && m_CExeHandler.GetCurrentJobStatus() == StatusEnum.Stopping)
                     {
                         break; // Exit guard if stop requested
                     }
@@ -81,7 +81,7 @@ namespace MOCommunicator
             try
             {
                 //  Only checks connectivity, NOT authentication
-                var response = _httpClient.GetAsync("https://clients3.google.com/generate_204").GetAwaiter().GetResult();
+                var response = _httpClient.GetAsync(ServiceUrls.Connectivity + "/generate_204").GetAwaiter().GetResult();
                 return response.StatusCode == System.Net.HttpStatusCode.NoContent;
             }
             catch (Exception ex)

@@ -13,7 +13,7 @@ namespace MOCommunicator
 {
     public class ContactOprations
     {
-        private const string BaseUrl = "https://graph.microsoft.com/beta";
+        private static readonly string BaseUrl = CommonAPI.ServiceUrls.Graph + "/beta";
         private readonly CommonAPI.LogGenerator m_objLogger;
         private readonly LocalOprations.CExecutionHandlerForBackend m_CExeHandler;
 
@@ -47,12 +47,12 @@ namespace MOCommunicator
                 {
                     // Root folders are requested 50 per page and child folders 999 per page;
                     // either way the loop below follows next-page links until none is returned.
-                    url = $"https://graph.microsoft.com/v1.0/users/{userId}/contactFolders?$top=50";
+                    url = $"{CommonAPI.ServiceUrls.Graph}/v1.0/users/{userId}/contactFolders?$top=50";
                     m_objLogger?.WriteLog("[INFO] Fetching root contact folders.", 268, "GetContactFolders");
                 }
                 else
                 {
-                    url = $"https://graph.microsoft.com/v1.0/users/{userId}/contactFolders/{folderId}/childFolders?$top=999";
+                    url = $"{CommonAPI.ServiceUrls.Graph}/v1.0/users/{userId}/contactFolders/{folderId}/childFolders?$top=999";
                     m_objLogger?.WriteLog($"[INFO] Fetching child folders for folderId={folderId}", 273, "GetContactFolders");
                 }
                 var pageCount = 0;
@@ -156,12 +156,12 @@ namespace MOCommunicator
                 {
                     // This reads from the beta endpoint with $select=*, while
                     // GetContactItemsListInResponse reads the same data from v1.0.
-                    url = $"https://graph.microsoft.com/beta/users/{userId}/contacts?{query}";
+                    url = $"{CommonAPI.ServiceUrls.Graph}/beta/users/{userId}/contacts?{query}";
                     m_objLogger?.WriteLog("[INFO] Fetching contacts from root folder.", 366, "GetContactItemsList");
                 }
                 else
                 {
-                    url = $"https://graph.microsoft.com/beta/users/{userId}/contactFolders/{folderId}/contacts?{query}";
+                    url = $"{CommonAPI.ServiceUrls.Graph}/beta/users/{userId}/contactFolders/{folderId}/contacts?{query}";
                     m_objLogger?.WriteLog($"[INFO] Fetching contacts from folderId={folderId}", 372, "GetContactItemsList");
                 }
 
@@ -258,12 +258,12 @@ namespace MOCommunicator
                 string url;
                 if (string.IsNullOrEmpty(folderId))
                 {
-                    url = $"https://graph.microsoft.com/v1.0/users/{userId}/contacts?{query}";
+                    url = $"{CommonAPI.ServiceUrls.Graph}/v1.0/users/{userId}/contacts?{query}";
                     m_objLogger?.WriteLog("[INFO] Fetching contacts from root folder.", 470, "GetContactItemsListInResponse");
                 }
                 else
                 {
-                    url = $"https://graph.microsoft.com/v1.0/users/{userId}/contactFolders/{folderId}/contacts?{query}";
+                    url = $"{CommonAPI.ServiceUrls.Graph}/v1.0/users/{userId}/contactFolders/{folderId}/contacts?{query}";
                     m_objLogger?.WriteLog($"[INFO] Fetching contacts from folderId={folderId}", 475, "GetContactItemsListInResponse");
                 }
 

@@ -7,7 +7,7 @@ namespace MOCommunicator
 {
     public class GroupOperations
     {
-        private readonly string _baseUrl = "https://graph.microsoft.com/v1.0";
+        private readonly string _baseUrl = CommonAPI.ServiceUrls.Graph + "/v1.0";
         private readonly CommonAPI.LogGenerator m_objLogger;
         private readonly LocalOprations.CExecutionHandlerForBackend m_CExeHandler;
         /// <summary>
@@ -71,7 +71,7 @@ namespace MOCommunicator
                         // The next-page link is cut back to a path relative to _baseUrl, because
                         // the client already has the base URL. This only works while the service
                         // returns links under the same v1.0 host.
-                        requestUrl = nextLink.Replace("https://graph.microsoft.com/v1.0", "");
+                        requestUrl = nextLink.Replace(CommonAPI.ServiceUrls.Graph + "/v1.0", "");
                     }
                     else
                     {

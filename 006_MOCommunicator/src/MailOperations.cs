@@ -45,7 +45,7 @@ namespace MOCommunicator
 
             try
             {
-                string endpoint = $"https://graph.microsoft.com/v1.0/users/{UserId}/mailFolders/{ParentFolderId}/messages";
+                string endpoint = $"{CommonAPI.ServiceUrls.Graph}/v1.0/users/{UserId}/mailFolders/{ParentFolderId}/messages";
                 var client = new RestClient(endpoint);
                 // The id from the source mailbox is cleared so the target mailbox assigns its own.
                 // A serialized id would be sent in the create body.
@@ -181,7 +181,7 @@ namespace MOCommunicator
 
                 // The $value segment returns the raw MIME stream rather than JSON, so the bytes
                 // are taken from RawBytes and never parsed.
-                string endpoint = $"https://graph.microsoft.com/v1.0/users/{UserId}/messages/{MessageId}/$value";
+                string endpoint = $"{CommonAPI.ServiceUrls.Graph}/v1.0/users/{UserId}/messages/{MessageId}/$value";
                 var client = new RestClient(endpoint);
 
                 string lamdaError = string.Empty;
@@ -294,7 +294,7 @@ namespace MOCommunicator
                         // Checked before every attempt, including the first. A pause or cancel
                         // ends the loop with folderId still empty.
                         CommonAPI.StatusEnum status1 = m_CExeHandler.GetCurrentJobStatus();
-                        if (status1 == CommonAPI.StatusEnum.PAUSED || status1 == CommonAPI.StatusEnum.CANCELLED)
+                        if (status1 == CommonAPI.StatusEnum.Paused || status1 == CommonAPI.StatusEnum.Stopping)
                         {
                             Error = "Stopped by User";
                             break;
@@ -314,12 +314,12 @@ namespace MOCommunicator
                             m_objLogger?.WriteLog($"Failed to get tokken for userId={UserId}, Error={Error}");
                             continue;
                         }
-                        var client = new RestClient("https://graph.microsoft.com");
+                        var client = new RestClient(CommonAPI.ServiceUrls.Graph);
                         var request = new RestRequest(url, Method.Post);
                         request.AddHeader("Authorization", "Bearer " + Accesstoken);
                         request.AddHeader("Content-Type", "application/json");
                         request.AddJsonBody(requestBody);
-                        m_objLogger?.WriteLog("[DEBUG] Sending request to: https://graph.microsoft.com" + url + ", Name=" + Name);
+                        m_objLogger?.WriteLog("[DEBUG] Sending request to: " + CommonAPI.ServiceUrls.Graph + url + ", Name=" + Name);
                         var response = client.Execute(request);
 
                         if (response.IsSuccessful)
@@ -412,18 +412,18 @@ namespace MOCommunicator
                 {
                     // Asks for up to 900 folders per page. The service may return fewer, so the
                     // loop relies on the next link, not the page size.
-                    url = $"https://graph.microsoft.com/v1.0/users/{userId}/mailFolders?$top=900";
+                    url = $"{CommonAPI.ServiceUrls.Graph}/v1.0/users/{userId}/mailFolders?$top=900";
                 }
                 else
                 {
-                    url = $"https://graph.microsoft.com/v1.0/users/{userId}/mailFolders/{folderId}/childFolders?$top=900";
+                    url = $"{CommonAPI.ServiceUrls.Graph}/v1.0/users/{userId}/mailFolders/{folderId}/childFolders?$top=900";
                 }
                  int pageCount = 0;
                 while (!string.IsNullOrEmpty(url))
                 {
                     pageCount++;
                     CommonAPI.StatusEnum status = m_CExeHandler.GetCurrentJobStatus();
-                    if (status == CommonAPI.StatusEnum.PAUSED || status == CommonAPI.StatusEnum.CANCELLED)
+                    if (status == CommonAPI.StatusEnum.Paused || status == CommonAPI.StatusEnum.Stopping)
                     {
                         error = "Stopped by User";
                         break;
@@ -534,7 +534,7 @@ namespace MOCommunicator
                 while (!string.IsNullOrEmpty(nextUrl))
                 {
                     CommonAPI.StatusEnum status1 = m_CExeHandler.GetCurrentJobStatus();
-                    if (status1 == CommonAPI.StatusEnum.PAUSED || status1 == CommonAPI.StatusEnum.CANCELLED)
+                    if (status1 == CommonAPI.StatusEnum.Paused || status1 == CommonAPI.StatusEnum.Stopping)
                     {
                         error = "Stopped by User";
                         break;
@@ -557,7 +557,7 @@ namespace MOCommunicator
                         }
                         // The client carries the v1.0 base, so nextUrl must always be a path
                         // relative to it. That is why the next link is trimmed below.
-                        var client = new RestClient("https://graph.microsoft.com/v1.0");
+                        var client = new RestClient(CommonAPI.ServiceUrls.Graph + "/v1.0");
                         var request = new RestRequest(nextUrl, Method.Get);
                         request.AddHeader("Authorization", $"Bearer {Accesstoken}");
                         request.AddHeader("Accept", "application/json");
@@ -622,7 +622,7 @@ namespace MOCommunicator
                         m_objLogger?.WriteLog($"[DEBUG] Moving to next mail page.");
                         // Strips the absolute base from the next link so it combines with the
                         // client base URL without doubling it.
-                        nextUrl = nextUrl.Replace("https://graph.microsoft.com/v1.0", "");
+                        nextUrl = nextUrl.Replace(CommonAPI.ServiceUrls.Graph + "/v1.0", "");
                     }
                     else
                     {
@@ -679,13 +679,13 @@ namespace MOCommunicator
                 {
                     // batchSize sets $top, so it controls how many full messages, with attachments
                     // expanded, arrive in each page and are held in memory at once.
-                    url=$"https://graph.microsoft.com/v1.0/users/{UserId}/mailFolders/{FolderId}/messages?$top={batchSize}&$select=id,isRead,flag,sender,sentDateTime,receivedDateTime,subject,from,body,toRecipients,ccRecipients,bccRecipients&$expand=attachments";
+                    url=$"{CommonAPI.ServiceUrls.Graph}/v1.0/users/{UserId}/mailFolders/{FolderId}/messages?$top={batchSize}&$select=id,isRead,flag,sender,sentDateTime,receivedDateTime,subject,from,body,toRecipients,ccRecipients,bccRecipients&$expand=attachments";
                 }
                 else
                 {
                     startDate = DateTime.Parse(startDate).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
                     endDate = DateTime.Parse(endDate).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
-                    url = $"https://graph.microsoft.com/v1.0/users/{UserId}/mailFolders/{FolderId}/messages?$top={batchSize}&$select=id,isRead,flag,sender,sentDateTime,receivedDateTime,subject,from,body,toRecipients,ccRecipients,bccRecipients&$expand=attachments&$filter=receivedDateTime ge {startDate} and receivedDateTime le {endDate}&$orderby=receivedDateTime desc";
+                    url = $"{CommonAPI.ServiceUrls.Graph}/v1.0/users/{UserId}/mailFolders/{FolderId}/messages?$top={batchSize}&$select=id,isRead,flag,sender,sentDateTime,receivedDateTime,subject,from,body,toRecipients,ccRecipients,bccRecipients&$expand=attachments&$filter=receivedDateTime ge {startDate} and receivedDateTime le {endDate}&$orderby=receivedDateTime desc";
 
                 }
                 string nextUrl = url;
@@ -695,7 +695,7 @@ namespace MOCommunicator
                 {
                      
                     CommonAPI.StatusEnum status1 = m_CExeHandler.GetCurrentJobStatus();
-                    if (status1 == CommonAPI.StatusEnum.PAUSED || status1 == CommonAPI.StatusEnum.CANCELLED)
+                    if (status1 == CommonAPI.StatusEnum.Paused || status1 == CommonAPI.StatusEnum.Stopping)
                     {
                         // A pause or cancel is reported to the consumer through the end marker,
                         // not through an exception.
@@ -710,7 +710,7 @@ namespace MOCommunicator
                     string lamdaError = string.Empty;
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                        var client = new RestClient("https://graph.microsoft.com/v1.0");
+                        var client = new RestClient(CommonAPI.ServiceUrls.Graph + "/v1.0");
                         var Accesstoken = m_objTokenHandler.GetToken(ref lamdaError);
                         if (!string.IsNullOrEmpty(lamdaError))
                         {
@@ -723,7 +723,7 @@ namespace MOCommunicator
                         }
                         // The base is removed so that both the first absolute URL and later next
                         // links resolve against the client's v1.0 base.
-                        var request = new RestRequest(nextUrl.Replace("https://graph.microsoft.com/v1.0", ""), Method.Get);
+                        var request = new RestRequest(nextUrl.Replace(CommonAPI.ServiceUrls.Graph + "/v1.0", ""), Method.Get);
                         request.AddHeader("Authorization", $"Bearer {Accesstoken}");
                         request.AddHeader("Accept", "application/json");
                         m_objLogger?.WriteLog("[INFO] Sending request to Graph API for messages.");
@@ -872,7 +872,7 @@ namespace MOCommunicator
 
             try
             {
-                string endpoint = $"https://graph.microsoft.com/v1.0/" + UserId + "/mailfolders/" + ParentFolderId + "/messages";
+                string endpoint = $"{CommonAPI.ServiceUrls.Graph}/v1.0/" + UserId + "/mailfolders/" + ParentFolderId + "/messages";
                 endpoint = System.Web.HttpUtility.UrlEncode(endpoint);
 
 
@@ -889,7 +889,7 @@ namespace MOCommunicator
                     try
                     {
                         CommonAPI.StatusEnum status1 = m_CExeHandler.GetCurrentJobStatus();
-                        if (status1 == CommonAPI.StatusEnum.PAUSED || status1 == CommonAPI.StatusEnum.CANCELLED)
+                        if (status1 == CommonAPI.StatusEnum.Paused || status1 == CommonAPI.StatusEnum.Stopping)
                         {
                             Error = "Stopped by User";
                             break;
@@ -989,7 +989,7 @@ namespace MOCommunicator
             {
                  // The $select and $expand match the batch download, so a single message has the
                  // same shape as the queued ones.
-                 endpoint = $"https://graph.microsoft.com/v1.0/users/{UserId}/messages/" + MessageId + "?$select=id,isRead,flag,sender,sentDateTime,receivedDateTime,subject,from,body,toRecipients,ccRecipients,bccRecipients&$expand=attachments";
+                 endpoint = $"{CommonAPI.ServiceUrls.Graph}/v1.0/users/{UserId}/messages/" + MessageId + "?$select=id,isRead,flag,sender,sentDateTime,receivedDateTime,subject,from,body,toRecipients,ccRecipients,bccRecipients&$expand=attachments";
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
                     var client = new RestClient(endpoint);

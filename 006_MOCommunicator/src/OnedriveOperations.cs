@@ -54,11 +54,11 @@ namespace MOCommunicator
                 // The "items/{id}:/name:" form resolves the name relative to the parent item.
                 if (string.IsNullOrEmpty(ParentFolderId)) {
 
-                    UploadURL = "https://graph.microsoft.com/v1.0/users/" + UserId + "/drive/root:/" + FileNameEscaped + ":/content";
+                    UploadURL = ServiceUrls.Graph + "/v1.0/users/" + UserId + "/drive/root:/" + FileNameEscaped + ":/content";
                 }
                 else
                 {
-                    UploadURL = "https://graph.microsoft.com/v1.0/users/" + UserId + "/drive/items/" + ParentFolderId + ":/" + FileNameEscaped + ":/content";
+                    UploadURL = ServiceUrls.Graph + "/v1.0/users/" + UserId + "/drive/items/" + ParentFolderId + ":/" + FileNameEscaped + ":/content";
 
                 }
                 // Three attempts at most. The sleep below waits i * 10 s, so attempts start after
@@ -79,7 +79,7 @@ namespace MOCommunicator
 
                         // The stop check runs before the backoff sleep, so a stop request is seen
                         // before the job waits another 10 or 20 s.
-                        if (m_CExeHandler.GetCurrentJobStatus()== StatusEnum.STOPPING)
+                        if (m_CExeHandler.GetCurrentJobStatus()== StatusEnum.Stopping)
                         {
                             m_objLogger.WriteLog("Job stopping requested. Exiting folder enumeration.", 75, "UploadFileWithoutChunk");
                             return null;
@@ -237,7 +237,7 @@ namespace MOCommunicator
 
                         // On stop the result still has IsUploaded false, so callers read a stop
                         // the same way as a failure.
-                        if (m_CExeHandler.GetCurrentJobStatus()== StatusEnum.STOPPING)
+                        if (m_CExeHandler.GetCurrentJobStatus()== StatusEnum.Stopping)
                         {
                             m_objLogger.WriteLog("Job stopping requested. Exiting folder enumeration.", 193, "UploadFileChunk");
                             return objUpload;
@@ -345,11 +345,11 @@ namespace MOCommunicator
 
                     // The session is path-addressed under the root or under the parent item, in
                     // the same form as the simple upload.
-                    url = "https://graph.microsoft.com/v1.0/users/" + UserId + "/drive/root:/" + escapseFilename + ":/createUploadSession";
+                    url = ServiceUrls.Graph + "/v1.0/users/" + UserId + "/drive/root:/" + escapseFilename + ":/createUploadSession";
                 }
                 else
                 {
-                    url = "https://graph.microsoft.com/v1.0/users/" + UserId + "/drive/items/" + ParentFolderId + ":/" + escapseFilename + ":/createUploadSession";
+                    url = ServiceUrls.Graph + "/v1.0/users/" + UserId + "/drive/items/" + ParentFolderId + ":/" + escapseFilename + ":/createUploadSession";
                 }
 
                 var client = new RestClient(url);
@@ -472,8 +472,8 @@ namespace MOCommunicator
             try
             {
                 string url = "";
-                if (string.IsNullOrEmpty(ParentFolderId)) { url = "https://graph.microsoft.com/v1.0/users/" + UserId + "/drive/root/children"; }
-                else { url = "https://graph.microsoft.com/v1.0/users/" + UserId + "/drive/items/" + ParentFolderId + "/children"; }
+                if (string.IsNullOrEmpty(ParentFolderId)) { url = ServiceUrls.Graph + "/v1.0/users/" + UserId + "/drive/root/children"; }
+                else { url = ServiceUrls.Graph + "/v1.0/users/" + UserId + "/drive/items/" + ParentFolderId + "/children"; }
 
                 // The empty "folder" object is what marks the new item as a folder rather than a
                 // file.
@@ -487,7 +487,7 @@ namespace MOCommunicator
 
 
 
-                        if (m_CExeHandler.GetCurrentJobStatus()== StatusEnum.STOPPING)
+                        if (m_CExeHandler.GetCurrentJobStatus()== StatusEnum.Stopping)
                         {
                             m_objLogger.WriteLog("Job stopping requested. Exiting folder enumeration.", 406, "CreateFolder");
                             // The empty folderId is returned, so a stop looks the same as a
@@ -603,7 +603,7 @@ namespace MOCommunicator
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
 
-                    var client = new RestClient("https://graph.microsoft.com/v1.0");
+                    var client = new RestClient(ServiceUrls.Graph + "/v1.0");
                     // Fetch token inside the function
                     string token = m_objTokenHandler.GetToken(ref lamdaError);
                     if (!string.IsNullOrEmpty(lamdaError))
@@ -671,11 +671,11 @@ namespace MOCommunicator
 
                 if (string.IsNullOrEmpty(folderId))
                 {
-                    url = $"https://graph.microsoft.com/v1.0/users/{userId}/drive/root/children";
+                    url = $"{ServiceUrls.Graph}/v1.0/users/{userId}/drive/root/children";
                 }
                 else
                 {
-                    url = $"https://graph.microsoft.com/v1.0/users/{userId}/drive/items/{folderId}/children";
+                    url = $"{ServiceUrls.Graph}/v1.0/users/{userId}/drive/items/{folderId}/children";
                 }
 
 
@@ -795,7 +795,7 @@ namespace MOCommunicator
             {
 
 
-                var url = $"{"https://graph.microsoft.com/v1.0"}/drives/{driveId}/items/{fileId}/permissions";
+                var url = $"{ServiceUrls.Graph}/v1.0/drives/{driveId}/items/{fileId}/permissions";
                 var client = new RestClient(url);
 
                 lamdaError = string.Empty;
@@ -892,7 +892,7 @@ namespace MOCommunicator
             string lambdaError;
             try
             {
-                var url = $"https://graph.microsoft.com/v1.0/drives/{driveId}/items/{itemId}/invite";
+                var url = $"{ServiceUrls.Graph}/v1.0/drives/{driveId}/items/{itemId}/invite";
 
                 var client = new RestClient(url);
                 lambdaError = string.Empty;
@@ -955,7 +955,7 @@ namespace MOCommunicator
             string lambdaError;
             try
             {
-                var url = $"{"https://graph.microsoft.com/v1.0"}/drives/{driveId}/items/{itemId}/permissions/{permissionId}";
+                var url = $"{ServiceUrls.Graph}/v1.0/drives/{driveId}/items/{itemId}/permissions/{permissionId}";
                 var client = new RestClient(url);
 
                 lambdaError = string.Empty;
@@ -1002,7 +1002,7 @@ namespace MOCommunicator
             string lambdaError;
             try
             {
-                var url = $"{"https://graph.microsoft.com/v1.0"}/drives/{driveId}/items/{itemId}/permissions/{permissionId}";
+                var url = $"{ServiceUrls.Graph}/v1.0/drives/{driveId}/items/{itemId}/permissions/{permissionId}";
                 var client = new RestClient(url);
 
                 lambdaError = string.Empty;

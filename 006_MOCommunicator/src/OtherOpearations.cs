@@ -16,7 +16,7 @@ namespace MOCommunicator
             try
             {
                 string DomainName = "";
-                var client = new RestClient("https://graph.microsoft.com");
+                var client = new RestClient(ServiceUrls.Graph);
 
                 var request = new RestRequest("/v1.0/domains", Method.Get);
                 request.AddHeader("Authorization", "Bearer " + Token);

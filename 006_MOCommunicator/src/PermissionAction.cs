@@ -11,3 +11,27 @@ namespace MOCommunicator
         NoChange
     }
 }
+
+namespace MOCommunicator
+{
+    /// <summary>
+    /// One change to bring an item's destination grants in line with the mapped source grants; Id
+    /// is the destination permission to update or remove.
+    /// </summary>
+    public class PermissionDiff
+    {
+        public PermissionAction Action { get; set; }
+        public string UserId { get; set; }
+        public System.Collections.Generic.List<string> Roles { get; set; }
+        public string Id { get; set; }
+    }
+
+    /// <summary>
+    /// Users that get the same roles, granted in one invite.
+    /// </summary>
+    public class RoleGroup
+    {
+        public System.Collections.Generic.List<string> Roles { get; set; }
+        public System.Collections.Generic.List<string> UserIds { get; set; }
+    }
+}

@@ -23,7 +23,7 @@ namespace MOCommunicator
             for (int attempt = 1; attempt <= maxRetries; attempt++)
             {
                 // Check for job stop signal
-                if (cExecutionStatus.GetCurrentJobStatus() == StatusEnum.StopProcessNow)
+                if (cExecutionStatus.GetCurrentJobStatus() == StatusEnum.Stopping)
                 {
                     logger?.WriteLog($"Job stopping requested. Exiting execution.");
                     error = "Execution stopped by user.";
@@ -140,7 +140,7 @@ namespace MOCommunicator
 
 					}
                     // A stop request yields an empty RestResponse with error set, not null.
-                    if (cExecutionStatus!=null && cExecutionStatus.GetCurrentJobStatus() == StatusEnum.StopProcessNow)
+                    if (cExecutionStatus!=null && cExecutionStatus.GetCurrentJobStatus() == StatusEnum.Stopping)
                     {
 						error = "Stopped by User";
                         RestResponse objStopUser = new RestResponse();
@@ -278,7 +278,7 @@ namespace MOCommunicator
 				{
 					try
 					{
-						if (cExecutionStatus != null && cExecutionStatus.GetCurrentJobStatus() == StatusEnum.StopProcessNow)
+						if (cExecutionStatus != null && cExecutionStatus.GetCurrentJobStatus() == StatusEnum.Stopping)
 						{
 							var objStopUser = new RestSharp.RestResponse();
 							objStopUser.Content = "Process Stopped";

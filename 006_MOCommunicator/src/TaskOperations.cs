@@ -90,7 +90,7 @@ namespace MOCommunicator
                     },
                     error: ref error,
                     logger: m_objLogger,
-                    excHandler: m_CExeHandler
+                    cExecutionStatus: m_CExeHandler
                 );
 
                 if (!saveSuccess)
@@ -230,7 +230,7 @@ namespace MOCommunicator
                       },
                       error: ref error,
                       logger: m_objLogger,
-                      excHandler: m_CExeHandler
+                      cExecutionStatus: m_CExeHandler
                   );
 
                 if (!saveSuccess)
@@ -279,13 +279,13 @@ namespace MOCommunicator
                     RequestedBodyType = BodyType.HTML
                 };
                 task = RetryHelper.ExecuteWithRetryEWS(
-                   func: () =>
+                   action: () =>
                    {
                        return Microsoft.Exchange.WebServices.Data.Task.Bind(_service, new Microsoft.Exchange.WebServices.Data.ItemId(taskId), prop);
                    },
                    error: ref error,
                    logger: m_objLogger,
-                   excHandler: m_CExeHandler
+                   cExecutionStatus: m_CExeHandler
                );
 
                 return task;
@@ -342,13 +342,13 @@ namespace MOCommunicator
                     view.PropertySet = new PropertySet(BasePropertySet.FirstClassProperties);
 
                     var findFoldersResults = RetryHelper.ExecuteWithRetryEWS(
-                        func: () =>
+                        action: () =>
                         {
                             return _service.FindFolders(baseFolderId, view);
                         },
                         error: ref error,
                         logger: m_objLogger,
-                        excHandler: m_CExeHandler
+                        cExecutionStatus: m_CExeHandler
                     );
 
                     // A folder that fails to convert is skipped without a log entry.
@@ -436,13 +436,13 @@ namespace MOCommunicator
                     view.PropertySet = new PropertySet(BasePropertySet.IdOnly, ItemSchema.Subject);
 
                     var findResults = RetryHelper.ExecuteWithRetryEWS(
-                        func: () =>
+                        action: () =>
                         {
                             return _service.FindItems(targetFolderId, view);
                         },
                         error: ref error,
                         logger: m_objLogger,
-                        excHandler: m_CExeHandler
+                        cExecutionStatus: m_CExeHandler
                     );
 
 

@@ -71,7 +71,7 @@ namespace MOCommunicator
 
                 m_objLogger.WriteLog("Fetching new EWS token...");
 
-                var client = new RestClient($"https://login.microsoftonline.com/{m_StrTenantID}/oauth2/v2.0/token");
+                var client = new RestClient($"{ServiceUrls.Login}/{m_StrTenantID}/oauth2/v2.0/token");
                 var request = new RestRequest("", Method.Post);
                 request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
 
@@ -152,7 +152,7 @@ namespace MOCommunicator
                 // A new instance is built whenever the token changes, so the credentials always
                 // carry the token just fetched.
                 m_ExchangeService = new ExchangeService(ExchangeVersion.Exchange2013_SP1);
-                m_ExchangeService.Url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+                m_ExchangeService.Url = new Uri(ServiceUrls.Outlook + "/EWS/Exchange.asmx");
                 m_ExchangeService.Credentials = new OAuthCredentials(token);
                 m_ExchangeServiceToken = token;
 
@@ -181,7 +181,7 @@ namespace MOCommunicator
                 m_objLogger?.WriteLog("Requesting new token from Azure AD...");
 
                 string scope = "https://graph.microsoft.com/.default";
-                var client = new RestClient($"https://login.microsoftonline.com/{m_StrTenantID}/oauth2/v2.0/token");
+                var client = new RestClient($"{ServiceUrls.Login}/{m_StrTenantID}/oauth2/v2.0/token");
                 var request = new RestRequest("", Method.Post);
                 request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
 

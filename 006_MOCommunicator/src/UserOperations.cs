@@ -12,7 +12,7 @@ namespace MOCommunicator
 {
     public class UserOperations
     {
-        private readonly string _baseUrl = "https://graph.microsoft.com/v1.0";
+        private readonly string _baseUrl = ServiceUrls.Graph + "/v1.0";
         private LocalOprations.CExecutionHandlerForBackend m_CExeHandler;
         private LogGenerator m_objLogger;
 
@@ -49,7 +49,7 @@ namespace MOCommunicator
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
                     return client.Execute(request);
-                }, ref error, m_objLogger, m_CExeHandler, maxRetries: 3, delayMs: 10000);
+                }, ref error, m_objLogger, m_CExeHandler, maxRetries: 3, defaultDelayMilliseconds: 10000);
 
                 // Non-success responses surface their body as the message, which the catch below
                 // prefixes.
@@ -78,7 +78,7 @@ namespace MOCommunicator
 
             try
             {
-                var client = new RestClient("https://graph.microsoft.com/v1.0");
+                var client = new RestClient(ServiceUrls.Graph + "/v1.0");
                 string url = "/users";
 
                 while (!string.IsNullOrEmpty(url))
@@ -89,7 +89,7 @@ namespace MOCommunicator
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
                         return client.Execute(request);
-                    }, ref error, m_objLogger, m_CExeHandler, maxRetries: 3, delayMs: 10000);
+                    }, ref error, m_objLogger, m_CExeHandler, maxRetries: 3, defaultDelayMilliseconds: 10000);
 
                     // A failed page ends the listing early; users already collected from earlier
                     // pages are still returned, with the response body in error.
@@ -142,7 +142,7 @@ namespace MOCommunicator
                         // Graph returns nextLink as an absolute URL; stripping the base keeps it
                         // relative to the client's base URL. A link with a different base would be
                         // left absolute.
-                        url = nextLink.Replace("https://graph.microsoft.com/v1.0", ""); // make it relative
+                        url = nextLink.Replace(ServiceUrls.Graph + "/v1.0", ""); // make it relative
                     }
                     else
                     {

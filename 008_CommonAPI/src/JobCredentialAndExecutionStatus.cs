@@ -10,11 +10,11 @@ namespace CommonAPI
     }
     public enum StatusEnum
     {
-        Ready, Waiting, Paused, Pausing, Stopping, Running, Completed, Failed, Stopped
+        Ready, Waiting, Paused, Pausing, Stopping, Running, Completed, Failed, Stopped, Unknown
     }
     public enum TypeEnum
     {
-        Drive, Mailbox, Contacts, Calendar, Tasks
+        Drive, Mailbox, Contacts, Calendar, Tasks, User, EnumeratedItem
     }
     /// <summary>
     /// Serialised job definition; Id and Name are written as XML attributes, everything else as
