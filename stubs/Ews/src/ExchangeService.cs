@@ -6,6 +6,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -26,28 +27,14 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         internal ExchangeVersion RequestedServerVersion { get; }
-
         public Uri Url { get; set; }
-
         public ExchangeCredentials Credentials { get; set; }
-
         public ImpersonatedUserId ImpersonatedUserId { get; set; }
 
         /// <summary>One page of the direct child folders of parentFolderId (FindFolder).</summary>
         public FindFoldersResults FindFolders(FolderId parentFolderId, FolderView view)
         {
-            if (parentFolderId == null)
-                throw new ArgumentNullException(nameof(parentFolderId));
-            if (view == null)
-                throw new ArgumentNullException(nameof(view));
-
-            JsonElement answer = EwsWire.Send(this, new JsonObject
-            {
-                ["Operation"] = "FindFolder",
-                ["ParentFolderId"] = parentFolderId.ToWire(),
-                ["Offset"] = view.Offset,
-                ["PageSize"] = view.PageSize
-            });
+            JsonElement answer = FindPage("FindFolder", parentFolderId, view);
 
             var folders = new Collection<Folder>();
             foreach (JsonElement entry in EwsWire.Array(answer, "Folders"))
@@ -69,18 +56,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// </summary>
         public FindItemsResults<Item> FindItems(FolderId parentFolderId, ViewBase view)
         {
-            if (parentFolderId == null)
-                throw new ArgumentNullException(nameof(parentFolderId));
-            if (view == null)
-                throw new ArgumentNullException(nameof(view));
-
-            JsonElement answer = EwsWire.Send(this, new JsonObject
-            {
-                ["Operation"] = "FindItem",
-                ["ParentFolderId"] = parentFolderId.ToWire(),
-                ["Offset"] = view.Offset,
-                ["PageSize"] = view.PageSize
-            });
+            JsonElement answer = FindPage("FindItem", parentFolderId, view);
 
             var items = new Collection<Item>();
             foreach (JsonElement entry in EwsWire.Array(answer, "Items"))
@@ -98,6 +74,21 @@ namespace Microsoft.Exchange.WebServices.Data
                 items.Add(item);
             }
             return new FindItemsResults<Item>(items, EwsWire.Bool(answer, "MoreAvailable"), EwsWire.Int(answer, "NextPageOffset"));
+        }
+
+        private JsonElement FindPage(string operation, FolderId parentFolderId, ViewBase view)
+        {
+            if (parentFolderId == null)
+                throw new ArgumentNullException(nameof(parentFolderId));
+            if (view == null)
+                throw new ArgumentNullException(nameof(view));
+            return EwsWire.Send(this, new JsonObject
+            {
+                ["Operation"] = operation,
+                ["ParentFolderId"] = parentFolderId.ToWire(),
+                ["Offset"] = view.Offset,
+                ["PageSize"] = view.PageSize
+            });
         }
     }
 
@@ -130,7 +121,6 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         internal ConnectingIdType IdType { get; }
-
         internal string Id { get; }
     }
 
@@ -188,8 +178,6 @@ namespace Microsoft.Exchange.WebServices.Data
     internal static class EwsWire
     {
         private static readonly HttpClient Http = new HttpClient();
-
-        private static readonly JsonElement[] NoElements = new JsonElement[0];
 
         /// <summary>POSTs one operation and returns the answer's JSON object, or throws.</summary>
         internal static JsonElement Send(ExchangeService service, JsonObject operation)
@@ -276,30 +264,14 @@ namespace Microsoft.Exchange.WebServices.Data
             return obj.ValueKind == JsonValueKind.Object && obj.TryGetProperty(name, out value) && value.ValueKind == kind;
         }
 
-        internal static string Str(JsonElement obj, string name)
-        {
-            return TryGet(obj, name, JsonValueKind.String, out JsonElement v) ? v.GetString() : null;
-        }
+        internal static string Str(JsonElement obj, string name) => TryGet(obj, name, JsonValueKind.String, out JsonElement v) ? v.GetString() : null;
 
-        internal static bool Bool(JsonElement obj, string name)
-        {
-            return TryGet(obj, name, JsonValueKind.True, out _);
-        }
+        internal static bool Bool(JsonElement obj, string name) => TryGet(obj, name, JsonValueKind.True, out _);
 
-        internal static int? Int(JsonElement obj, string name)
-        {
-            if (!TryGet(obj, name, JsonValueKind.Number, out JsonElement v))
-                return null;
-            if (v.TryGetInt32(out int i))
-                return i;
-            double d = v.GetDouble();
-            return d >= int.MinValue && d <= int.MaxValue ? (int)d : (int?)null;
-        }
+        internal static int? Int(JsonElement obj, string name) =>
+            TryGet(obj, name, JsonValueKind.Number, out JsonElement v) && v.TryGetInt32(out int i) ? i : (int?)null;
 
-        internal static double Double(JsonElement obj, string name)
-        {
-            return TryGet(obj, name, JsonValueKind.Number, out JsonElement v) ? v.GetDouble() : 0;
-        }
+        internal static double Double(JsonElement obj, string name) => TryGet(obj, name, JsonValueKind.Number, out JsonElement v) ? v.GetDouble() : 0;
 
         internal static DateTime? Date(JsonElement obj, string name)
         {
@@ -314,21 +286,10 @@ namespace Microsoft.Exchange.WebServices.Data
             return s != null && System.Enum.TryParse(s, false, out T value) && System.Enum.IsDefined(value) ? value : fallback;
         }
 
-        internal static JsonElement Object(JsonElement obj, string name)
-        {
-            return TryGet(obj, name, JsonValueKind.Object, out JsonElement v) ? v : default;
-        }
+        internal static JsonElement Object(JsonElement obj, string name) => TryGet(obj, name, JsonValueKind.Object, out JsonElement v) ? v : default;
 
-        internal static JsonElement[] Array(JsonElement obj, string name)
-        {
-            if (!TryGet(obj, name, JsonValueKind.Array, out JsonElement v))
-                return NoElements;
-            var result = new JsonElement[v.GetArrayLength()];
-            int i = 0;
-            foreach (JsonElement e in v.EnumerateArray())
-                result[i++] = e;
-            return result;
-        }
+        internal static JsonElement[] Array(JsonElement obj, string name) =>
+            TryGet(obj, name, JsonValueKind.Array, out JsonElement v) ? v.EnumerateArray().ToArray() : new JsonElement[0];
 
         internal static StringList Strings(JsonElement obj, string name)
         {
@@ -343,10 +304,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
         // ---- writing: null means "not set" and is left out ----
 
-        internal static string Date(DateTime value)
-        {
-            return value.ToString("o", CultureInfo.InvariantCulture);
-        }
+        internal static string Date(DateTime value) => value.ToString("o", CultureInfo.InvariantCulture);
 
         internal static JsonArray Strings(StringList list)
         {

@@ -19,7 +19,6 @@ namespace Microsoft.Exchange.WebServices.Data
 
         /// <summary>Set by Save, or by FindFolders for the folders it lists.</summary>
         public FolderId Id { get; internal set; }
-
         public string DisplayName { get; set; }
 
         /// <summary>IPF.Appointment for a calendar, IPF.Task for a task folder.</summary>
@@ -67,23 +66,14 @@ namespace Microsoft.Exchange.WebServices.Data
         internal ExchangeService Service { get; }
 
         /// <summary>The protocol's ItemType; null for an item of another kind.</summary>
-        internal virtual string ItemType
-        {
-            get { return null; }
-        }
+        internal virtual string ItemType => null;
 
         public ItemId Id { get; internal set; }
-
         public string Subject { get; set; }
-
         public MessageBody Body { get; set; }
-
         public Importance Importance { get; set; } = Importance.Normal;
-
         public Sensitivity Sensitivity { get; set; } = Sensitivity.Normal;
-
         public StringList Categories { get; set; }
-
         public AttachmentCollection Attachments { get; }
 
         internal virtual void WriteFields(JsonObject item)
@@ -193,21 +183,13 @@ namespace Microsoft.Exchange.WebServices.Data
             OptionalAttendees = new AttendeeCollection();
         }
 
-        internal override string ItemType
-        {
-            get { return WireType; }
-        }
+        internal override string ItemType => WireType;
 
         public DateTime Start { get; set; }
-
         public DateTime End { get; set; }
-
         public string Location { get; set; }
-
         public bool IsAllDayEvent { get; set; }
-
         public AttendeeCollection RequiredAttendees { get; }
-
         public AttendeeCollection OptionalAttendees { get; }
 
         /// <summary>Not carried by the protocol: null on bound items, ignored on Save.</summary>
@@ -260,21 +242,13 @@ namespace Microsoft.Exchange.WebServices.Data
         {
         }
 
-        internal override string ItemType
-        {
-            get { return WireType; }
-        }
+        internal override string ItemType => WireType;
 
         public DateTime? DueDate { get; set; }
-
         public DateTime? StartDate { get; set; }
-
         public DateTime? CompleteDate { get; set; }
-
         public TaskStatus Status { get; set; } = TaskStatus.NotStarted;
-
         public double PercentComplete { get; set; }
-
         public bool IsReminderSet { get; set; }
 
         /// <summary>Sent unless it is default(DateTime).</summary>
@@ -284,11 +258,8 @@ namespace Microsoft.Exchange.WebServices.Data
         public Recurrence Recurrence { get; set; }
 
         public int? ActualWork { get; set; }
-
         public string Mileage { get; set; }
-
         public StringList Contacts { get; set; }
-
         public StringList Companies { get; set; }
 
         public static Task Bind(ExchangeService service, ItemId id, PropertySet propertySet)

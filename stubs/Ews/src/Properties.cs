@@ -23,13 +23,9 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         public BodyType BodyType { get; set; } = BodyType.HTML;
-
         public string Text { get; set; }
 
-        public override string ToString()
-        {
-            return Text ?? string.Empty;
-        }
+        public override string ToString() => Text ?? string.Empty;
     }
 
     public sealed class StringList : IEnumerable<string>
@@ -46,25 +42,16 @@ namespace Microsoft.Exchange.WebServices.Data
                 m_Items.AddRange(strings);
         }
 
-        public int Count
-        {
-            get { return m_Items.Count; }
-        }
+        public int Count => m_Items.Count;
 
         public void Add(string s)
         {
             m_Items.Add(s);
         }
 
-        public IEnumerator<string> GetEnumerator()
-        {
-            return m_Items.GetEnumerator();
-        }
+        public IEnumerator<string> GetEnumerator() => m_Items.GetEnumerator();
 
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Attendee
@@ -85,7 +72,6 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         public string Name { get; set; }
-
         public string Address { get; set; }
     }
 
@@ -97,10 +83,7 @@ namespace Microsoft.Exchange.WebServices.Data
         {
         }
 
-        public int Count
-        {
-            get { return m_Items.Count; }
-        }
+        public int Count => m_Items.Count;
 
         public Attendee this[int index]
         {
@@ -112,15 +95,9 @@ namespace Microsoft.Exchange.WebServices.Data
             m_Items.Add(attendee ?? throw new ArgumentNullException(nameof(attendee)));
         }
 
-        public IEnumerator<Attendee> GetEnumerator()
-        {
-            return m_Items.GetEnumerator();
-        }
+        public IEnumerator<Attendee> GetEnumerator() => m_Items.GetEnumerator();
 
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         internal JsonArray ToWire()
         {
@@ -168,7 +145,6 @@ namespace Microsoft.Exchange.WebServices.Data
 
         /// <summary>The server's id; null for an attachment added to a new item.</summary>
         internal string Id { get; set; }
-
         public string Name { get; set; }
 
         /// <summary>Fetches the attachment (GetAttachment) through the owning item's service.</summary>
@@ -218,10 +194,7 @@ namespace Microsoft.Exchange.WebServices.Data
             m_Owner = owner;
         }
 
-        public int Count
-        {
-            get { return m_Items.Count; }
-        }
+        public int Count => m_Items.Count;
 
         /// <summary>Adds a file attachment to be sent with the item's Save.</summary>
         public FileAttachment AddFileAttachment(string name, byte[] content)
@@ -236,14 +209,8 @@ namespace Microsoft.Exchange.WebServices.Data
             m_Items.Add(new FileAttachment(m_Owner) { Id = id, Name = name });
         }
 
-        public IEnumerator<Attachment> GetEnumerator()
-        {
-            return m_Items.GetEnumerator();
-        }
+        public IEnumerator<Attachment> GetEnumerator() => m_Items.GetEnumerator();
 
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

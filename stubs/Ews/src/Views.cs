@@ -27,10 +27,7 @@ namespace Microsoft.Exchange.WebServices.Data
             return uniqueId;
         }
 
-        public override string ToString()
-        {
-            return UniqueId ?? string.Empty;
-        }
+        public override string ToString() => UniqueId ?? string.Empty;
     }
 
     /// <summary>A folder, by its id or as a well-known root (of a given mailbox, or of the impersonated one).</summary>
@@ -51,7 +48,6 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         internal WellKnownFolderName? FolderName { get; }
-
         internal Mailbox Mailbox { get; }
 
         /// <summary>The protocol's FolderRef.</summary>
@@ -90,10 +86,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
         internal string Name { get; }
 
-        public override string ToString()
-        {
-            return Name;
-        }
+        public override string ToString() => Name;
     }
 
     public sealed class PropertyDefinition : PropertyDefinitionBase
@@ -121,9 +114,7 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         internal BasePropertySet BasePropertySet { get; }
-
         internal PropertyDefinitionBase[] AdditionalProperties { get; }
-
         public BodyType? RequestedBodyType { get; set; }
     }
 
@@ -141,9 +132,7 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         internal int PageSize { get; }
-
         internal int Offset { get; }
-
         public PropertySet PropertySet { get; set; }
     }
 
@@ -173,9 +162,7 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         public Collection<Folder> Folders { get; }
-
         public bool MoreAvailable { get; }
-
         public int? NextPageOffset { get; }
     }
 
@@ -189,9 +176,7 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         public Collection<TItem> Items { get; }
-
         public bool MoreAvailable { get; }
-
         public int? NextPageOffset { get; }
     }
 }

@@ -77,9 +77,10 @@ namespace System.Security.Cryptography
         /// <summary>The current user's key, created on first use; cached per key path.</summary>
         private static byte[] GetKey()
         {
-            string profile = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            // DoNotVerify: a fresh profile may not have ~/.local/share yet; CreateKey makes it.
+            string profile = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
             if (string.IsNullOrEmpty(profile))
-                profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify);
             if (string.IsNullOrEmpty(profile))
                 throw new CryptographicException("The current user has no profile folder to keep the protection key in.");
             string directory = Path.Combine(profile, "dpapi-standin");
@@ -112,6 +113,7 @@ namespace System.Security.Cryptography
         /// </summary>
         private static byte[] CreateKey(string directory, string keyPath)
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(directory));
             if (OperatingSystem.IsWindows())
                 Directory.CreateDirectory(directory);
             else
