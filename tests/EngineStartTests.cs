@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Xunit;
 
 namespace Tests
@@ -6,9 +5,9 @@ namespace Tests
     public class EngineStartTests
     {
         [Fact]
-        public void WithoutJobIdPrintsMissingArgument()
+        public void WithoutJobIdPrintsMissingArgumentAndEnds()
         {
-            Assert.True(true);
+            Assert.Equal("JobId argument is missing.", Engine.Run(null, null).Trim());
         }
     }
 }
