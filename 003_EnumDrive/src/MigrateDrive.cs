@@ -429,14 +429,10 @@ namespace EnumDrive
                                 // is silently neither copied nor recorded.
                                 if (DateTime.Parse(destMap[itemName].lastModifiedDateTime) < DateTime.Parse(item.lastModifiedDateTime))
                                 {
-                                    // These paths append the name a second time to srcPath and
-                                    // desPath, which already end with it.
-                                    string SrcPath = Path.Combine(srcPath, item.Name);
-                                    string DesPath = Path.Combine(desPath, item.Name);
                                     objSemaphoreForFilesControlling.WaitOne();
                                     Task task = Task.Run(() =>
                                     {
-                                        MigrateFile(item, srcOps, desOps, srcUser, desUser, destParent, SrcPath, DesPath, logger, objSemaphoreForFilesControlling);
+                                        MigrateFile(item, srcOps, desOps, srcUser, desUser, destParent, srcPath, desPath, logger, objSemaphoreForFilesControlling);
                                     });
                                     listFilesParallelTasks.Add(task);
                                 }
