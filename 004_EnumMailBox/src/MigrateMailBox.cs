@@ -197,13 +197,15 @@ namespace EnumMailBox
             {
                 try
                 {
-                    if (!string.IsNullOrEmpty(Error))
-                    {
-                        m_objMappingService.UpdateStatus(m_jobId, user.srcUserId, TypeEnum.Mailbox, StatusEnum.Failed, JsonConvertor.GetErrorMessage(Error));
-                    }
-                    else if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopping)
+                    // A stop request comes first: calls cut short by it answer "Stopped by User"
+                    // as an error.
+                    if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopping)
                     {
                         m_objMappingService.UpdateStatus(m_jobId, user.srcUserId, TypeEnum.Mailbox, StatusEnum.Stopped, "Stopped by User");
+                    }
+                    else if (!string.IsNullOrEmpty(Error))
+                    {
+                        m_objMappingService.UpdateStatus(m_jobId, user.srcUserId, TypeEnum.Mailbox, StatusEnum.Failed, JsonConvertor.GetErrorMessage(Error));
                     }
                     else
                     {
