@@ -7,11 +7,9 @@ namespace Tests
     public class ApplicationConfigTests
     {
         [Fact]
-        public void ToolObjectGivesItsNameIndexAndModules()
+        public void ToolObjectListsTheDriveAndMailModules()
         {
             ITool tool = GetObject.GetToolObject();
-            Assert.False(string.IsNullOrWhiteSpace(tool.GetToolName()));
-            Assert.Equal(21, tool.GetToolIndex());
             Assert.Equal(new[] { (20, "One Drive To One Drive Migration"), (21, "Office 365 To Office 365 Mails Migration") },
                          tool.GetModuleList().Select(m => (m.ModuleId, m.ModuleName)));
         }

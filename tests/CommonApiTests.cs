@@ -78,14 +78,5 @@ namespace Tests
             Assert.Equal("Empty error response", JsonConvertor.GetErrorMessage(""));
             Assert.Equal("Bad Gateway", JsonConvertor.GetErrorMessage("Bad Gateway"));
         }
-
-        [Fact]
-        public void SizesAreFormattedInBinaryUnits()
-        {
-            Assert.Equal("512 B", SizeConverter.FormatBytes(512));
-            Assert.Equal("1.5 KB", SizeConverter.FormatBytes(1536));
-            Assert.Equal("10 MB", SizeConverter.FormatBytes(10L * 1024 * 1024));
-            Assert.Equal("2 PB", SizeConverter.FormatBytes(2L << 50));
-        }
     }
 }

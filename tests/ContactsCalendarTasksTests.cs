@@ -120,7 +120,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ContactsRerunAddsNothingAndDemoCapsRootAtTwentyFiveAndFoldersAtFifty()
+        public void ContactsRerunAddsNothingAndDemoCapsRootAtTwentyFiveAndSharesTheRestWithTopFolders()
         {
             JObject seed = Seed(new JObject
             {
@@ -138,7 +138,7 @@ namespace Tests
                     JObject copy = Mbx.User(service.State(), Des);
                     Assert.Equal(25, copy["contacts"].Count());
                     Assert.Equal(3, Mbx.Folder(copy["contactFolders"], "Small")["contacts"].Count());
-                    Assert.Equal(50, Mbx.Folder(copy["contactFolders"], "Bulk")["contacts"].Count());
+                    Assert.Equal(25, Mbx.Folder(copy["contactFolders"], "Bulk")["contacts"].Count());
                     Assert.Equal(2, copy["contactFolders"].Count());
                 }
                 Assert.Equal("(Total Processed :0, Total Duplicate : 25, Total Failed : 0)", Mbx.History(job, "2", TypeEnum.Mailbox, Des)[0].Status);
@@ -155,6 +155,7 @@ namespace Tests
             planning["OptionalAttendees"] = new JArray(new JObject { ["Name"] = "Dana Diaz", ["Address"] = "dana@source.example" });
             planning["Categories"] = new JArray("Work", "Planning");
             planning["Importance"] = "High";
+            planning["Recurrence"] = new JObject { ["Type"] = "Weekly", ["Interval"] = 2, ["DaysOfWeek"] = new JArray("Monday"), ["StartDate"] = "2025-06-02", ["NumberOfOccurrences"] = 6 };
             planning["Attachments"] = new JArray(new JObject { ["Name"] = "agenda.txt", ["ContentText"] = "1. Review\n2. Plan\n" });
             JObject offsite = Event("Company offsite", 20);
             offsite["Start"] = "2025-06-20T00:00:00Z";
@@ -180,7 +181,9 @@ namespace Tests
                     foreach (JToken item in calendar["items"])
                         SameFields(item, items.Single(i => (string)i["Subject"] == (string)item["Subject"]), "Id", "Attachments");
                 }
-                JToken agenda = Mbx.Folder(copy, "Work")["items"].Single(i => (string)i["Subject"] == "Sprint planning")["Attachments"].Single();
+                JToken planningCopy = Mbx.Folder(copy, "Work")["items"].Single(i => (string)i["Subject"] == "Sprint planning");
+                Assert.True(JToken.DeepEquals(planning["Recurrence"], planningCopy["Recurrence"]), "Recurrence: " + planningCopy["Recurrence"]);
+                JToken agenda = planningCopy["Attachments"].Single();
                 Assert.Equal(("agenda.txt", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("1. Review\n2. Plan\n"))), ((string)agenda["Name"], (string)agenda["Content"]));
                 Mbx.Completed(job, Src);
             }

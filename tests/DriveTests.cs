@@ -167,6 +167,36 @@ namespace Tests
         }
 
         [Fact]
+        public void DriveKeepsItsOwnDemoUserBesideTheMailboxOne()
+        {
+            JObject inbox = new JObject
+            {
+                ["displayName"] = "Inbox",
+                ["messages"] = new JArray(new JObject
+                {
+                    ["subject"] = "Hello", ["body"] = new JObject { ["contentType"] = "text", ["content"] = "Hello" },
+                    ["from"] = new JObject { ["emailAddress"] = new JObject { ["name"] = "Bob", ["address"] = "bob@source.example" } },
+                    ["receivedDateTime"] = "2025-01-06T09:00:00Z", ["sentDateTime"] = "2025-01-06T08:59:00Z"
+                })
+            };
+            JObject seed = Engine.Seed(
+                new JArray(new JObject { ["userPrincipalName"] = Alice, ["mailFolders"] = new JArray(inbox) }, User("bob@source.example", File("bob.txt", "bob"))),
+                new JArray(User(AliceDes), User("bob@dest.example")));
+            using (M365Service service = new M365Service(seed))
+            {
+                string workingDirectory = Engine.NewWorkingDirectory();
+                Job mailbox = Mbx.NewJob(j => j.isEmailSelected = true, Alice + ">" + AliceDes);
+                Engine.Run(mailbox.Id, service.Url, workingDirectory: workingDirectory);
+                Mbx.Completed(mailbox, Alice);
+
+                Job drive = DriveJob(null, "bob@source.example");
+                Engine.Run(drive.Id, service.Url, workingDirectory: workingDirectory);
+                Assert.Equal(StatusEnum.Completed, Engine.Status(drive.Id, "bob@source.example", TypeEnum.Drive).status);
+                Assert.Contains("/bob@source.example/bob.txt", Items(service.State(), "bob@dest.example").Keys);
+            }
+        }
+
+        [Fact]
         public void WrongClientSecretFailsUserWithTokenError()
         {
             using (M365Service service = new M365Service(Engine.Seed(new JArray(User(Alice, File("a.txt", "a"))), new JArray(User(AliceDes)))))

@@ -146,10 +146,17 @@ namespace Tests
             new EntireUsersMappingService(job.Id).Save(job.UserMappingList);
         }
 
-        public static Process Start(string jobId, string serviceUrl)
+        /// <summary>A new empty folder to start the engine in (its demo state is relative to it).</summary>
+        public static string NewWorkingDirectory()
         {
             string workingDirectory = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(workingDirectory);
+            return workingDirectory;
+        }
+
+        public static Process Start(string jobId, string serviceUrl, string workingDirectory = null)
+        {
+            workingDirectory ??= NewWorkingDirectory();
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = workingDirectory };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Migration_Engine.dll"));
             if (jobId != null) start.ArgumentList.Add(jobId);
@@ -158,11 +165,12 @@ namespace Tests
         }
 
         /// <summary>
-        /// Runs the engine to its end and returns what it printed.
+        /// Runs the engine to its end, in a fresh working directory unless one is given, and
+        /// returns what it printed.
         /// </summary>
-        public static string Run(string jobId, string serviceUrl, int timeoutSeconds = 240)
+        public static string Run(string jobId, string serviceUrl, int timeoutSeconds = 240, string workingDirectory = null)
         {
-            using (Process process = Start(jobId, serviceUrl))
+            using (Process process = Start(jobId, serviceUrl, workingDirectory))
             {
                 System.Threading.Tasks.Task<string> output = process.StandardOutput.ReadToEndAsync();
                 if (!process.WaitForExit(timeoutSeconds * 1000))

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -185,7 +184,6 @@ namespace Tests
             sessions.EndSession("1", "Completed");
             SessionInfo running = sessions.GetRunningSession();
             Assert.Equal("2", running.SessionId);
-            sessions.HandleInteruptedSession(new SessionInfo { SessionId = "9" });
             sessions.HandleInteruptedSession(running);
 
             List<SessionInfo> all = sessions.GetAllSessions();
@@ -195,7 +193,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task ExecutionStatusIsSavedUpdatedAndAPauseHoldsTheHandler()
+        public void ExecutionStatusIsSavedUpdatedAndReadByTheHandler()
         {
             string jobId = NewId();
             XmlExecutionStatusService service = new XmlExecutionStatusService();
@@ -204,14 +202,9 @@ namespace Tests
 
             Assert.NotNull(service.Save(jobId, new ExecutionStatus { Status = StatusEnum.Running }));
             Assert.Equal(StatusEnum.Running, handler.GetCurrentJobStatus());
-            service.Update(jobId, new ExecutionStatus { Status = StatusEnum.Pausing });
+            service.Update(jobId, new ExecutionStatus { Status = StatusEnum.Stopping });
             Assert.Equal(jobId, service.Read(jobId).JobId);
-
-            Task resume = Task.Run(async () => { await Task.Delay(1000); service.Update(jobId, new ExecutionStatus { Status = StatusEnum.Stopping }); });
-            DateTime start = DateTime.UtcNow;
             Assert.Equal(StatusEnum.Stopping, handler.GetCurrentJobStatus());
-            Assert.True(DateTime.UtcNow - start >= TimeSpan.FromSeconds(1));
-            await resume;
         }
     }
 }

@@ -28,8 +28,8 @@ namespace LocalOprations
         public MigrationHistoryService(string jobId, string sessionId, TypeEnum type, string userId)
         {
             _directory = PathHelper.GetMigrationDetailsDirectoryPath(jobId, sessionId, type, userId);
-            // Backslashes are replaced because a named mutex may not contain one after the
-            // "Global\\" prefix.
+            // Backslashes and forward slashes are replaced because a named mutex may not contain
+            // one after the "Global\\" prefix.
             var safeMutexName = "Global\\MigrationHistory_" + _directory.Replace("\\", "_").Replace("/", "_");
             _mutex = new Mutex(false, safeMutexName);
         }

@@ -24,8 +24,8 @@ namespace LocalOprations
             try
             {
                 _filePath = PathHelper.GetSessionsListFilePath(jobId);
-                // Backslashes and the colon are stripped so that the full path can be used as a
-                // single mutex name.
+                // Backslashes, forward slashes and the colon are stripped so that the full path
+                // can be used as a single mutex name.
                 var safeMutexName = "Global\\XmlSession_" + _filePath.Replace("\\", "_").Replace("/", "_").Replace(":", "");
                 _mutex = new Mutex(false, safeMutexName);
             }
@@ -222,7 +222,8 @@ namespace LocalOprations
         }
 
         /// <summary>
-        /// Marks a session Interrupted and clears its EndTime. An unmatched id changes nothing.
+        /// Marks a session Interrupted and clears its EndTime. An unmatched id causes an exception
+        /// that is swallowed, and then nothing is saved.
         /// </summary>
         public void HandleInteruptedSession(SessionInfo session)
         {
@@ -232,7 +233,7 @@ namespace LocalOprations
                 var data = Load();
 
                 var session_tmp = data.Sessions.FirstOrDefault(s => s.SessionId == session.SessionId);
-                if (session_tmp != null)
+                if (session != null)
                 {
                     session_tmp.EndTime = null;
                     session_tmp.Status = "Interrupted";

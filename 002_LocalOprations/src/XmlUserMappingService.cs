@@ -167,7 +167,7 @@ namespace LocalOprations
         }
 
         /// <summary>
-        /// Marks every unfinished mapping (Running, Initializing, Pending, Scheduled) as Stopped
+        /// Marks every unfinished mapping (Running, Waiting) as Stopped
         /// after a run ended abruptly; it takes no mutex, so it must not run alongside other
         /// writers for the job.
         /// </summary>

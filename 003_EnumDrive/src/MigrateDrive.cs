@@ -136,10 +136,10 @@ namespace EnumDrive
                             if (m_licenseVersion == LicenseApi.ToolVersion.Demo)
                             {
                                 m_isDemo = true;
-                                string existingUser = LocalOprations.DemoUserTrack.DemoUserIdMailRetrive();
+                                string existingUser = LocalOprations.DemoUserTrack.DemoUserIdDriveRetrive();
                                 if (existingUser == "Empty")
                                 {
-                                    LocalOprations.DemoUserTrack.DemoUserIDMailSave(user.srcUserId);
+                                    LocalOprations.DemoUserTrack.DemoUserIdDriveSave(user.srcUserId);
                                 }
                                 else if (existingUser != user.srcUserId)
                                 {
@@ -195,8 +195,8 @@ namespace EnumDrive
 
         /// <summary>
         /// Runs one user's migration on a pool task. At most 2 users run at once because of
-        /// m_SemaphoreForUsersControl. The user is shown as Queued before waiting for that slot and
-        /// as InProgress once it is granted.
+        /// m_SemaphoreForUsersControl. The user is shown as Waiting before waiting for that slot and
+        /// as Running once it is granted.
         /// </summary>
         private void MigrateUser(MappedUser user, CommonAPI.LogGenerator logger)
         {

@@ -285,13 +285,12 @@ namespace EnumMailBox
                         {
                             if (m_licenseVersion == LicenseApi.ToolVersion.Demo && m_licenseVersion == LicenseApi.ToolVersion.Demo)
                             {
-                                var CountdeOb = new ItemsDb(m_DomainName, srcUserId, desUserId, TypeEnum.EnumeratedItem, sourceFolder.id, logger);
+                                var CountdeOb = new ItemsDb(m_DomainName, srcUserId, desUserId, TypeEnum.EnumeratedItem, currentSrcParentId, logger);
                                 int RemainingCount = CountdeOb.GetItemCount();
-                                // The demo allowance is counted per source folder, from the items
-                                // already recorded for it. If the store already holds 30 items and
-                                // the cap is 50, only the first 20 contacts of this folder are
-                                // taken; at 50 or more, this call returns without processing any
-                                // remaining sibling folders.
+                                // The demo allowance is shared across the run. If the store
+                                // already holds 30 items and the cap is 50, only the first 20
+                                // contacts of this folder are taken; at 50 or more, this call
+                                // returns without processing any remaining sibling folders.
                                 int count = MAX_Item_DEMO - RemainingCount;
                                 if (count <= 0)
                                 {
@@ -302,7 +301,7 @@ namespace EnumMailBox
                                     return;
                                 }
                                 sourceContacts = sourceContacts.Take(count).ToList();
-                                logger.WriteLog("Demo version limitation: Only migrating first 50 mails in folder (ID: " + sourceFolder.id + ")", 351);
+                                logger.WriteLog("Demo version limitation: Only migrating first 50 mails in folder (ID: " + currentSrcParentId + ")", 351);
                             }
                             MigrateContact(sourceContacts, sourceFolder.id, destinationFolderId, logger, srcService, desService, srcUserId, desUserId, SrcPathNew, DesPathNew);
                         }

@@ -12,7 +12,7 @@ namespace MOCommunicator
     {
         /// <summary>
         /// Returns when connectivity is confirmed, or early when the job status becomes
-        /// STOPREQUESTED. Callers must re-check the stop status, because the return looks the same
+        /// Stopping. Callers must re-check the stop status, because the return looks the same
         /// in both cases.
         /// </summary>
         public static void WaitUntilInternetAvailable(LogGenerator logger,CExecutionHandlerForBackend m_CExeHandler=null)

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace MOCommunicator
 {
     /// <summary>
@@ -10,10 +12,7 @@ namespace MOCommunicator
         Update,
         NoChange
     }
-}
 
-namespace MOCommunicator
-{
     /// <summary>
     /// One change to bring an item's destination grants in line with the mapped source grants; Id
     /// is the destination permission to update or remove.
@@ -22,7 +21,7 @@ namespace MOCommunicator
     {
         public PermissionAction Action { get; set; }
         public string UserId { get; set; }
-        public System.Collections.Generic.List<string> Roles { get; set; }
+        public List<string> Roles { get; set; }
         public string Id { get; set; }
     }
 
@@ -31,7 +30,7 @@ namespace MOCommunicator
     /// </summary>
     public class RoleGroup
     {
-        public System.Collections.Generic.List<string> Roles { get; set; }
-        public System.Collections.Generic.List<string> UserIds { get; set; }
+        public List<string> Roles { get; set; }
+        public List<string> UserIds { get; set; }
     }
 }

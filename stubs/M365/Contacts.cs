@@ -37,7 +37,7 @@ static class Contacts
         if (r.Method != "POST") throw Program.MethodNotAllowed(r);
         var name = Store.Str(r.Json(), "displayName")?.Trim();
         if (string.IsNullOrEmpty(name)) throw new ApiError(400, "ErrorInvalidRequest", "displayName is required.");
-        if (list.Any(c => Is(c.DisplayName, name))) throw new ApiError(409, "ErrorFolderExists", "A folder with the specified name already exists.");
+        if (list.Any(c => Is(c.DisplayName, name))) throw new ApiError(409, "ErrorFolderExists", $"A folder named '{name}' is already here.");
         var f = new ContactFolder { DisplayName = name, ParentId = parentId };
         list.Add(f);
         return Resp.Created(FolderJson(f));

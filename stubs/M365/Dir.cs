@@ -42,15 +42,15 @@ static class Dir
         var upn = Store.Str(b, "userPrincipalName");
         var name = Store.Str(b, "displayName");
         if (string.IsNullOrWhiteSpace(upn) || string.IsNullOrWhiteSpace(name) || upn.Count(ch => ch == '@') != 1)
-            throw new ApiError(400, "Request_BadRequest", "Invalid value specified for property 'userPrincipalName' or missing 'displayName'.");
+            throw new ApiError(400, "Request_BadRequest", "A new user needs a displayName and a userPrincipalName with one '@'.");
         var domain = upn.Split('@')[1];
         if (!r.Tenant.Domains.Contains(domain, StringComparer.OrdinalIgnoreCase))
-            throw new ApiError(400, "Request_BadRequest", $"The domain portion of the userPrincipalName property is invalid. You must use one of the verified domain names in your organization: {domain}.");
+            throw new ApiError(400, "Request_BadRequest", $"'{domain}' is not one of this tenant's domains.");
         if (r.Tenant.Users.Any(x => string.Equals(x.Upn, upn, StringComparison.OrdinalIgnoreCase)))
-            throw new ApiError(400, "Request_BadRequest", "Another object with the same value for property userPrincipalName already exists.");
+            throw new ApiError(400, "Request_BadRequest", $"A user '{upn}' is already here.");
         var pw = Store.Obj(b, "passwordProfile");
         if (pw != null && string.IsNullOrEmpty(Store.Str(pw, "password")))
-            throw new ApiError(400, "Request_BadRequest", "The specified password does not comply with password complexity requirements.");
+            throw new ApiError(400, "Request_BadRequest", "passwordProfile needs a password.");
         var u = Store.NewUser(r.Tenant, null, upn, name);
         u.GivenName = Store.Str(b, "givenName"); u.Surname = Store.Str(b, "surname");
         u.Mail = Store.Str(b, "mail") ?? upn;

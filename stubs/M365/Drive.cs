@@ -188,7 +188,7 @@ static class Drive
         var existing = Child(parent, name);
         if (existing != null)
         {
-            if (Is(conflict, "fail")) throw new ApiError(409, "nameAlreadyExists", $"The specified item name already exists. Name: '{name}'.");
+            if (Is(conflict, "fail")) throw new ApiError(409, "nameAlreadyExists", $"An item named '{name}' is already here.");
             if (Is(conflict, "rename")) name = FreeName(parent, name);
             else parent.Children.Remove(existing);
         }
@@ -222,7 +222,7 @@ static class Drive
     public static Resp UploadSessionRequest(Req r, string id)
     {
         if (!Store.Uploads.TryGetValue(id, out var s) || s.Expires < DateTime.UtcNow)
-            throw new ApiError(404, "itemNotFound", "The upload session was not found or has expired.");
+            throw new ApiError(404, "itemNotFound", "No open upload session has this id.");
         JsonObject Status() => new() { ["expirationDateTime"] = Store.Iso(s.Expires), ["nextExpectedRanges"] = Store.StrArr(new[] { $"{s.Next}-{(s.Total > 0 ? s.Total - 1 : "")}" }) };
         if (r.Method == "GET") return Resp.Ok(Status());
         if (r.Method == "DELETE") { Store.Uploads.Remove(id); return Resp.NoContent(); }

@@ -1,7 +1,7 @@
 // Stand-in for Microsoft 365, for local runs and tests; not part of the product.
-// The EWS endpoint POST /EWS/Exchange.asmx, speaking the JSON wire protocol of notes/ews-protocol.md
-// (the one stubs/Ews sends): FindFolder, CreateFolder, FindItem, GetItem, GetAttachment, CreateItem
-// over each user's Calendar and Tasks folder trees.
+// The EWS endpoint POST /EWS/Exchange.asmx, speaking the JSON wire protocol that stubs/Ews sends:
+// FindFolder, CreateFolder, FindItem, GetItem, GetAttachment, CreateItem over each user's Calendar
+// and Tasks folder trees. An item's Recurrence is stored and returned as it was sent.
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -92,7 +92,7 @@ static class Ews
     {
         var mb = string.IsNullOrWhiteSpace(explicitMailbox) ? r.Header("X-Impersonated-User") : explicitMailbox;
         if (string.IsNullOrWhiteSpace(mb)) return null;
-        return Store.FindUser(r.Tenant, mb.Trim()) ?? throw new ApiError(404, "ErrorNonExistentMailbox", $"The SMTP address '{mb}' has no mailbox associated with it.");
+        return Store.FindUser(r.Tenant, mb.Trim()) ?? throw new ApiError(404, "ErrorNonExistentMailbox", $"No mailbox has the address '{mb}'.");
     }
 
     static IEnumerable<User> Scope(Req r, User mailbox) => mailbox != null ? new[] { mailbox } : r.Tenant.Users;
@@ -134,7 +134,7 @@ static class Ews
     public static Resp Handle(Req r)
     {
         r.Tenant = Store.TenantFromAuth(r.Header("Authorization"));
-        if (r.Tenant == null) return Error(401, "Unauthorized", "The request failed with HTTP status 401: missing or unknown bearer token.");
+        if (r.Tenant == null) return Error(401, "Unauthorized", "No bearer token, or one that was not handed out here.");
         if (r.Method != "POST") throw Bad("Only POST is served here.");
         var b = r.Json();
         var op = Store.Str(b, "Operation");

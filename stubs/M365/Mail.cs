@@ -82,7 +82,7 @@ static class Mail
         if (r.Method != "POST") throw Program.MethodNotAllowed(r);
         var name = Store.Str(r.Json(), "displayName")?.Trim();
         if (string.IsNullOrEmpty(name)) throw new ApiError(400, "ErrorInvalidRequest", "displayName is required.");
-        if (parent.Children.Any(c => Is(c.DisplayName, name))) throw new ApiError(409, "ErrorFolderExists", "A folder with the specified name already exists.");
+        if (parent.Children.Any(c => Is(c.DisplayName, name))) throw new ApiError(409, "ErrorFolderExists", $"A folder named '{name}' is already here.");
         var f = new MailFolder { DisplayName = name, ParentId = parent.Id };
         parent.Children.Add(f);
         return Resp.Created(FolderJson(f));

@@ -195,7 +195,7 @@ static class Program
             r.Ver = s[0];
             r.Tenant = Store.TenantFromAuth(r.Header("Authorization"))
                 ?? throw new ApiError(401, "InvalidAuthenticationToken", string.IsNullOrEmpty(r.Header("Authorization"))
-                    ? "Access token is empty." : "Access token validation failure. Invalid audience or unknown token.");
+                    ? "No bearer token was sent." : "This bearer token was not handed out here, or it has run out.");
             return Graph(r, s[1..]);
         }
         throw new ApiError(404, "UnknownError", $"No such endpoint: {r.Method} {r.RawPath}");
@@ -223,7 +223,7 @@ static class Program
         }
         else if (Is(s[0], "groups") && s.Length == 1) return Dir.Groups(r);
         else if (Is(s[0], "domains") && s.Length == 1) return Dir.Domains(r);
-        throw new ApiError(400, "BadRequest", $"Resource not found for the segment '{string.Join("/", s)}'.");
+        throw new ApiError(400, "BadRequest", $"Nothing is served at '{string.Join("/", s)}'.");
     }
 
     public static ApiError MethodNotAllowed(Req r) => new(405, "Request_BadRequest", $"The HTTP method '{r.Method}' is not allowed on {r.RawPath}.");
@@ -236,20 +236,20 @@ static class Program
             ["error"] = error, ["error_description"] = desc, ["error_codes"] = new JsonArray(code),
             ["timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ssZ"), ["trace_id"] = Guid.NewGuid().ToString(), ["correlation_id"] = Guid.NewGuid().ToString(),
         });
-        if (r.Method != "POST") return Fail(400, "invalid_request", "AADSTS900561: The endpoint only accepts POST requests.", 900561);
+        if (r.Method != "POST") return Fail(400, "invalid_request", "AADSTS900561: Tokens are only given out for a POST.", 900561);
         var form = Req.ParsePairs(Encoding.UTF8.GetString(r.Body), plusIsSpace: true);
         string F(string k) => form.LastOrDefault(p => p.Key == k).Value;
         var t = Store.TenantByKey(tenantKey);
-        if (t == null) return Fail(400, "invalid_request", $"AADSTS90002: Tenant '{tenantKey}' not found. Check to make sure you have the correct tenant ID and are signing into the correct cloud.", 90002);
-        if (F("grant_type") != "client_credentials") return Fail(400, "unsupported_grant_type", "AADSTS70003: The app requested an unsupported grant type.", 70003);
-        if (string.IsNullOrEmpty(F("client_id"))) return Fail(400, "invalid_request", "AADSTS900144: The request body must contain the following parameter: 'client_id'.", 900144);
+        if (t == null) return Fail(400, "invalid_request", $"AADSTS90002: No tenant here is called '{tenantKey}'.", 90002);
+        if (F("grant_type") != "client_credentials") return Fail(400, "unsupported_grant_type", "AADSTS70003: Only client_credentials is handled here.", 70003);
+        if (string.IsNullOrEmpty(F("client_id"))) return Fail(400, "invalid_request", "AADSTS900144: client_id is missing from the form.", 900144);
         if (F("client_id") != t.ClientId)
-            return Fail(401, "invalid_client", $"AADSTS700016: Application with identifier '{F("client_id")}' was not found in the directory '{t.Id}'.", 700016);
+            return Fail(401, "invalid_client", $"AADSTS700016: Tenant '{t.Id}' has no app '{F("client_id")}'.", 700016);
         if (F("client_secret") != t.ClientSecret)
-            return Fail(401, "invalid_client", $"AADSTS7000215: Invalid client secret provided. Ensure the secret being sent in the request is the client secret value, not the client secret ID, for a secret added to app '{t.ClientId}'.", 7000215);
+            return Fail(401, "invalid_client", $"AADSTS7000215: Wrong secret for app '{t.ClientId}'.", 7000215);
         var scope = F("scope");
         if (string.IsNullOrEmpty(scope) || !scope.EndsWith("/.default"))
-            return Fail(400, "invalid_scope", $"AADSTS1002012: The provided value for scope {scope} is not valid. Client credential flows must have a scope value with /.default suffixed to the resource identifier.", 1002012);
+            return Fail(400, "invalid_scope", $"AADSTS1002012: Scope '{scope}' must end in /.default.", 1002012);
         var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(48)).Replace('+', '-').Replace('/', '_').TrimEnd('=');
         foreach (var old in Store.Tokens.Where(x => x.Value.Expires < DateTime.UtcNow).Select(x => x.Key).ToList()) Store.Tokens.Remove(old);
         Store.Tokens[token] = (t, scope, DateTime.UtcNow.AddSeconds(3599));

@@ -1,6 +1,6 @@
 // Stand-in for the EWS Managed API (Microsoft.Exchange.WebServices.Data), for local runs and tests;
 // not the real library. Enumerations: only the values the callers use or the wire protocol
-// (notes/ews-protocol.md) can carry.
+// (served by stubs/M365/Ews.cs) can carry.
 
 namespace Microsoft.Exchange.WebServices.Data
 {

@@ -1,6 +1,6 @@
 // Stand-in for the EWS Managed API (Microsoft.Exchange.WebServices.Data), for local runs and tests;
 // not the real library. ExchangeService, credentials, impersonation, the exceptions, and the one
-// transport: every operation is a JSON POST to ExchangeService.Url as notes/ews-protocol.md fixes.
+// transport: every operation is a JSON POST to ExchangeService.Url, served by stubs/M365/Ews.cs.
 
 using System;
 using System.Collections.ObjectModel;
@@ -185,7 +185,7 @@ namespace Microsoft.Exchange.WebServices.Data
             if (service == null)
                 throw new ArgumentNullException(nameof(service));
             if (service.Url == null)
-                throw new InvalidOperationException("The Url property on the ExchangeService object must be set.");
+                throw new InvalidOperationException("ExchangeService.Url is not set.");
 
             using (var request = new HttpRequestMessage(HttpMethod.Post, service.Url))
             {
@@ -211,11 +211,11 @@ namespace Microsoft.Exchange.WebServices.Data
                 }
                 catch (HttpRequestException ex)
                 {
-                    throw new ServiceRequestException("The request failed. " + ex.Message, ex);
+                    throw new ServiceRequestException("The EWS call did not go through: " + ex.Message, ex);
                 }
                 catch (OperationCanceledException ex)
                 {
-                    throw new ServiceRequestException("The request failed. The operation has timed out.", ex);
+                    throw new ServiceRequestException("The EWS call got no answer in time.", ex);
                 }
 
                 JsonElement? body = ParseObject(text);

@@ -1,6 +1,6 @@
 // Stand-in for the EWS Managed API (Microsoft.Exchange.WebServices.Data), for local runs and tests;
 // not the real library. Folder, Item, Appointment and Task: Bind is GetItem, Save is CreateFolder or
-// CreateItem (notes/ews-protocol.md); the protocol's Item shape is written and read here.
+// CreateItem (served by stubs/M365/Ews.cs); the protocol's Item shape is written and read here.
 
 using System;
 using System.Text.Json;
@@ -135,7 +135,7 @@ namespace Microsoft.Exchange.WebServices.Data
                 throw new ServiceResponseException("ErrorInvalidResponse: GetItem answered without an Item.");
             string type = EwsWire.Str(item, "ItemType");
             if (type != null && type != expectedType)
-                throw new InvalidOperationException("The item type returned by the service (" + type + ") isn't compatible with the requested item type (" + expectedType + ").");
+                throw new InvalidOperationException("GetItem answered a " + type + " where a " + expectedType + " was asked for.");
             return item;
         }
 
@@ -192,7 +192,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public AttendeeCollection RequiredAttendees { get; }
         public AttendeeCollection OptionalAttendees { get; }
 
-        /// <summary>Not carried by the protocol: null on bound items, ignored on Save.</summary>
+        /// <summary>Read on bound items, sent on Save; null when the appointment does not recur.</summary>
         public Recurrence Recurrence { get; set; }
 
         /// <summary>Not carried by the protocol: Start and End travel as round-trip date-times.</summary>
@@ -220,6 +220,7 @@ namespace Microsoft.Exchange.WebServices.Data
             item["IsAllDayEvent"] = IsAllDayEvent;
             EwsWire.Put(item, "RequiredAttendees", RequiredAttendees.ToWire());
             EwsWire.Put(item, "OptionalAttendees", OptionalAttendees.ToWire());
+            EwsWire.Put(item, "Recurrence", Recurrence?.ToWire());
         }
 
         internal override void ReadFields(JsonElement item)
@@ -231,6 +232,7 @@ namespace Microsoft.Exchange.WebServices.Data
             IsAllDayEvent = EwsWire.Bool(item, "IsAllDayEvent");
             RequiredAttendees.Read(EwsWire.Array(item, "RequiredAttendees"));
             OptionalAttendees.Read(EwsWire.Array(item, "OptionalAttendees"));
+            Recurrence = Recurrence.Read(item);
         }
     }
 
@@ -254,7 +256,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>Sent unless it is default(DateTime).</summary>
         public DateTime ReminderDueBy { get; set; }
 
-        /// <summary>Not carried by the protocol: null on bound items, ignored on Save.</summary>
+        /// <summary>Read on bound items, sent on Save; null when the task does not recur.</summary>
         public Recurrence Recurrence { get; set; }
 
         public int? ActualWork { get; set; }
@@ -294,6 +296,7 @@ namespace Microsoft.Exchange.WebServices.Data
             EwsWire.Put(item, "Mileage", Mileage);
             EwsWire.Put(item, "Contacts", EwsWire.Strings(Contacts));
             EwsWire.Put(item, "Companies", EwsWire.Strings(Companies));
+            EwsWire.Put(item, "Recurrence", Recurrence?.ToWire());
         }
 
         internal override void ReadFields(JsonElement item)
@@ -310,6 +313,7 @@ namespace Microsoft.Exchange.WebServices.Data
             Mileage = EwsWire.Str(item, "Mileage");
             Contacts = EwsWire.Strings(item, "Contacts");
             Companies = EwsWire.Strings(item, "Companies");
+            Recurrence = Recurrence.Read(item);
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the EWS Managed API (Microsoft.Exchange.WebServices.Data), for local runs and tests;
 // not the real library. Property types of items: body, string lists, attendees, attachments
-// (Load is GetAttachment) and the Recurrence placeholder.
+// (Load is GetAttachment) and the recurrence, kept as the endpoint holds it.
 
 using System;
 using System.Collections;
@@ -123,14 +123,25 @@ namespace Microsoft.Exchange.WebServices.Data
     }
 
     /// <summary>
-    /// Not carried by the wire protocol: no instance can be made, so it is always null and never
-    /// sent.
+    /// An item's recurrence pattern, kept as the EWS endpoint sends it and sent back unchanged on
+    /// the item that it is copied onto; null when the item has none.
     /// </summary>
-    public abstract class Recurrence
+    public sealed class Recurrence
     {
-        internal Recurrence()
+        private readonly JsonElement m_Pattern;
+
+        private Recurrence(JsonElement pattern)
         {
+            m_Pattern = pattern.Clone();
         }
+
+        internal static Recurrence Read(JsonElement item)
+        {
+            JsonElement pattern = EwsWire.Object(item, "Recurrence");
+            return pattern.ValueKind == JsonValueKind.Object ? new Recurrence(pattern) : null;
+        }
+
+        internal JsonNode ToWire() => JsonNode.Parse(m_Pattern.GetRawText());
     }
 
     public abstract class Attachment
