@@ -169,19 +169,7 @@ namespace Tests
         [Fact]
         public void DriveKeepsItsOwnDemoUserBesideTheMailboxOne()
         {
-            JObject inbox = new JObject
-            {
-                ["displayName"] = "Inbox",
-                ["messages"] = new JArray(new JObject
-                {
-                    ["subject"] = "Hello", ["body"] = new JObject { ["contentType"] = "text", ["content"] = "Hello" },
-                    ["from"] = new JObject { ["emailAddress"] = new JObject { ["name"] = "Bob", ["address"] = "bob@source.example" } },
-                    ["receivedDateTime"] = "2025-01-06T09:00:00Z", ["sentDateTime"] = "2025-01-06T08:59:00Z"
-                })
-            };
-            JObject seed = Engine.Seed(
-                new JArray(new JObject { ["userPrincipalName"] = Alice, ["mailFolders"] = new JArray(inbox) }, User("bob@source.example", File("bob.txt", "bob"))),
-                new JArray(User(AliceDes), User("bob@dest.example")));
+            JObject seed = Engine.Seed(new JArray(User(Alice), User("bob@source.example", File("bob.txt", "bob"))), new JArray(User(AliceDes), User("bob@dest.example")));
             using (M365Service service = new M365Service(seed))
             {
                 string workingDirectory = Engine.NewWorkingDirectory();
