@@ -1,8 +1,10 @@
 using CommonAPI;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -39,6 +41,30 @@ namespace Tests
             jobs.SaveIntValue(2);
             Assert.Equal(usersBefore + 7, users.GetIntValue());
             Assert.Equal(jobsBefore + 2, jobs.GetIntValue());
+        }
+
+        [Fact]
+        public void OverviewTotalsKeepEveryAdditionFromParallelCallers()
+        {
+            int usersBefore = new UserOverviewOperations().GetIntValue(), jobsBefore = new JobsOverviewOperations().GetIntValue();
+
+            Parallel.For(0, 40, new ParallelOptions { MaxDegreeOfParallelism = 8 }, i =>
+            {
+                new UserOverviewOperations().SaveIntValue(1);
+                new JobsOverviewOperations().SaveIntValue(1);
+            });
+            Assert.Equal(usersBefore + 40, new UserOverviewOperations().GetIntValue());
+            Assert.Equal(jobsBefore + 40, new JobsOverviewOperations().GetIntValue());
+        }
+
+        [Fact]
+        public void ALongHistoryFolderPathIsTheFolderThatWasCreated()
+        {
+            string user = "user-" + new string('x', 200) + "@dest.example";
+            string dir = PathHelper.GetMigrationDetailsDirectoryPath("lp-" + Guid.NewGuid().ToString("N"), "1", TypeEnum.Drive, user);
+
+            Assert.True(dir.Length >= 260);
+            Assert.True(Directory.Exists(dir));
         }
 
         [Fact]

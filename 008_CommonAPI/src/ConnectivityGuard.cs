@@ -47,10 +47,9 @@ namespace CommonAPI
 
                     // If user stopped the job while we were waiting for the internet, abort the
                     // wait loop so the caller can exit cleanly via its post-call status check.
-                    if (m_CExeHandler != null && m_CExeHandler.GetCurrentJobStatus() == LocalOprations.StatusEnum.Stopped)
+                    if (m_CExeHandler != null && m_CExeHandler.GetCurrentJobStatus() == LocalOprations.StatusEnum.Stopping)
                     {
-                        // Only Stopped ends the wait here; a job that is still Stopping keeps
-                        // waiting until the connection returns.
+                        // Stopping is the stop request the front end writes; it ends the wait.
                         break;
                     }
 
@@ -81,9 +80,7 @@ namespace CommonAPI
             // Cheap local check; when no interface is up, the HTTP probe is skipped.
             if (!NetworkInterface.GetIsNetworkAvailable()) 
             {
-                // Unlike the callers, logger is not null-checked here, so a null logger throws;
-                // WaitUntilInternetAvailable catches that and polls again.
-                logger.WriteLog("network Interface not availble ");
+                logger?.WriteLog("network Interface not availble ");
                 return false;
             }
 
@@ -101,7 +98,7 @@ namespace CommonAPI
             }
             catch (Exception ee)
             {
-                logger.WriteLog("[Expetion] :  in IsInternetAvailable " + ee.Message +" ");       
+                logger?.WriteLog("[Expetion] :  in IsInternetAvailable " + ee.Message +" ");       
                 return false;
             }
         }

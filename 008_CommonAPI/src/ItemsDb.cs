@@ -19,7 +19,7 @@ namespace CommonAPI
         /// A named mutex is shared across processes, so every ItemsDb instance in every process on
         /// the machine takes turns on this one lock.
         /// </summary>
-        private Mutex m_ItemMutex = new Mutex(false, "DMT");
+        private static readonly Mutex m_ItemMutex = new Mutex(false, "DMT");
         public ItemsDb(String domain,String SrcUserId, String DesUserId, TypeEnum type, string folderId,LogGenerator objLogger)
         {
             try
@@ -28,8 +28,12 @@ namespace CommonAPI
                 m_objLogger = objLogger;
                 string dbPath = PathHelper.GetDatabaseFilePath(domain, SrcUserId, DesUserId, type, folderId);
                 // The long-path prefix is stripped before the path goes into the SQLite connection
-                // string.
-                if (dbPath.StartsWith("\\\\?\\"))
+                // string; a network share gets back its plain \\server\share form.
+                if (dbPath.StartsWith("\\\\?\\UNC\\"))
+                {
+                    dbPath = "\\\\" + dbPath.Substring(8);
+                }
+                else if (dbPath.StartsWith("\\\\?\\"))
                 {
                     dbPath = dbPath.Substring(4);
                 }

@@ -8,24 +8,23 @@ namespace CommonAPI
         private const string LongPathPrefix = @"\\?\";
 
         /// <summary>
-        /// Adds \\?\ prefix if path length > 260
+        /// Adds \\?\ prefix through EnsureLongPath if path length > 260
         /// </summary>
         public void HandleLongFilePath(ref string path)
         {
             try
             {
-                // The check is on length only; the prefix is added even to relative or
-                // already-prefixed paths.
+                // EnsureLongPath leaves relative and already-prefixed paths as they are.
                 if (path.Length > 260)
                 {
-                    path = LongPathPrefix + path;
+                    path = EnsureLongPath(path);
                 }
             }
             catch (Exception ex){}
         }
 
         /// <summary>
-        /// Adds \\?\ prefix if folder path length > 260
+        /// Adds \\?\ prefix through EnsureLongPath if folder path length > 260
         /// </summary>
         public void HandleLongFolderPath(ref string path)
         {
@@ -33,7 +32,7 @@ namespace CommonAPI
             {
                 if (path.Length > 260)
                 {
-                    path = LongPathPrefix + path;
+                    path = EnsureLongPath(path);
                 }
             }
             catch (Exception ex){}
@@ -56,9 +55,10 @@ namespace CommonAPI
             string fullPath = Path.GetFullPath(path);
 
             // The limit here is 260 or more, whereas the two instance methods require more than
-            // 260.
-            if (fullPath.Length >= 260 && !fullPath.StartsWith(LongPathPrefix))
-                return LongPathPrefix + fullPath;
+            // 260. Only Windows reads the prefix (elsewhere it would make the path relative), and
+            // a network share takes its UNC form, \\?\UNC\server\share.
+            if (OperatingSystem.IsWindows() && fullPath.Length >= 260 && !fullPath.StartsWith(LongPathPrefix))
+                return fullPath.StartsWith(@"\\") ? LongPathPrefix + @"UNC\" + fullPath.Substring(2) : LongPathPrefix + fullPath;
 
             // Short rooted paths still come back in their full, normalised form.
             return fullPath;

@@ -135,12 +135,13 @@ namespace CommonAPI
                 {
                     Directory.CreateDirectory(folderPath);
                 }
-                // Any exception is swallowed and "" is returned with no message, unlike the
-                // job-status getters that at least print it.
+                // On any failure the error is printed and "" is returned, as in the job-status
+                // getters.
                 filePath = LongPathHandler.EnsureLongPath(Path.Combine(folderPath, "JD.XML"));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine(ex.Message);
             }
             return filePath;
         }
@@ -163,8 +164,9 @@ namespace CommonAPI
                 filePath = LongPathHandler.EnsureLongPath(Path.Combine(folderPath, "Cred.xml"));
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine(ex.Message);
             }
             return filePath;
         }
@@ -185,8 +187,9 @@ namespace CommonAPI
                 filePath = LongPathHandler.EnsureLongPath(Path.Combine(folderPath, "CD.XML"));
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine(ex.Message);
             }
             return filePath;
         }
@@ -206,8 +209,9 @@ namespace CommonAPI
                 }
                 filePath = LongPathHandler.EnsureLongPath(Path.Combine(folderPath, "UM.XML"));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine(ex.Message);
             }
             return filePath;
         }
@@ -298,8 +302,9 @@ namespace CommonAPI
                 }
                 filePath = LongPathHandler.EnsureLongPath(Path.Combine(folderPath, "sessions.xml"));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine(ex.Message);
             }
             return filePath;
         }
@@ -326,8 +331,9 @@ namespace CommonAPI
                 // no directory.
                 return LongPathHandler.EnsureLongPath(fullDir);
             }
-            catch
+            catch (Exception ex)
             {
+                Console.WriteLine(ex.Message);
                 return string.Empty;
             }
         }
@@ -353,8 +359,9 @@ namespace CommonAPI
                 // job-level UM.XML.
                 return LongPathHandler.EnsureLongPath(Path.Combine(sessionFolder, "UM.XML"));
             }
-            catch
+            catch (Exception ex)
             {
+                Console.WriteLine(ex.Message);
                 return string.Empty;
             }
         }

@@ -191,11 +191,10 @@ namespace CommonAPI
                         {
                             try
                             {
-                                // Whole seconds, e.g. 7, are passed below to Thread.Sleep, which
-                                // takes milliseconds, and the log adds 1000 to the same value.
+                                // Whole seconds, e.g. 7, turned into milliseconds for Thread.Sleep.
                                 int secondsToWait = (int)(m_dateTimeForCurrentSession - DateTime.Now).TotalSeconds;
-                                logger.WriteLog($"So Many Requests are made, making thread sleep for {secondsToWait + 1000} seconds");
-                                Thread.Sleep(secondsToWait );
+                                logger.WriteLog($"So Many Requests are made, making thread sleep for {secondsToWait} seconds");
+                                Thread.Sleep(secondsToWait * 1000);
                                 m_dateTimeForCurrentSession = m_dateTimeForCurrentSession.AddSeconds(10);
                                 m_totalRequestsMade = 0;
                             }
@@ -275,12 +274,12 @@ namespace CommonAPI
                         // Check if Retry-After header exists
                         if (response.Headers != null && response.Headers.Any(h => h.Name.Equals("Retry-After", StringComparison.OrdinalIgnoreCase)))
                         {
-                            // Parsed as seconds, but passed as is to Thread.Sleep in milliseconds,
-                            // and HandleThrottling then waits on its own.
+                            // Parsed as seconds and slept in milliseconds before HandleThrottling
+                            // tries again.
                             if (int.TryParse(response.Headers.First(h => h.Name.Equals("Retry-After", StringComparison.OrdinalIgnoreCase)).Value?.ToString(), out int parsedDelay))
                             {
                                 suggestedDelay = parsedDelay; // in seconds
-                                Thread.Sleep(suggestedDelay);
+                                Thread.Sleep(suggestedDelay * 1000);
                             }
                         }
                         logger.WriteLog($"[Error] throttle  attempt {attempt} retry after {suggestedDelay}s ");
@@ -294,7 +293,8 @@ namespace CommonAPI
 
 
 
-                    if (attempt < (maxRetries ))
+                    // Any first failure is retried; later ones only on the signals in shouldRetry.
+                    if (shouldRetryRequest && attempt < (maxRetries ))
                     {
                         Thread.Sleep(10000);
                         continue;

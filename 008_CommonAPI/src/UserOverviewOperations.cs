@@ -12,15 +12,15 @@ namespace CommonAPI
     /// </summary>
     public class UserOverviewOperations
     {
-        private Mutex m_objMutex = new Mutex(false, "MTXUO");
+        private static readonly Mutex m_objMutex = new Mutex(false, "MTXUO");
         public void SaveIntValue(Int32 value)
         {
             try
             {
-                // The stored total is read under its own lock before this method takes the mutex
-                // again for the write.
-                value = value + GetIntValue();
+                // The mutex is taken before the stored total is read, so the read and the write
+                // are one locked step; GetIntValue takes it again on the same thread.
                 m_objMutex.WaitOne();
+                value = value + GetIntValue();
                 string filePath = PathHelper.GetTotalUsersInAllJobsFilePath();
                 XDocument doc;
 
