@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -19,6 +21,15 @@ namespace Tests
             DestinationUser = new User { UserId = "d-" + source }
         };
 
+        // Leaves the first half of a file, as a write cut short does, and returns that text.
+        private static string CutShort(string path)
+        {
+            string half = File.ReadAllText(path);
+            half = half.Substring(0, half.Length / 2);
+            File.WriteAllText(path, half);
+            return half;
+        }
+
         [Fact]
         public void JobStorageSavesListsGetsAndRemovesJobs()
         {
@@ -32,6 +43,22 @@ namespace Tests
 
             storage.Remove(job.Id);
             Assert.Null(storage.GetJob(job.Id));
+        }
+
+        [Fact]
+        public void AJobsFileCutShortIsNotReplacedBySaveOrRemove()
+        {
+            XmlJobStorageService storage = new XmlJobStorageService();
+            storage.SaveJob(new Job { Id = NewId(), Name = "kept" });
+            string path = PathHelper.GetJobFilePath(), whole = File.ReadAllText(path);
+            try
+            {
+                string half = CutShort(path);
+                Assert.ThrowsAny<Exception>(() => storage.SaveJob(new Job { Id = NewId(), Name = "new" }));
+                Assert.ThrowsAny<Exception>(() => storage.Remove("any"));
+                Assert.Equal(half, File.ReadAllText(path));
+            }
+            finally { File.WriteAllText(path, whole); }
         }
 
         [Fact]
@@ -71,6 +98,41 @@ namespace Tests
         }
 
         [Fact]
+        public void AMappingFileCutShortIsReportedAndNotWipedAfterACrash()
+        {
+            string jobId = NewId();
+            XmlUserMappingService service = new XmlUserMappingService();
+            service.Write(jobId, new List<UserMapping> { Map("a", "Drive", StatusEnum.Running) });
+            string half = CutShort(PathHelper.GetUserMappingFilePath(jobId));
+
+            Assert.ThrowsAny<Exception>(() => service.Read(jobId));
+            service.HandleInCaseOfAbruptlyStopped(jobId);
+            Assert.Equal(half, File.ReadAllText(PathHelper.GetUserMappingFilePath(jobId)));
+        }
+
+        [Fact]
+        public void AMappingWriteThatFailsReturnsAnError()
+        {
+            string jobId = NewId();
+            Directory.CreateDirectory(PathHelper.GetUserMappingFilePath(jobId));
+            Assert.StartsWith("Error: ", new XmlUserMappingService().Write(jobId, new List<UserMapping> { Map("a", "Drive", StatusEnum.Ready) }));
+        }
+
+        [Fact]
+        public void MappingsAreReadAfterTheLockHolderDied()
+        {
+            string jobId = NewId();
+            XmlUserMappingService service = new XmlUserMappingService();
+            service.Write(jobId, new List<UserMapping> { Map("a", "Drive", StatusEnum.Ready) });
+            Thread holder = new Thread(() => new Mutex(false, @"Local\UserMapping_" + jobId).WaitOne());
+            holder.Start();
+            holder.Join();
+
+            Assert.Single(service.Read(jobId));
+            Assert.True(Task.Run(() => service.Read(jobId)).Wait(TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
         public void EntireUsersMappingIsSavedAndLoaded()
         {
             EntireUsersMappingService service = new EntireUsersMappingService(NewId());
@@ -79,6 +141,14 @@ namespace Tests
             service.Save(new List<UserMapping> { Map("a@src", "Drive", StatusEnum.Ready) });
             UserMapping loaded = Assert.Single(service.Load());
             Assert.Equal(("a@src", "d-a@src", MatchingStatusEnum.Matched), (loaded.SourceUser.UserId, loaded.DestinationUser.UserId, loaded.MatchStatus));
+        }
+
+        [Fact]
+        public void AnEntireUsersMappingSaveThatFailsThrows()
+        {
+            string jobId = NewId();
+            Directory.CreateDirectory(PathHelper.GetEntireUsersMappingPath(jobId));
+            Assert.ThrowsAny<Exception>(() => new EntireUsersMappingService(jobId).Save(new List<UserMapping> { Map("a@src", "Drive", StatusEnum.Ready) }));
         }
 
         [Fact]
@@ -107,6 +177,21 @@ namespace Tests
             Assert.True(repository.Remove(credential));
             Assert.DoesNotContain(repository.ReadAll(), c => c.TenantId == credential.TenantId);
             Assert.False(repository.Remove(credential));
+        }
+
+        [Fact]
+        public void ACredentialFileCutShortIsNotReplacedByTheNextCredential()
+        {
+            CredentialXmlRepository repository = new CredentialXmlRepository(EnumDomainRole.Destination);
+            repository.Write(new Credential { TenantId = Guid.NewGuid().ToString(), ClientId = "app", ClientSecret = "s" });
+            string path = PathHelper.GetO365CredFactoryPath(EnumDomainRole.Destination), whole = File.ReadAllText(path);
+            try
+            {
+                string half = CutShort(path);
+                Assert.ThrowsAny<Exception>(() => repository.Write(new Credential { TenantId = Guid.NewGuid().ToString(), ClientId = "app", ClientSecret = "s" }));
+                Assert.Equal(half, File.ReadAllText(path));
+            }
+            finally { File.WriteAllText(path, whole); }
         }
 
         [Fact]
@@ -145,6 +230,30 @@ namespace Tests
         }
 
         [Fact]
+        public void UsersOfOneJobWritingTheSameFolderAtOnceKeepTheirOwnProgress()
+        {
+            string jobId = NewId();
+            XmlUserProgressService service = new XmlUserProgressService();
+            Parallel.For(0, 8, i => Assert.NotNull(service.Write(new UserProgressStatus { JobId = jobId, UserId = "u" + i, Type = "Mailbox", SourcePath = "Inbox", DestinationPath = "Inbox", TotalItems = i }, false)));
+
+            for (int i = 0; i < 8; i++)
+                Assert.Equal(i, Assert.Single(service.Read(jobId, "u" + i)).TotalItems);
+        }
+
+        [Fact]
+        public void AUserProgressFileCutShortIsNotReplaced()
+        {
+            string jobId = NewId();
+            XmlUserProgressService service = new XmlUserProgressService();
+            UserProgressStatus status = new UserProgressStatus { JobId = jobId, UserId = "u1", Type = "Mailbox", SourcePath = "Inbox", DestinationPath = "Inbox" };
+            service.Write(status, false);
+            string half = CutShort(PathHelper.GetUserProgressFilePath(jobId));
+
+            Assert.Null(service.Write(new UserProgressStatus { JobId = jobId, UserId = "u1", Type = "Mailbox", SourcePath = "Sent", DestinationPath = "Sent" }, false));
+            Assert.Equal(half, File.ReadAllText(PathHelper.GetUserProgressFilePath(jobId)));
+        }
+
+        [Fact]
         public void HistoryIsAddedReadByStatusAndRollsToTheNextFile()
         {
             string jobId = NewId();
@@ -157,6 +266,19 @@ namespace Tests
             Assert.Equal(new[] { "big", "f2" }, history.GetAll().Select(i => i.FileId));
             Assert.Equal("f2", Assert.Single(history.GetByStatus("Failed")).FileId);
             Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void AHistoryFileCutShortIsNotReplacedByTheNextItem()
+        {
+            string jobId = NewId();
+            MigrationHistoryService history = new MigrationHistoryService(jobId, "1", TypeEnum.Drive, "u1");
+            history.Add(new FileProgressStatus { FileId = "f1", Status = "Completed" });
+            string path = Path.Combine(PathHelper.GetMigrationDetailsDirectoryPath(jobId, "1", TypeEnum.Drive, "u1"), "0.xml");
+            string half = CutShort(path);
+
+            history.Add(new FileProgressStatus { FileId = "f2", Status = "Completed" });
+            Assert.Equal(half, File.ReadAllText(path));
         }
 
         [Fact]

@@ -46,8 +46,8 @@ namespace LocalOprations
             };
         }
         /// <summary>
-        /// Returns decrypted credentials. Entries that fail to decrypt are skipped, and any file
-        /// error gives an empty list, so a bad file looks like no credentials.
+        /// Returns decrypted credentials. Entries that fail to decrypt are skipped; a missing file
+        /// gives an empty list and an unreadable one throws.
         /// </summary>
         public List<Credential> ReadAll()
         {
@@ -80,8 +80,9 @@ namespace LocalOprations
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
+                throw;
             }
             return tempCredential;
         }
@@ -129,9 +130,9 @@ namespace LocalOprations
                     serializer.Serialize(fs, tempCred);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-
+                throw;
             }
         }
 
@@ -176,8 +177,9 @@ namespace LocalOprations
                     serializer.Serialize(fs, encryptedCredentials);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
+                throw;
             }
         }
     }

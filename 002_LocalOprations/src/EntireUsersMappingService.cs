@@ -30,6 +30,7 @@ namespace LocalOprations
             catch (Exception ex)
             {
                 Console.WriteLine("Error writing file: " + ex.Message);
+                throw;
             }
         }
 

@@ -35,8 +35,8 @@ namespace LocalOprations
         }
 
         /// <summary>
-        /// A missing or unreadable file gives an empty collection, so one corrupt file is treated
-        /// as having no entries.
+        /// A missing file gives an empty collection; an unreadable one throws, so Add never
+        /// saves over entries it could not read.
         /// </summary>
         private MigrationHistoryCollection Load(string path)
         {
@@ -52,7 +52,7 @@ namespace LocalOprations
             }
             catch
             {
-                return new MigrationHistoryCollection();
+                throw;
             }
         }
 
@@ -132,7 +132,8 @@ namespace LocalOprations
         {
             try
             {
-                _mutex.WaitOne();
+                // A mutex abandoned by a dead holder passes to this thread with the exception.
+                try { _mutex.WaitOne(); } catch (AbandonedMutexException) { }
                 action();
             }
             catch (Exception ex)
@@ -149,14 +150,12 @@ namespace LocalOprations
         {
             try
             {
-                _mutex.WaitOne();
+                try { _mutex.WaitOne(); } catch (AbandonedMutexException) { }
                 return func();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                // When the first call throws, the function runs a second time, and this time
-                // without being sure the lock is held.
-                return func();
+                throw;
             }
             finally
             {

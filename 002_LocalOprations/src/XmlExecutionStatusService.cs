@@ -189,7 +189,7 @@ namespace LocalOprations
             }
             catch
             {
-                // Fail silently
+                throw;
             }
         }
 

@@ -117,8 +117,8 @@ namespace LocalOprations
                             }
                         }
 
-                        // FileMode.Create truncates first, so a failure midway through writing can
-                        // leave a partial or empty file for the next read.
+                        // The list is written to a side file that then replaces the job file, so a
+                        // failure midway through writing leaves the previous file whole.
                         Serialize(existingFiles, filePath);
                        return filePath;
                     }
@@ -198,10 +198,11 @@ namespace LocalOprations
         private void Serialize(List<FileProgressStatus> data, string filePath)
         {
             XmlSerializer serializer = new XmlSerializer(typeof(List<FileProgressStatus>));
-            using (FileStream fs = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (FileStream fs = new FileStream(filePath + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 serializer.Serialize(fs, data);
             }
+            File.Move(filePath + ".tmp", filePath, true);
         }
 
         /// <summary>

@@ -77,6 +77,7 @@ namespace LocalOprations
             catch (Exception ex)
             {
                 Console.WriteLine("Error saving job: " + ex.Message);
+                throw;
             }
         }
 
@@ -96,8 +97,8 @@ namespace LocalOprations
         }
 
         /// <summary>
-        /// Any missing or unreadable file becomes an empty collection, so the next save replaces
-        /// unreadable content with only the new data.
+        /// A missing file becomes an empty collection; an unreadable one throws, so no save
+        /// replaces content it could not read.
         /// </summary>
         private JobCollection LoadCollection()
         {
@@ -116,7 +117,7 @@ namespace LocalOprations
             catch (Exception ex)
             {
                 Console.WriteLine("LoadCollection Error: " + ex.Message);
-                return new JobCollection();
+                throw;
             }
         }
 
@@ -136,6 +137,7 @@ namespace LocalOprations
             catch (Exception ex)
             {
                 Console.WriteLine("Error saving job: " + ex.Message);
+                throw;
             }
         }
 
@@ -160,6 +162,7 @@ namespace LocalOprations
             catch (Exception ex)
             {
                 Console.WriteLine("SaveCollection Error: " + ex.Message);
+                throw;
             }
         }
 

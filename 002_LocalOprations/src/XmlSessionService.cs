@@ -66,7 +66,7 @@ namespace LocalOprations
             }
             catch
             {
-                // fail silently
+                throw;
             }
         }
         /// <summary>
@@ -222,8 +222,7 @@ namespace LocalOprations
         }
 
         /// <summary>
-        /// Marks a session Interrupted and clears its EndTime. An unmatched id causes an exception
-        /// that is swallowed, and then nothing is saved.
+        /// Marks a session Interrupted and clears its EndTime. An unmatched id changes nothing.
         /// </summary>
         public void HandleInteruptedSession(SessionInfo session)
         {
@@ -233,7 +232,7 @@ namespace LocalOprations
                 var data = Load();
 
                 var session_tmp = data.Sessions.FirstOrDefault(s => s.SessionId == session.SessionId);
-                if (session != null)
+                if (session_tmp != null)
                 {
                     session_tmp.EndTime = null;
                     session_tmp.Status = "Interrupted";

@@ -47,8 +47,8 @@ namespace LocalOprations
                     try
                     {
                         // Waits with no timeout, so a holder that never releases blocks this call
-                        // forever.
-                        hasLock = fileMutex.WaitOne();
+                        // forever. A mutex abandoned by a dead holder passes to this thread.
+                        try { hasLock = fileMutex.WaitOne(); } catch (AbandonedMutexException) { hasLock = true; }
                         if (!hasLock) return null;
                        
                             MappingCollection collection = new MappingCollection { Mappings = mapping };
@@ -71,8 +71,8 @@ namespace LocalOprations
         }
 
         /// <summary>
-        /// Exceptions other than the missing or unreadable file handled inside Load reach the
-        /// caller here, unlike Write and UpdateStatus.
+        /// A missing file gives no mappings; an unreadable one, like any other exception, reaches
+        /// the caller here, unlike Write and UpdateStatus.
         /// </summary>
         public List<UserMapping> Read(string jobId)
         {
@@ -81,7 +81,7 @@ namespace LocalOprations
                 bool hasLock = false;
                 try
                 {
-                    hasLock = fileMutex.WaitOne();
+                    try { hasLock = fileMutex.WaitOne(); } catch (AbandonedMutexException) { hasLock = true; }
                     if (!hasLock) return new List<UserMapping>();
 
                     return Load(jobId).Mappings;
@@ -102,7 +102,7 @@ namespace LocalOprations
                     bool hasLock = false;
                     try
                     {
-                        hasLock = fileMutex.WaitOne();
+                        try { hasLock = fileMutex.WaitOne(); } catch (AbandonedMutexException) { hasLock = true; }
                         if (!hasLock) return;
 
                         var collection = Load(jobId);
@@ -150,7 +150,7 @@ namespace LocalOprations
                     return (MappingCollection)serializer.Deserialize(reader);
                 }
             }
-            catch { return new MappingCollection(); }
+            catch { throw; }
         }
 
         private void Save(string jobId, MappingCollection collection)
@@ -163,7 +163,7 @@ namespace LocalOprations
                     serializer.Serialize(writer, collection);
                 }
             }
-            catch { }
+            catch { throw; }
         }
 
         /// <summary>

@@ -18,8 +18,7 @@ namespace LocalOprations
     }
 
     /// <summary>
-    /// Keeps per-user progress records in a job-level file, locked by a mutex named after both job
-    /// and user.
+    /// Keeps per-user progress records in a job-level file, locked by a mutex named after the job.
     /// </summary>
     public class XmlUserProgressService
     {
@@ -33,9 +32,8 @@ namespace LocalOprations
 
                 string filePath = jobFolder; 
 
-                // The file belongs to the whole job but the lock is per user, so two users of the
-                // same job can write it at once and one write can lose the other's change.
-                using (Mutex fileMutex = CreateMutex(status.JobId, status.UserId))
+                // The file belongs to the whole job, so the lock is per job as well.
+                using (Mutex fileMutex = CreateMutex(status.JobId))
                 {
                     bool hasLock = false;
                     try
@@ -51,11 +49,13 @@ namespace LocalOprations
 
                         if (!hasLock) return null;
 
-                        var existingStatuses = Deserialize(filePath) ?? new List<UserProgressStatus>();
+                        // An unreadable file is left as it is rather than replaced by this record.
+                        var existingStatuses = Deserialize(filePath);
+                        if (existingStatuses == null) return null;
                       
-                        // A record is keyed by type and the two paths; the user id is not part of
-                        // the match.
-                        var existingStatus = existingStatuses.Find(x => x.Type == status.Type
+                        // A record is keyed by user, type and the two paths.
+                        var existingStatus = existingStatuses.Find(x => x.UserId == status.UserId
+                                                                   && x.Type == status.Type
                                                                    && x.SourcePath == status.SourcePath
                                                                    && x.DestinationPath == status.DestinationPath);
 
@@ -83,8 +83,7 @@ namespace LocalOprations
                             }
                         }
 
-                        // Serialize swallows its own errors, so the path is returned even when the
-                        // write failed.
+                        // A failed write throws, so the path is returned only once the file is written.
                         Serialize(existingStatuses, filePath);
                         return filePath;
                     }
@@ -112,7 +111,7 @@ namespace LocalOprations
                 if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath))
                     return new List<UserProgressStatus>();
 
-                using (Mutex fileMutex = CreateMutex(jobId, userId))
+                using (Mutex fileMutex = CreateMutex(jobId))
                 {
                     bool hasLock = false;
                     try
@@ -128,7 +127,7 @@ namespace LocalOprations
 
                         if (!hasLock) return new List<UserProgressStatus>();
 
-                        return Deserialize(filePath);
+                        return (Deserialize(filePath) ?? new List<UserProgressStatus>()).FindAll(x => x.UserId == userId);
                     }
                     finally
                     {
@@ -145,11 +144,11 @@ namespace LocalOprations
 
 
 
-        private Mutex CreateMutex(string jobId, string userId)
+        private Mutex CreateMutex(string jobId)
         {
             try
             {
-                string mutexName = @"Local\Job_" + jobId + "_User_" + userId;
+                string mutexName = @"Local\Job_" + jobId + "_UserProgress";
 
                 return new Mutex(false, mutexName);
             }
@@ -175,12 +174,12 @@ namespace LocalOprations
             catch (Exception ex)
             {
                 Console.WriteLine("Serialize Error: " + ex.Message);
+                throw;
             }
         }
 
         /// <summary>
-        /// A corrupt file reads as an empty list, so the next Write replaces it with only the new
-        /// record.
+        /// A missing file reads as an empty list; a corrupt or unreadable one gives null.
         /// </summary>
         private List<UserProgressStatus> Deserialize(string filePath)
         {
@@ -197,7 +196,7 @@ namespace LocalOprations
             catch (Exception ex)
             {
                 Console.WriteLine("Deserialize Error: " + ex.Message);
-                return new List<UserProgressStatus>();
+                return null;
             }
         }
     }
