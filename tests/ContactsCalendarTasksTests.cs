@@ -114,7 +114,7 @@ namespace Tests
                 Assert.Equal(new[] { Src, Src, Src + "/Friends", Src + "/Friends/School" }, history.Select(h => h.SourcePath));
                 FileProgressStatus failed = history[1];
                 Assert.Equal(("Failed", "Display name is required."), (failed.Status, failed.Remark));
-                Assert.Equal(new[] { "2 Contacts", "1 Contacts", "1 Contacts" }, history.Where(h => h != failed).Select(h => h.UploadedBytes));
+                Assert.Equal(new[] { ("Success", "2 Contacts"), ("Success", "1 Contacts"), ("Success", "1 Contacts") }, history.Where(h => h != failed).Select(h => (h.Status, h.UploadedBytes)));
                 Assert.True(File.Exists(PathHelper.GetFileProgressFilePath(job.Id)));
             }
         }
@@ -185,6 +185,9 @@ namespace Tests
                 Assert.True(JToken.DeepEquals(planning["Recurrence"], planningCopy["Recurrence"]), "Recurrence: " + planningCopy["Recurrence"]);
                 JToken agenda = planningCopy["Attachments"].Single();
                 Assert.Equal(("agenda.txt", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("1. Review\n2. Plan\n"))), ((string)agenda["Name"], (string)agenda["Content"]));
+                // One history record a calendar, kept under the Calendar type.
+                Assert.Equal(new[] { (Src + "/Work", "Success", "2 Events"), (Src + "/Family", "Success", "1 Events") },
+                             Mbx.History(job, "1", TypeEnum.Calendar, Des).Select(h => (h.SourcePath, h.Status, h.UploadedBytes)));
                 Mbx.Completed(job, Src);
             }
         }

@@ -37,9 +37,9 @@ namespace EnumMailBox
         LocalOprations.CExecutionHandlerForBackend m_objExecutionHandler = null;
         /// <summary>
         /// Entry point for one mapped user. It copies the job's settings and credentials into
-        /// fields, then migrates the calendars. Exceptions are logged and never rethrown, so a
-        /// failure for one user does not reach the caller. Errors from fetching tokens or services
-        /// come back through errorForFetchingCalendars.
+        /// fields, then migrates the calendars. Exceptions are logged and never rethrown; their
+        /// message, like errors from fetching tokens or services, comes back through
+        /// errorForFetchingCalendars.
         /// </summary>
         public void StartCalenderMigration(Job objJob, MappedUser user, ref string errorForFetchingCalendars, LicenseApi.ToolVersion licenseVersion)
         {
@@ -74,11 +74,13 @@ namespace EnumMailBox
                 catch (Exception ex)
                 {
                     m.WriteLog("[Expection] in Migrate StartMigration forloop of User  of migrateContects   " + ex.Message + " ");
+                    errorForFetchingCalendars = ex.Message;
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Error in StartCalenderMigration: " + ex.Message);
+                errorForFetchingCalendars = ex.Message;
             }
         }
 
@@ -330,7 +332,7 @@ namespace EnumMailBox
                                                    string SrcPath, string DesPath,
                                                    ref FileProgressStatus fileProgressStatus)
         {
-            MigrationHistoryService migrationHistoryService = new MigrationHistoryService(m_JobId, m_sessionId, TypeEnum.Contacts, desUserId);
+            MigrationHistoryService migrationHistoryService = new MigrationHistoryService(m_JobId, m_sessionId, TypeEnum.Calendar, desUserId);
             try
             {
                 fileProgressStatus.Status = "Processing folder";
@@ -485,6 +487,7 @@ namespace EnumMailBox
 
                         if (!string.IsNullOrEmpty(message) || sourceEvent == null)
                         {
+                            FailedCount++;
                             logger.WriteLog($"Error: Failed to fetch event details (ID: {calendarEvent.Id}). Error: {message}");
                             migState.Failed++;
                             continue;
@@ -521,6 +524,7 @@ namespace EnumMailBox
                     }
                     catch (Exception ex)
                     {
+                        FailedCount++;
                         logger.WriteLog($"Error: Exception while migrating event (ID: {calendarEvent.Id}): {ex.Message}");
                         migState.Failed++;
                         continue;
@@ -554,7 +558,7 @@ namespace EnumMailBox
                     {
                         finalError = string.Join(",", finalError, tempError);
                     }
-                    if (string.IsNullOrEmpty(fileProgressStatus.Status) && string.IsNullOrEmpty(finalError))
+                    if (DuplicateCount == 0 && FailedCount == 0 && string.IsNullOrEmpty(finalError))
                     {
                         fileProgressStatus.Status = "Success";
                     }

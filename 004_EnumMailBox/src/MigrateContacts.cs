@@ -28,8 +28,8 @@ namespace EnumMailBox
 
         /// <summary>
         /// This sets up credentials, job identifiers and the execution handler, then runs the
-        /// migration for one mapped user. Any exception is swallowed here, so callers only learn of
-        /// failures through the error string or the logs.
+        /// migration for one mapped user. Any exception is caught here and its message handed back
+        /// through the error string, so callers learn of failures through it or the logs.
         /// </summary>
         public void StartContactMigration(Job objJob, MappedUser user, ref string errorForFetchingContacts, LicenseApi.ToolVersion licenseVersion)
         {
@@ -61,12 +61,14 @@ namespace EnumMailBox
                     MigrateUser(user, Logger, ref errorForFetchingContacts);
                     Logger.WriteLog("Process end for Contacts for User Id :" + user.srcUserId, 54);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    errorForFetchingContacts = ex.Message;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                errorForFetchingContacts = ex.Message;
             }
         }
 
@@ -354,7 +356,7 @@ namespace EnumMailBox
                 CalendarMem = new ItemsDb(m_DomainName, srcUserId, desUserId, TypeEnum.EnumeratedItem, sourceParentId, logger);
                 // The total is set before the empty check, so an empty folder still reports a
                 // total of zero in its history record.
-                TotalStat.Total = contacts.Count;
+                TotalStat.Total = contacts?.Count ?? 0;
                 CalLogInit = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, TotalStat, SrcPath, DesPath, "status", logger, "Contacts");
                 if (contacts == null || contacts.Count == 0)
                 {
@@ -463,7 +465,7 @@ namespace EnumMailBox
                         Finalize = String.Join(",", Finalize, Remarks);
                     }
 
-                    if (string.IsNullOrEmpty(CalLogInit.Status) && string.IsNullOrEmpty(Finalize))
+                    if (TotalStat.Skipped == 0 && TotalStat.Failed == 0 && string.IsNullOrEmpty(Finalize))
                     {
                         CalLogInit.Status = "Success";
                     }
