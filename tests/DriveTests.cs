@@ -3,6 +3,7 @@ using LocalOprations;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -119,6 +120,30 @@ namespace Tests
                 Assert.Equal("Completed", new XmlSessionService(job.Id).GetAllSessions().Single().Status);
                 string log = Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Config", "Jobs", job.Id, "MigrationLogs"), "*" + Alice + "Drive.txt").Select(System.IO.File.ReadAllText).Single();
                 Assert.Contains("Upload session created for file: big video.bin", log);
+            }
+        }
+
+        [Fact]
+        public void StopDuringChunkUploadRecordsUnfinishedLargeFileFailed()
+        {
+            JObject[] bigFiles = Enumerable.Range(1, 3).Select(i => new JObject { ["name"] = "big" + i + ".bin", ["size"] = 20000000 }).ToArray();
+            using (M365Service service = new M365Service(Engine.Seed(new JArray(User(Alice, bigFiles)), new JArray(User(AliceDes)))))
+            {
+                Job job = DriveJob(null, Alice);
+                string logs = Path.Combine(AppContext.BaseDirectory, "Config", "Jobs", job.Id, "MigrationLogs");
+                using (Process engine = Engine.Start(job.Id, service.Url))
+                {
+                    Stopwatch watch = Stopwatch.StartNew();
+                    while (!(Directory.Exists(logs) && Directory.GetFiles(logs).Any(f => System.IO.File.ReadAllText(f).Contains("Upload session created"))) && watch.Elapsed < TimeSpan.FromSeconds(60)) Thread.Sleep(10);
+                    new XmlExecutionStatusService().Save(job.Id, new ExecutionStatus { Status = StatusEnum.Stopping });
+                    Assert.True(engine.WaitForExit(120000));
+                }
+
+                Dictionary<string, JObject> destination = Items(service.State(), AliceDes);
+                List<FileProgressStatus> history = History(job.Id, AliceDes);
+                Assert.Contains(history, h => h.Status == "Failed");
+                Assert.All(history, h => Assert.Equal(h.Status == "Completed", destination.ContainsKey("/" + Alice + "/" + h.FileName)));
+                Assert.Equal(StatusEnum.Stopped, Engine.Status(job.Id, Alice, TypeEnum.Drive).status);
             }
         }
 

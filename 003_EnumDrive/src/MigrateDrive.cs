@@ -807,9 +807,9 @@ namespace EnumDrive
                         // of the stream.
                         LocalOprations.Chunk objChunk = objQueueWrapperForThisMigration.Dequeue();
                         if (objChunk == null) break;
-                        // An empty chunk flagged as last is how a download failure is signalled.
-                        // The loop stops without uploading it.
-                        if (objChunk.Content == null && objChunk.isLast) break;
+                        // A chunk without content is how a download failure is signalled. The loop
+                        // stops without uploading it.
+                        if (objChunk.Content == null) break;
                         // A full collection runs every 11 chunks, about 110 MiB, to reclaim the
                         // large chunk arrays.
                         if (nGcCollectCounter > 10)
@@ -843,11 +843,12 @@ namespace EnumDrive
                             Console.WriteLine("Error: " + resBodyError);
                             break;
                         }
-                        // On stop, the cancellation token is fired and the last upload result is
-                        // returned, with error left unset.
-                        if (this.m_objExecutionHandler.GetCurrentJobStatus() == CommonAPI.StatusEnum.Stopping)
+                        // On a stop before the last chunk, the cancellation token is fired and the
+                        // last upload result is returned with error set, as the file is incomplete.
+                        if (!objChunk.isLast && this.m_objExecutionHandler.GetCurrentJobStatus() == CommonAPI.StatusEnum.Stopping)
                         {
                             try { cancellationTokenSource.Cancel(); } catch { }
+                            error = "Stopped by User";
                             return res;
                         }
                         // Progress is clamped to the file size so the displayed uploaded bytes
@@ -860,14 +861,21 @@ namespace EnumDrive
                         if (objChunk.isLast)
                             break;
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        resBodyError = ex.Message;
+                        break;
                     }
                 }
 
-                if (string.IsNullOrEmpty(DownloadingError) || string.IsNullOrEmpty(resBodyError))
+                // The producer may still be waiting on the full queue: cancelling releases it.
+                try { cancellationTokenSource.Cancel(); } catch { }
+                if (!string.IsNullOrEmpty(DownloadingError) || !string.IsNullOrEmpty(resBodyError))
                     error = DownloadingError + resBodyError;
+                // Only the last chunk's response carries the item id, so without it the file is
+                // incomplete, e.g. after a stop inside UploadFileChunk or an empty chunk.
+                else if (res?.FileId == null)
+                    error = "The upload ended before the last chunk of " + file.Name + ".";
                 return res;
             }
             catch (Exception ex)
@@ -889,7 +897,8 @@ namespace EnumDrive
 
                 long fileSize = file.Size;
                 long fileDownloadedSize = 0;
-                while (fileDownloadedSize < fileSize)
+                bool isQueueOpen = true;
+                while (isQueueOpen && fileDownloadedSize < fileSize)
                 {
                     LocalOprations.Chunk objChunk = new LocalOprations.Chunk();
                     try
@@ -918,16 +927,20 @@ namespace EnumDrive
                     catch (Exception ex)
                     {
                         downloadingError = ex.Message;
+                        objChunk.Content = null;
+                        objChunk.isLast = true;
+                        break;
                     }
                     finally
                     {
                         // The chunk is enqueued even when the read failed, so the consumer
-                        // receives the failure marker instead of waiting.
+                        // receives the failure marker instead of waiting. A cancelled queue means
+                        // the consumer has stopped, so the download ends too.
                         try
                         {
                             objQueueWrapper.Enqueue(objChunk);
                         }
-                        catch (Exception) { }
+                        catch (Exception) { isQueueOpen = false; }
                     }
                 }
                 return;
@@ -939,8 +952,8 @@ namespace EnumDrive
             }
             finally
             {
-                // The null sentinel and CompleteAddingInQueue always run, so the uploader's
-                // blocking Dequeue can end on every path.
+                // The null sentinel and CompleteAddingInQueue run unless the uploader has already
+                // cancelled the queue, so the uploader's blocking Dequeue can end on every path.
                 objQueueWrapper.Enqueue(null);
                 objQueueWrapper.CompleteAddingInQueue();
             }
