@@ -15,6 +15,9 @@ namespace Backend
     {
         private Job m_JobObj;
         private ToolVersion m_toolVersion;
+        // Set when the run or the drive or mailbox part throws, so the session does not end as
+        // Completed.
+        private bool m_isFailed;
         private List<Task> m_TasksList = new List<Task>();
         private ITool m_objToolConfig = ApplicationConfig.GetObject.GetToolObject();
 
@@ -86,9 +89,10 @@ namespace Backend
                     // does not throw for them.
                     Task.WhenAll(m_TasksList).Wait();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    objLogger.WriteLog(" Migration failed " + ex.ToString(), 90, "StartMigration");
+                    m_isFailed = true;
                 }
                 finally
                 {
@@ -109,7 +113,7 @@ namespace Backend
                         }
                         else
                         {
-                            objSessionService.EndSession(sessionID, "Completed");
+                            objSessionService.EndSession(sessionID, m_isFailed ? "Failed" : "Completed");
                         }
 
                         string sourcePath = PathHelper.GetUserMappingFilePath(m_JobObj.Id);
@@ -135,7 +139,8 @@ namespace Backend
         }
 
         /// <summary>
-        /// Exceptions are swallowed so a drive failure never stops the mailbox task.
+        /// Exceptions are logged and kept here so a drive failure never stops the mailbox task; the
+        /// session then ends Failed.
         /// </summary>
         private void MigrateDrive(LogGenerator objLogger)
         {
@@ -144,14 +149,16 @@ namespace Backend
                 MigrateDrive objMigrateDrive = new MigrateDrive();
                 objMigrateDrive.StartMigration(m_JobObj, objLogger);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                objLogger.WriteLog(" Drive migration failed " + ex.ToString(), 149, "MigrateDrive");
+                m_isFailed = true;
             }
         }
 
         /// <summary>
-        /// Exceptions are swallowed so a mailbox failure never stops the drive task.
+        /// Exceptions are logged and kept here so a mailbox failure never stops the drive task; the
+        /// session then ends Failed.
         /// </summary>
         private void MigrateMailBox(LogGenerator objLogger)
         {
@@ -160,9 +167,10 @@ namespace Backend
                 MigrateMailBox objMigrateMailBox = new MigrateMailBox();
                 objMigrateMailBox.StartMigration(m_JobObj, objLogger);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                objLogger.WriteLog(" Mailbox migration failed " + ex.ToString(), 165, "MigrateMailBox");
+                m_isFailed = true;
             }
         }
     }

@@ -512,9 +512,11 @@ namespace ResendFailed
         // ── Calendar (EWS) ────────────────────────────────────────────────────
 
         /// <summary>
-        /// Registers a failed Calendar event with full EWS identity.
+        /// Registers a failed Calendar event with full EWS identity. It has its own name because its
+        /// arguments have the same types as the mail overload's, which would otherwise win a call
+        /// that passes them by position.
         /// </summary>
-        public static FailedCalendarItem MarkFailed(
+        public static FailedCalendarItem MarkCalendarFailed(
             ResendFailedItemsStore store,
             string ewsItemId,
             string sourceFolderId,
