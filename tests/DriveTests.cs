@@ -147,6 +147,23 @@ namespace Tests
         }
 
         [Fact]
+        public void UploadSessionKeepsTheNameAndGrantAsksForSignIn()
+        {
+            JObject big = new JObject { ["name"] = "Café plan 2025.bin", ["size"] = 11000000, ["sharedWith"] = new JArray(new JObject { ["email"] = "bob@source.example", ["roles"] = new JArray("read") }) };
+            using (M365Service service = new M365Service(Engine.Seed(new JArray(User(Alice, big), User("bob@source.example")), new JArray(User(AliceDes), User("bob@dest.example")))))
+            {
+                Job job = DriveJob(j => j.isDrivePermissions = true, Alice);
+                MapForPermissions(job, "bob@source.example");
+                Engine.Run(job.Id, service.Url);
+
+                JObject copy = Items(service.State(), AliceDes)["/" + Alice + "/Café plan 2025.bin"];
+                Assert.Equal(11000000L, (long)copy["size"]);
+                JToken grant = Assert.Single(copy["permissions"]);
+                Assert.Equal(("bob@dest.example", true), ((string)grant["email"], (bool)grant["signInRequired"]));
+            }
+        }
+
+        [Fact]
         public void DemoRefusesSecondSourceUserAndFileOver20MB()
         {
             JObject seed = Engine.Seed(

@@ -1,9 +1,13 @@
 using CommonAPI;
+using LocalOprations;
 using MOCommunicator;
 using Newtonsoft.Json.Linq;
+using RestSharp;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Net;
 using Xunit;
 
 namespace Tests
@@ -98,6 +102,46 @@ namespace Tests
             string error = null;
             Assert.Equal("tc.example", new OtherOpearations().GetDomainName(m_Tenant.Token(), ref error));
             Assert.Null(error);
+        }
+
+        [Fact]
+        public void ExchangeServiceIsMadeWithoutALogger()
+        {
+            m_Tenant.Token();
+            string error = null;
+            Assert.NotNull(new TokkenHandler(TenantFixture.TenantId, "tc-app", "tc-secret").GetExchangeService(ref error));
+            Assert.Equal("", error);
+        }
+
+        [Fact]
+        public void ThrottledCallWaitsTheRetryAfterSeconds()
+        {
+            m_Tenant.Token(); // the connectivity probe after a 429 goes to the stand-in
+            RestResponse Throttled() => new RestResponse { StatusCode = (HttpStatusCode)429, ResponseStatus = ResponseStatus.Completed, Headers = new[] { new HeaderParameter("Retry-After", "1") } };
+            RestResponse Ok() => new RestResponse { StatusCode = HttpStatusCode.OK, IsSuccessStatusCode = true, ResponseStatus = ResponseStatus.Completed };
+            // With 3 retries the retry loop waits once; with 1 the throttling loop after it does.
+            foreach ((int maxRetries, int throttled) in new[] { (3, 1), (1, 2) })
+            {
+                int calls = 0;
+                string error = null;
+                Stopwatch watch = Stopwatch.StartNew();
+                RestResponse response = RetryHelper.ExecuteWithRetry(() => ++calls <= throttled ? Throttled() : Ok(), ref error, m_Logger, maxRetries: maxRetries);
+                Assert.True(response.IsSuccessful);
+                Assert.InRange(watch.Elapsed.TotalSeconds, 1, 5);
+            }
+        }
+
+        [Fact]
+        public void DriveFolderOfANameAlreadyThereIsReused()
+        {
+            m_Tenant.Token();
+            string error = null;
+            CExecutionHandlerForBackend handler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), "tc-" + Guid.NewGuid().ToString("N"));
+            OneDriveOperations drive = new OneDriveOperations(new TokkenHandler(TenantFixture.TenantId, "tc-app", "tc-secret"), m_Logger, handler);
+            string first = drive.CreateFolder("Reports", "", "user1@tc.example", ref error);
+            Assert.False(string.IsNullOrEmpty(first));
+            Assert.Equal(first, drive.CreateFolder("Reports", "", "user1@tc.example", ref error));
+            Assert.Equal("", error);
         }
     }
 }

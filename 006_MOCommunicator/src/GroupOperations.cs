@@ -53,7 +53,7 @@ namespace MOCommunicator
                             {
                                 var user = new GroupDetail()
                                 {
-                                    Id = item["mail"]?.ToString(),
+                                    Id = item["id"]?.ToString(),
                                     DisplayName = item["displayName"]?.ToString(),
                                 };
                                 groups.Add(user);

@@ -96,7 +96,7 @@ namespace MOCommunicator
 
 
                         }
-                        RestClient client = new RestClient();
+                        using RestClient client = new RestClient();
 
 
                         var request = new RestRequest(UploadURL, Method.Put);
@@ -213,7 +213,7 @@ namespace MOCommunicator
 
                 // The session URL is used as the full target, and no Authorization header is added
                 // for it.
-                var client = new RestClient(UploadURL);
+                using var client = new RestClient(UploadURL);
 
 
                 // The request is built once, outside the loop, and every attempt sends this same
@@ -353,9 +353,7 @@ namespace MOCommunicator
                 }
 
                 var client = new RestClient(url);
-                // From here FileName holds the escaped form, and the JSON body sends that form as
-                // the name.
-                FileName = Uri.EscapeDataString(FileName);
+                // Only the URL carries the escaped form. The JSON body sends the name as it is.
 
 
                 for (int i = 0; i < 3; i++)
@@ -476,8 +474,8 @@ namespace MOCommunicator
                 else { url = ServiceUrls.Graph + "/v1.0/users/" + UserId + "/drive/items/" + ParentFolderId + "/children"; }
 
                 // The empty "folder" object is what marks the new item as a folder rather than a
-                // file.
-                var body = new { name = Name, folder = new { } };
+                // file; "replace" answers with the folder of that name already there.
+                var body = new CreateFolderRequest { Name = Name };
 
                 for (int i = 0; i < 3; i++)
                 {
@@ -603,7 +601,7 @@ namespace MOCommunicator
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
 
-                    var client = new RestClient(ServiceUrls.Graph + "/v1.0");
+                    using var client = new RestClient(ServiceUrls.Graph + "/v1.0");
                     // Fetch token inside the function
                     string token = m_objTokenHandler.GetToken(ref lamdaError);
                     if (!string.IsNullOrEmpty(lamdaError))
@@ -917,7 +915,7 @@ namespace MOCommunicator
                     {
                         recipients = userEmails.Select(email => new { email }).ToArray(), // ← ALL users
                         roles = roles,
-                        requireSignIn = false,
+                        requireSignIn = true,
                         sendInvitation = true,
                     };
 
@@ -1063,7 +1061,8 @@ namespace MOCommunicator
             public object FolderProperties { get; set; } = new { };
 
             /// <summary>
-            /// "replace" overwrites an existing item of the same name.
+            /// "replace" overwrites an existing file of the same name; a folder of the same name is
+            /// kept, with its contents, and returned.
             /// </summary>
             [JsonPropertyName("@microsoft.graph.conflictBehavior")]
             public string ConflictBehavior { get; set; } = "replace";

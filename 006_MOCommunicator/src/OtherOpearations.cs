@@ -9,7 +9,8 @@ namespace MOCommunicator
     public class OtherOpearations
     {
         /// <summary>
-        /// Returns the tenant's default domain id; Error is set only when the request fails.
+        /// Returns the tenant's default domain id; Error is set when the request or the reading of
+        /// its answer fails.
         /// </summary>
         public string GetDomainName(string Token,ref string Error)
         {
@@ -27,7 +28,7 @@ namespace MOCommunicator
                 }
 
                 // On a failed call the body is still parsed; a non-JSON body throws and the catch
-                // returns an empty string, and no default domain gives null.
+                // returns an empty string with Error set, and no default domain gives null.
                 var domain = JsonConvert.DeserializeObject<DomainResponse>(response.Content).value?.FirstOrDefault(d => d.isDefault)?.id;
                 DomainName = domain;
                 return DomainName;
@@ -36,6 +37,7 @@ namespace MOCommunicator
             }
             catch (Exception ex)
             {
+                if (string.IsNullOrEmpty(Error)) Error = ex.Message;
                 return "";
             }
         }

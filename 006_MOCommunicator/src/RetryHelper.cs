@@ -149,15 +149,15 @@ namespace MOCommunicator
                     }
 					var response = action();
 					
-					// A 401 gives up when attempt reaches maxRetries - 1, so with 3 retries only
-					// one 401 retry happens.
+					// A 401 is retried until attempt reaches maxRetries, so with 3 retries three
+					// attempts are made.
 					if (response.StatusCode == HttpStatusCode.Unauthorized)
 					{
 					
 						logger.WriteLog($"Token expired (401 Unauthorized), retrying... Attempt {attempt + 1}/{maxRetries}");
 					
 					
-						if (attempt < maxRetries - 1)
+						if (attempt < maxRetries)
 						{
 						
 							System.Threading.Thread.Sleep(10000);
@@ -204,9 +204,9 @@ namespace MOCommunicator
 							var retryAfter = response.Headers.First(h => h.Name.Equals("Retry-After", StringComparison.OrdinalIgnoreCase)).Value?.ToString();
 							if (int.TryParse(retryAfter, out var retrySeconds))
 							{
-								// The header value in seconds is multiplied by 10000, so
-								// Retry-After 5 sleeps 50000 ms.
-								delay = retrySeconds * 10000; 
+								// The header value is in seconds, so Retry-After 5 sleeps
+								// 5000 ms.
+								delay = retrySeconds * 1000; 
 							}
 						}
 						logger.WriteLog($"[Error] throttle  attempt {attempt} retry after {attempt}s ");
@@ -309,8 +309,8 @@ namespace MOCommunicator
                                 var retryAfter = response.Headers.First(h => h.Name.Equals("Retry-After", StringComparison.OrdinalIgnoreCase)).Value?.ToString();
                                 if (int.TryParse(retryAfter, out int retrySeconds))
                                 {
-                                    // Same seconds-times-10000 scaling as the main loop.
-                                    localdelay = retrySeconds * 10000;  
+                                    // Seconds to milliseconds, as in the main loop.
+                                    localdelay = retrySeconds * 1000;  
                                 }
                             }
                             Thread.Sleep(localdelay);

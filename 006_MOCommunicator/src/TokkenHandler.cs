@@ -43,12 +43,12 @@ namespace MOCommunicator
         {
             if (string.IsNullOrEmpty(m_EWSToken))
             {
-                m_objLogger.WriteLog("EWS token is empty, needs refresh.");
+                m_objLogger?.WriteLog("EWS token is empty, needs refresh.");
                 return false;
             }
             if (m_EWSTokenRenewalDateTime < DateTime.Now)
             {
-                m_objLogger.WriteLog("EWS token has expired, needs refresh.");
+                m_objLogger?.WriteLog("EWS token has expired, needs refresh.");
                 return false;
             }
             return true;
@@ -65,11 +65,11 @@ namespace MOCommunicator
                 // STEP 1: Reuse existing EWS token if still valid
                 if (ValidateEWSToken())
                 {
-                    m_objLogger.WriteLog("EWS token is still valid, reusing cached token.");
+                    m_objLogger?.WriteLog("EWS token is still valid, reusing cached token.");
                     return m_EWSToken;
                 }
 
-                m_objLogger.WriteLog("Fetching new EWS token...");
+                m_objLogger?.WriteLog("Fetching new EWS token...");
 
                 var client = new RestClient($"{ServiceUrls.Login}/{m_StrTenantID}/oauth2/v2.0/token");
                 var request = new RestRequest("", Method.Post);
@@ -88,7 +88,7 @@ namespace MOCommunicator
                 if (!response.IsSuccessful)
                 {
                     error = response.Content ?? response.ErrorMessage;
-                    m_objLogger.WriteLog("Failed to fetch EWS token: " + error);
+                    m_objLogger?.WriteLog("Failed to fetch EWS token: " + error);
                     return null;
                 }
 
@@ -98,7 +98,7 @@ namespace MOCommunicator
                 if (string.IsNullOrEmpty(m_EWSToken))
                 {
                     error = "Access token not found in response.";
-                    m_objLogger.WriteLog(error);
+                    m_objLogger?.WriteLog(error);
                     return null;
                 }
 
@@ -109,13 +109,13 @@ namespace MOCommunicator
                 int safeExpiry = expiresIn > buffer ? expiresIn - buffer : expiresIn;
                 m_EWSTokenRenewalDateTime = DateTime.Now.AddSeconds(safeExpiry);
 
-                m_objLogger.WriteLog($"EWS token fetched successfully. Valid until: {m_EWSTokenRenewalDateTime}");
+                m_objLogger?.WriteLog($"EWS token fetched successfully. Valid until: {m_EWSTokenRenewalDateTime}");
                 return m_EWSToken;
             }
             catch (Exception ex)
             {
                 error = ex.Message;
-                m_objLogger.WriteLog("Exception while fetching EWS token: " + ex.Message);
+                m_objLogger?.WriteLog("Exception while fetching EWS token: " + ex.Message);
                 return null;
             }
         }
@@ -130,24 +130,24 @@ namespace MOCommunicator
             try
             {
                
-                m_objLogger.WriteLog("Getting Exchange Service from EWS...");
+                m_objLogger?.WriteLog("Getting Exchange Service from EWS...");
                 error = string.Empty;
 
                 string token = GetEWSToken(ref error);
                 if (string.IsNullOrEmpty(token))
                 {
-                    m_objLogger.WriteLog("Cannot create ExchangeService, token is empty. Error: " + error);
+                    m_objLogger?.WriteLog("Cannot create ExchangeService, token is empty. Error: " + error);
                     return null;
                 }
 
                 // STEP 2: Reuse ExchangeService if valid
                 if (m_ExchangeService != null && token == m_ExchangeServiceToken && ValidateEWSToken())
                 {
-                    m_objLogger.WriteLog("Reusing existing ExchangeService instance.");
+                    m_objLogger?.WriteLog("Reusing existing ExchangeService instance.");
                     return m_ExchangeService;
                 }
 
-                m_objLogger.WriteLog("Creating new ExchangeService instance...");
+                m_objLogger?.WriteLog("Creating new ExchangeService instance...");
 
                 // A new instance is built whenever the token changes, so the credentials always
                 // carry the token just fetched.
@@ -156,13 +156,13 @@ namespace MOCommunicator
                 m_ExchangeService.Credentials = new OAuthCredentials(token);
                 m_ExchangeServiceToken = token;
 
-                m_objLogger.WriteLog("ExchangeService created successfully.");
+                m_objLogger?.WriteLog("ExchangeService created successfully.");
                 return m_ExchangeService;
             }
             catch (Exception ex)
             {
                 error = ex.Message;
-                m_objLogger.WriteLog("Exception in GetExchangeService: " + ex.Message);
+                m_objLogger?.WriteLog("Exception in GetExchangeService: " + ex.Message);
                 return null;
             }
         }
@@ -194,7 +194,7 @@ namespace MOCommunicator
 
                 if (response.IsSuccessful)
                 {
-                    var tokenObj = JsonDocument.Parse(response.Content);
+                    using var tokenObj = JsonDocument.Parse(response.Content);
                     m_Token = tokenObj.RootElement.GetProperty("access_token").GetString();
 
                     // Renewal comes 10 minutes early: 3599 s gives 2999 s. A lifetime of 600 s or

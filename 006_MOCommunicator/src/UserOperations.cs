@@ -25,7 +25,7 @@ namespace MOCommunicator
         {
             try
             {
-                var client = new RestClient(_baseUrl);
+                using var client = new RestClient(_baseUrl);
                 var request = new RestRequest("/users", Method.Post);
 
                 request.AddHeader("Authorization", $"Bearer {accessToken}");

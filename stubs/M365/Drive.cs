@@ -83,6 +83,9 @@ static class Drive
         var conflict = Store.Str(Store.Obj(body, "item"), "@microsoft.graph.conflictBehavior") ?? Store.Str(body, "@microsoft.graph.conflictBehavior")
                        ?? Store.Str(body, "conflictBehavior") ?? r.Q("@microsoft.graph.conflictBehavior") ?? "replace";
         CheckConflict(conflict);
+        // A name in the body must be the one in the URL, as Graph asks.
+        var bodyName = Store.Str(Store.Obj(body, "item"), "name") ?? Store.Str(body, "name");
+        if (bodyName != null && bodyName != name) throw new ApiError(400, "invalidRequest", $"The name '{bodyName}' in the body differs from the name '{name}' in the URL.");
         var existing = Child(parent, name);
         if (existing != null && existing.IsFolder) throw new ApiError(409, "nameAlreadyExists", $"A folder named '{name}' already exists.");
         if (existing != null && Is(conflict, "fail")) throw new ApiError(409, "nameAlreadyExists", $"An item named '{name}' already exists.");
@@ -190,6 +193,7 @@ static class Drive
         {
             if (Is(conflict, "fail")) throw new ApiError(409, "nameAlreadyExists", $"An item named '{name}' is already here.");
             if (Is(conflict, "rename")) name = FreeName(parent, name);
+            else if (existing.IsFolder) return Resp.Ok(ItemJson(u, existing));   // Graph keeps a folder under "replace", contents and all
             else parent.Children.Remove(existing);
         }
         var f = new DriveItem { Name = name, IsFolder = true, Parent = parent };
@@ -277,6 +281,7 @@ static class Drive
         var recipients = Store.Arr(body, "recipients")?.OfType<JsonObject>().Select(o => Store.Str(o, "email")).ToList() ?? new();
         if (recipients.Count == 0 || recipients.Any(string.IsNullOrWhiteSpace)) throw new ApiError(400, "invalidRequest", "recipients with an email are required.");
         var roles = Roles(body);
+        var signIn = Store.Bool(body, "requireSignIn") ?? false;
         var result = new JsonArray();
         foreach (var email in recipients)
         {
@@ -288,6 +293,7 @@ static class Drive
                 it.Perms.Add(p);
             }
             p.Roles = p.Roles.Union(roles).ToList();
+            p.SignInRequired = signIn;
             result.Add(PermJson(u, p, null));
         }
         return Resp.Ok(new JsonObject { ["value"] = result });

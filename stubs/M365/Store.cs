@@ -63,7 +63,7 @@ class DriveItem
     public string Path => Parent == null ? "" : Parent.Path + "/" + Name;   // "/Docs/a.txt", root ""
 }
 
-class Permission { public string Id = Store.NewId(), Email, DisplayName, UserId; public List<string> Roles = new(); }
+class Permission { public string Id = Store.NewId(), Email, DisplayName, UserId; public List<string> Roles = new(); public bool? SignInRequired; }
 
 class MailFolder
 {
@@ -342,7 +342,7 @@ static class Store
         else o["contentBase64"] = Convert.ToBase64String(it.All());
         if (it.Perms.Count > 0)
             o["permissions"] = new JsonArray(it.Perms.Select(p => (JsonNode)new JsonObject
-            { ["id"] = p.Id, ["email"] = p.Email, ["userId"] = p.UserId, ["roles"] = StrArr(p.Roles) }).ToArray());
+            { ["id"] = p.Id, ["email"] = p.Email, ["userId"] = p.UserId, ["roles"] = StrArr(p.Roles), ["signInRequired"] = p.SignInRequired }).ToArray());
         return o;
     }
 
