@@ -231,6 +231,42 @@ namespace Tests
             }
         }
 
+        // GetContactItemsListInResponse has no caller in the engine, and the engine copies tasks
+        // through two services: these call MOCommunicator directly.
+        [Fact]
+        public void ContactItemsListInResponseReturnsTheContactsOfEveryPage()
+        {
+            using (M365Service service = new M365Service(Seed(new JObject { ["contacts"] = new JArray(Enumerable.Range(0, 101).Select(i => Contact("Given" + i, "Sur"))) })))
+            {
+                Direct direct = new Direct(service.Url);
+                string error = null;
+                object contacts = direct.New("MOCommunicator.ContactOprations", direct.Tokens, direct.Logger, direct.Handler).GetContactItemsListInResponse(ref error, Src, null);
+                Assert.Null(error);
+                Assert.Equal(Enumerable.Range(0, 101).Select(i => "Given" + i + " Sur").OrderBy(n => n), JArray.FromObject(contacts).Select(c => (string)c["displayName"]).OrderBy(n => n));
+            }
+        }
+
+        [Fact]
+        public void TaskCopiedThroughOneServiceToAnotherUserKeepsItsAttachment()
+        {
+            JObject plan = Task("Plan");
+            plan["Attachments"] = new JArray(new JObject { ["Name"] = "outline.bin", ["Content"] = "AQID/g==" });
+            JObject seed = Seed(new JObject { ["taskFolders"] = new JArray(EwsFolder("Project", "tasks", new[] { plan })) });
+            seed["tenants"][0]["users"].Last.AddAfterSelf(new JObject { ["userPrincipalName"] = "carol@source.example", ["taskFolders"] = new JArray(EwsFolder("Project", "tasks", new JObject[0])) });
+            using (M365Service service = new M365Service(seed))
+            {
+                Direct direct = new Direct(service.Url);
+                dynamic tasks = direct.New("MOCommunicator.TaskOperations", null, direct.Logger, direct.Tokens, direct.Handler);
+                JObject state = service.State();
+                string error = null, id = (string)Mbx.User(state, Src)["tasks"]["children"][0]["items"][0]["Id"];
+                string folder = (string)Mbx.User(state, "carol@source.example")["tasks"]["children"][0]["id"];
+                Assert.NotNull(tasks.CreateTaskInTarget(tasks.GetTaskContent(Src, id, ref error), new Microsoft.Exchange.WebServices.Data.FolderId(folder), "carol@source.example", ref error));
+
+                JToken copy = Mbx.User(service.State(), "carol@source.example")["tasks"]["children"][0]["items"].Single();
+                Assert.Equal(("Plan", "outline.bin", "AQID/g=="), ((string)copy["Subject"], (string)copy["Attachments"].Single()["Name"], (string)copy["Attachments"].Single()["Content"]));
+            }
+        }
+
         [Fact]
         public void CalendarAndTasksRerunSkipEmptyNamedFoldersAndCapEventsAtFifty()
         {

@@ -3,7 +3,10 @@ using LocalOprations;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
 using Xunit;
 
 namespace Tests
@@ -49,6 +52,45 @@ namespace Tests
             UserMapping mapping = Engine.Status(job.Id, user, TypeEnum.Mailbox);
             Assert.Equal(StatusEnum.Completed, mapping.status);
             Assert.Equal("Success", mapping.Remark);
+        }
+    }
+
+    /// <summary>
+    /// CommonAPI, LocalOprations and MOCommunicator loaded afresh, so that a test can call
+    /// MOCommunicator against its own stand-in (ServiceUrls reads O365_SERVICE_URL once a load),
+    /// with a logger, an execution handler and a token handler for the seed's source tenant.
+    /// </summary>
+    internal sealed class Direct : AssemblyLoadContext
+    {
+        private static readonly string[] Fresh = { "CommonAPI", "LocalOprations", "MOCommunicator" };
+        public readonly dynamic Logger, Handler, Tokens;
+
+        public Direct(string serviceUrl) : base(isCollectible: true)
+        {
+            string before = Environment.GetEnvironmentVariable("O365_SERVICE_URL");
+            Environment.SetEnvironmentVariable("O365_SERVICE_URL", serviceUrl);
+            Assert.Equal(serviceUrl, Type("CommonAPI.ServiceUrls").GetProperty("Graph").GetValue(null));
+            Environment.SetEnvironmentVariable("O365_SERVICE_URL", before);
+            string jobId = "direct-" + Guid.NewGuid().ToString("N");
+            Logger = New("CommonAPI.LogGenerator", "direct", jobId);
+            Handler = New("LocalOprations.CExecutionHandlerForBackend", New("LocalOprations.XmlExecutionStatusService"), jobId);
+            Tokens = New("MOCommunicator.TokkenHandler", "11111111-1111-1111-1111-111111111111", "src-app", "src-secret", Logger);
+        }
+
+        protected override Assembly Load(AssemblyName name)
+        {
+            return Fresh.Contains(name.Name) ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+        }
+
+        /// <summary>A type of these assemblies, named with its namespace (the assembly's name).</summary>
+        public Type Type(string name)
+        {
+            return LoadFromAssemblyName(new AssemblyName(name.Split('.')[0])).GetType(name, true);
+        }
+
+        public dynamic New(string type, params object[] args)
+        {
+            return Activator.CreateInstance(Type(type), args);
         }
     }
 
@@ -143,6 +185,26 @@ namespace Tests
                 Assert.Equal(new[] { "Inbox", "Inbox/Projects", "Archive" }, history.Select(h => h.SourcePath.Substring("alice@source.example/".Length)));
                 Assert.All(history, h => Assert.Equal("Success", h.Status));
                 Assert.Equal(new[] { "3", "1", "1" }, history.Select(h => h.UploadedBytes));
+            }
+        }
+
+        // UploadMsg and DownloadSingleMail have no caller in the engine: called directly.
+        [Fact]
+        public void UploadMsgPostsTheMessageAndDownloadSingleMailReadsItOrFails()
+        {
+            using (M365Service service = new M365Service(Seed(new JArray(Folder("Inbox", Many("Old", 1))))))
+            {
+                Direct direct = new Direct(service.Url);
+                dynamic mail = direct.New("MOCommunicator.MailOperations", direct.Tokens, direct.Logger, direct.Handler);
+                string inbox = (string)Mbx.User(service.State(), "alice@source.example")["mailFolders"][0]["id"], error = null;
+                dynamic message = System.Text.Json.JsonSerializer.Deserialize(Message("Uploaded", "2025-02-03T10:00:00Z").ToString(), direct.Type("MOCommunicator.GraphMessage"));
+                Assert.True((bool)mail.UploadMsg(message, inbox, "alice@source.example", ref error), error);
+
+                JToken uploaded = Mbx.User(service.State(), "alice@source.example")["mailFolders"][0]["messages"].Single(m => (string)m["subject"] == "Uploaded");
+                Assert.Equal(("<p>Uploaded</p>", "bob@source.example"), ((string)uploaded["body"]["content"], (string)uploaded["from"]["emailAddress"]["address"]));
+                Assert.Equal("Uploaded", (string)mail.DownloadSingleMail("alice@source.example", (string)uploaded["id"], ref error).subject);
+                Assert.Null(mail.DownloadSingleMail("alice@source.example", "no-such-message", ref error));
+                Assert.Contains("NotFound", error);
             }
         }
 

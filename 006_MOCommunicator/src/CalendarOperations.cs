@@ -41,8 +41,9 @@ namespace MOCommunicator
 
         /// <summary>
         /// Lists the direct child folders of parentFolderId, or of the user's Calendar when it is
-        /// null or empty, paging 100 at a time. Returns null when the service cannot be obtained;
-        /// after any later exception it returns the folders gathered so far, with error set.
+        /// null or empty, paging 100 at a time. Returns null when the service cannot be obtained or
+        /// a page cannot be fetched; after any later exception it returns the folders gathered so
+        /// far, with error set.
         /// </summary>
         public List<FolderInfo> GetCalendarFolders(string userId, string parentFolderId, ref string error)
         {
@@ -90,9 +91,10 @@ namespace MOCommunicator
                         return _service.FindFolders(baseFolderId, view); 
                     }, ref error, m_objLogger, m_CExeHandler);
 
-                    // folders is not checked for null here; if the retry helper gives up and
-                    // returns null, the dereference is caught by the outer catch and the partial
-                    // list is returned.
+                    // A null result means the retry helper gave up; error keeps its failure.
+                    if (folders == null)
+                        return null;
+
                     foreach (var folder in folders.Folders)
                     {
                         try
@@ -302,8 +304,6 @@ namespace MOCommunicator
                     m_objLogger?.WriteLog("CreateCalendarFolder: Service init failed. userSmtp=" + targetUserSmtp + ", Error=" + error);
                     return null;
                 }
-                // set impersonation to target user
-                _service.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, targetUserSmtp);
 
                 // determine folder
                 FolderId targetFolderIdResolved = targetFolderId ?? new FolderId(WellKnownFolderName.Calendar); // default calendar
@@ -378,6 +378,10 @@ namespace MOCommunicator
                 newAppointment.Importance = sourceAppointment.Importance;
                 newAppointment.Location = sourceAppointment.Location;
 
+
+                // set impersonation to target user, only now that the source attachments are
+                // loaded: the source appointment may have been bound through this same service.
+                _service.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, targetUserSmtp);
 
                 bool Eventsucess = RetryHelper.ExecuteWithRetryEWS(
                 () =>

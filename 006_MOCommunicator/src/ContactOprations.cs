@@ -79,7 +79,7 @@ namespace MOCommunicator
                         }
                         // A new client is built for each page because the URL changes to the
                         // next-page link on every pass.
-                        var restClient = new RestClient(url);
+                        using var restClient = new RestClient(url);
                         var request = new RestRequest();
                         request.AddHeader("Authorization", $"Bearer {token}");
                         return restClient.ExecuteGet(request);
@@ -185,7 +185,7 @@ namespace MOCommunicator
                                 Content = lamdaError
                             };
                         }
-                        var restClient = new RestClient(url);
+                        using var restClient = new RestClient(url);
                         var request = new RestRequest();
                         request.AddHeader("Authorization", $"Bearer {token}");
                         return restClient.ExecuteGet(request);
@@ -236,7 +236,7 @@ namespace MOCommunicator
             }
         }
         /// <summary>
-        /// This method pages through the contacts of the folder of the user and logs the count of each page
+        /// This method pages through the contacts of the folder of the user, logs the count of each page and returns them all
         /// </summary>
         /// <param name="error"></param>
         /// <param name="userId"></param>
@@ -288,7 +288,7 @@ namespace MOCommunicator
                                 Content = lamdaError
                             };
                         }
-                        var restClient = new RestClient(url);
+                        using var restClient = new RestClient(url);
                         var request = new RestRequest();
                         request.AddHeader("Authorization", $"Bearer {token}");
                         return restClient.ExecuteGet(request);
@@ -305,8 +305,7 @@ namespace MOCommunicator
                     var contactResponse = JsonConvert.DeserializeObject<GraphContactsResponse>(response.Content);
                     if (contactResponse?.Value != null && contactResponse.Value.Count > 0)
                     {
-                        // Total logs contacts.Count, which is never increased here, so it always
-                        // prints 0.
+                        contacts.AddRange(contactResponse.Value);
                         m_objLogger?.WriteLog($"[INFO] Fetched {contactResponse.Value.Count} contacts. Total={contacts.Count}", 521, "GetContactItemsListInResponse");
                     }
                     else
@@ -427,7 +426,7 @@ namespace MOCommunicator
                     return;
                 }
                 // The relative endpoints built below are appended to this beta base URL.
-                var client = new RestClient(BaseUrl);
+                using var client = new RestClient(BaseUrl);
                 // System.Text.Json is used here, so its attributes on Contact decide the property
                 // names sent, not the Newtonsoft attributes used when reading.
                 var jsonBody = System.Text.Json.JsonSerializer.Serialize(contact, new System.Text.Json.JsonSerializerOptions
@@ -495,9 +494,7 @@ namespace MOCommunicator
             catch (Exception ex)
             {
                 error = $"Exception occurred: {ex.Message}";
-                // This is the only log call in the method without a null check, so a null logger
-                // throws here from inside the catch block.
-                m_objLogger.WriteLog($"[Exception]: in Upload Contacts {error}", 1087, "UploadContact");
+                m_objLogger?.WriteLog($"[Exception]: in Upload Contacts {error}", 1087, "UploadContact");
             }
         }
 
@@ -599,7 +596,7 @@ namespace MOCommunicator
 
                 // Step 2: Build API client
 
-                var client = new RestClient(BaseUrl);
+                using var client = new RestClient(BaseUrl);
 
                 // Step 3: Build endpoint (root or child folder)
                 RestRequest request;
@@ -630,9 +627,9 @@ namespace MOCommunicator
                             Content = lamdaError
                         };
                     }
-                    // The request object is reused on each retry, so every attempt adds another
-                    // Authorization header to it.
-                    request.AddHeader("Authorization", $"Bearer {token}");
+                    // The request object is reused on each retry, so the Authorization header is
+                    // replaced, not added again, with the current token.
+                    request.AddOrUpdateHeader("Authorization", $"Bearer {token}");
                     m_objLogger?.WriteLog("[INFO] Sending request to Graph API for folder creation.", 1238, "CreateContactFolder");
                     return client.Execute(request);
                 }, ref errorMessage, m_objLogger, m_CExeHandler);

@@ -576,7 +576,7 @@ namespace MOCommunicator
                         objResult.ErrorMessage = response.Content;
 
                         m_objLogger?.WriteLog($"[ERROR] GetMailItemList API failed. Status={response.StatusCode}, Error={response.Content}");
-                        return objResult.Data;
+                        return mails;
                     }
 
                     JObject json = JObject.Parse(response.Content);
@@ -613,7 +613,7 @@ namespace MOCommunicator
                         error = ex.Message;
 
                         m_objLogger?.WriteLog($"[ERROR] Parsing failed. userId={userId}, folderId={folderId}, Error={ex}");
-                        return objResult.Data;
+                        return mails;
                     }
 
                     nextUrl = json["@odata.nextLink"]?.ToString();
@@ -644,7 +644,7 @@ namespace MOCommunicator
                 error = ex.Message;
 
                 m_objLogger?.WriteLog($"[EXCEPTION] GetMailItemList failed. userId={userId}, folderId={folderId}, Error={ex}");
-                return objResult.Data;
+                return mails;
             }
         }
 
@@ -872,8 +872,8 @@ namespace MOCommunicator
 
             try
             {
-                string endpoint = $"{CommonAPI.ServiceUrls.Graph}/v1.0/" + UserId + "/mailfolders/" + ParentFolderId + "/messages";
-                endpoint = System.Web.HttpUtility.UrlEncode(endpoint);
+                // Only the ids are escaped; the scheme, host and path separators stay as they are.
+                string endpoint = $"{CommonAPI.ServiceUrls.Graph}/v1.0/users/" + Uri.EscapeDataString(UserId) + "/mailfolders/" + Uri.EscapeDataString(ParentFolderId) + "/messages";
 
 
                 var state = System.Text.Json.JsonSerializer.Serialize(objMessageToBeUploaded, new System.Text.Json.JsonSerializerOptions
@@ -908,6 +908,7 @@ namespace MOCommunicator
                         }
                         var request = new RestRequest(endpoint, Method.Post);
                         request.AddHeader("Authorization", $"Bearer {accessToken}");
+                        request.AddStringBody(state, ContentType.Json);
 
                         m_objLogger?.WriteLog("[INFO] Sending mail upload request.");
                         var response = client.Execute(request);
@@ -977,8 +978,8 @@ namespace MOCommunicator
             return returnValue;
         }
         /// <summary>
-        /// Returns null if the request or deserialization throws. The ref error holds the retry
-        /// helper's error, while token errors are only logged.
+        /// Returns null if the request fails or if the request or deserialization throws. The ref
+        /// error holds the retry helper's error, while token errors are only logged.
         /// </summary>
         public GraphMessage DownloadSingleMail(string UserId, string MessageId,ref string error)
         {
@@ -1017,10 +1018,8 @@ namespace MOCommunicator
                 if (!response.IsSuccessful)
                 {
                     m_objLogger?.WriteLog($"Error. Failed to Download Message.Status={response.StatusCode}, Error={response.Content}");
-                  
+                    return null;
                 }
-                // The body is deserialized whatever the status, so the outcome of a failed
-                // response depends on what its content deserializes to.
                 objGraphMessage = System.Text.Json.JsonSerializer.Deserialize<GraphMessage>(response.Content);
               
                

@@ -152,7 +152,6 @@ namespace MOCommunicator
                     m_objLogger?.WriteLog("CreateTaskFolder: Service init failed. userSmtp=" + targetUserSmtp + ", Error=" + error);
                     return null;
                 }
-                _service.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, targetUserSmtp);
 
                 // STEP 2: Resolve target folder
                 var targetFolderIdResolved = targetFolderId ?? new Microsoft.Exchange.WebServices.Data.FolderId(WellKnownFolderName.Tasks);
@@ -218,6 +217,10 @@ namespace MOCommunicator
                         }
                     }
                 }
+
+                // Impersonation moves to the target only now, after the source attachments are
+                // loaded: the source task may have been bound through this same service.
+                _service.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, targetUserSmtp);
 
                 // The save is retried; the target folder was resolved above, so it is never null
                 // here.
@@ -300,7 +303,8 @@ namespace MOCommunicator
 
         /// <summary>
         /// Lists the direct child folders of the parent, or of the user's Tasks folder, 100 per
-        /// request. After an exception it returns the folders collected so far, with error set.
+        /// request. Returns null when a page cannot be fetched; after an exception it returns the
+        /// folders collected so far, with error set.
         /// </summary>
         public List<FolderInfo>? GetTaskFolders(string userId, string parentFolderId, ref string? error)
         {
@@ -350,6 +354,10 @@ namespace MOCommunicator
                         logger: m_objLogger,
                         cExecutionStatus: m_CExeHandler
                     );
+
+                    // A null result means the retries ran out; error keeps their failure.
+                    if (findFoldersResults == null)
+                        return null;
 
                     // A folder that fails to convert is skipped without a log entry.
                     foreach (var folder in findFoldersResults.Folders)
