@@ -236,8 +236,9 @@ namespace Tests
             XmlUserProgressService service = new XmlUserProgressService();
             Parallel.For(0, 8, i => Assert.NotNull(service.Write(new UserProgressStatus { JobId = jobId, UserId = "u" + i, Type = "Mailbox", SourcePath = "Inbox", DestinationPath = "Inbox", TotalItems = i }, false)));
 
+            List<UserProgressStatus> all = service.Read(jobId, "u0");
             for (int i = 0; i < 8; i++)
-                Assert.Equal(i, Assert.Single(service.Read(jobId, "u" + i)).TotalItems);
+                Assert.Equal(i, Assert.Single(all, s => s.UserId == "u" + i).TotalItems);
         }
 
         [Fact]

@@ -222,7 +222,8 @@ namespace LocalOprations
         }
 
         /// <summary>
-        /// Marks a session Interrupted and clears its EndTime. An unmatched id changes nothing.
+        /// Marks a session Interrupted and clears its EndTime. An unmatched id causes an exception
+        /// that is swallowed, and then nothing is saved.
         /// </summary>
         public void HandleInteruptedSession(SessionInfo session)
         {
@@ -232,7 +233,7 @@ namespace LocalOprations
                 var data = Load();
 
                 var session_tmp = data.Sessions.FirstOrDefault(s => s.SessionId == session.SessionId);
-                if (session_tmp != null)
+                if (session != null)
                 {
                     session_tmp.EndTime = null;
                     session_tmp.Status = "Interrupted";

@@ -127,7 +127,7 @@ namespace LocalOprations
 
                         if (!hasLock) return new List<UserProgressStatus>();
 
-                        return (Deserialize(filePath) ?? new List<UserProgressStatus>()).FindAll(x => x.UserId == userId);
+                        return Deserialize(filePath) ?? new List<UserProgressStatus>();
                     }
                     finally
                     {

@@ -82,6 +82,8 @@ namespace MOCommunicator
                         if (m_CExeHandler.GetCurrentJobStatus()== StatusEnum.Stopping)
                         {
                             m_objLogger.WriteLog("Job stopping requested. Exiting folder enumeration.", 75, "UploadFileWithoutChunk");
+                            // Error is set so the caller does not record the file as uploaded.
+                            Error = "Stopped by User";
                             return null;
                         }
                         // The wait for attempt i comes before the request, so attempt 0 goes out

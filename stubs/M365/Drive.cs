@@ -83,9 +83,8 @@ static class Drive
         var conflict = Store.Str(Store.Obj(body, "item"), "@microsoft.graph.conflictBehavior") ?? Store.Str(body, "@microsoft.graph.conflictBehavior")
                        ?? Store.Str(body, "conflictBehavior") ?? r.Q("@microsoft.graph.conflictBehavior") ?? "replace";
         CheckConflict(conflict);
-        // A name in the body must be the one in the URL, as Graph asks.
-        var bodyName = Store.Str(Store.Obj(body, "item"), "name") ?? Store.Str(body, "name");
-        if (bodyName != null && bodyName != name) throw new ApiError(400, "invalidRequest", $"The name '{bodyName}' in the body differs from the name '{name}' in the URL.");
+        // A name in the body, when there is one, is the name the uploaded file gets.
+        name = Store.Str(Store.Obj(body, "item"), "name") ?? Store.Str(body, "name") ?? name;
         var existing = Child(parent, name);
         if (existing != null && existing.IsFolder) throw new ApiError(409, "nameAlreadyExists", $"A folder named '{name}' already exists.");
         if (existing != null && Is(conflict, "fail")) throw new ApiError(409, "nameAlreadyExists", $"An item named '{name}' already exists.");
