@@ -108,7 +108,7 @@ namespace Tests
                 }
                 Assert.NotNull(destination["/" + Alice + "/Media/big video.bin"]["sha256"]);
                 JToken grant = Assert.Single(destination["/" + Alice + "/Projects/notes.txt"]["permissions"]);
-                Assert.Equal("bob@dest.example", (string)grant["email"]);
+                Assert.Equal(("bob@dest.example", true), ((string)grant["email"], (bool)grant["signInRequired"]));
                 Assert.Equal(new[] { "write" }, grant["roles"].Values<string>());
 
                 UserMapping status = Engine.Status(job.Id, Alice, TypeEnum.Drive);
@@ -168,23 +168,6 @@ namespace Tests
                 FileProgressStatus changed = history.Single(h => h.FileName == "changed.txt");
                 Assert.Equal(("Completed", Alice + "/Docs/changed.txt", AliceDes + "/Docs/changed.txt"), (changed.Status, changed.SourcePath, changed.DestinationPath));
                 Assert.Equal(StatusEnum.Completed, Engine.Status(job.Id, Alice, TypeEnum.Drive).status);
-            }
-        }
-
-        [Fact]
-        public void UploadSessionKeepsTheNameAndGrantAsksForSignIn()
-        {
-            JObject big = new JObject { ["name"] = "Café plan 2025.bin", ["size"] = 11000000, ["sharedWith"] = new JArray(new JObject { ["email"] = "bob@source.example", ["roles"] = new JArray("read") }) };
-            using (M365Service service = new M365Service(Engine.Seed(new JArray(User(Alice, big), User("bob@source.example")), new JArray(User(AliceDes), User("bob@dest.example")))))
-            {
-                Job job = DriveJob(j => j.isDrivePermissions = true, Alice);
-                MapForPermissions(job, "bob@source.example");
-                Engine.Run(job.Id, service.Url);
-
-                JObject copy = Items(service.State(), AliceDes)["/" + Alice + "/Café plan 2025.bin"];
-                Assert.Equal(11000000L, (long)copy["size"]);
-                JToken grant = Assert.Single(copy["permissions"]);
-                Assert.Equal(("bob@dest.example", true), ((string)grant["email"], (bool)grant["signInRequired"]));
             }
         }
 

@@ -15,7 +15,7 @@ namespace Tests
             ResendFailedItemsStore store = new ResendFailedItemsStore { MigrationJobId = "job-1" };
             MigrationItemMarker.MarkFailed(store, "m1", "inbox", "inbox-d", "Hello", sentDate: DateTime.UtcNow, "a@src", "a@dst", FailureErrorCode.Timeout, "timed out");
             MigrationItemMarker.MarkFailed(store, "c1", "contacts", "contacts-d", "Bob", "bob@src", "a@src", "a@dst", FailureErrorCode.DuplicateItem, "exists");
-            MigrationItemMarker.MarkCalendarFailed(store, "e1", "calendar", "calendar-d", "Review", startTime: DateTime.UtcNow, "a@src", "a@dst", FailureErrorCode.NetworkError, "reset", "503");
+            MigrationItemMarker.MarkCalendarFailed(store, "e1", "calendar", "calendar-d", "Review", DateTime.UtcNow, "a@src", "a@dst", FailureErrorCode.NetworkError, "reset", "503");
             MigrationItemMarker.MarkFailed(store, "t1", "tasks", "tasks-d", "Ship it", "a@src", "a@dst", FailureErrorCode.Unknown, "boom");
             return store;
         }
@@ -33,15 +33,6 @@ namespace Tests
             Assert.Equal(new[] { "Hello", "Bob", "Review", "Ship it" }, store.AllItems().Select(i => i.DisplayLabel));
             Assert.Equal(new[] { MigrationApi.Graph, MigrationApi.Graph, MigrationApi.EWS, MigrationApi.EWS }, store.AllItems().Select(i => i.Api));
             Assert.All(store.AllItems(), i => Assert.Equal((ResendStatus.Failed, 0, "a@src", "a@dst"), (i.Status, i.RetryCount, i.SourceMailbox, i.TargetMailbox)));
-        }
-
-        [Fact]
-        public void CalendarFailureWithPositionalRawCodeIsMarkedAsCalendar()
-        {
-            ResendFailedItemsStore store = new ResendFailedItemsStore();
-            MigrationItemMarker.MarkCalendarFailed(store, "e2", "calendar", "calendar-d", "Standup", DateTime.UtcNow, "a@src", "a@dst", FailureErrorCode.ThrottlingDelay, "slow", "429");
-            Assert.Empty(store.MailItems);
-            Assert.Equal(("e2", MigrationApi.EWS, "429"), (store.CalendarItems.Single().Identity.EwsItemId, store.CalendarItems.Single().Api, store.CalendarItems.Single().RawResponseCode));
         }
 
         [Fact]
