@@ -230,6 +230,9 @@ namespace Tests
                 }
                 JToken outline = Mbx.Folder(copy, "Project")["items"].Single(i => (string)i["Subject"] == "Write migration plan")["Attachments"].Single();
                 Assert.Equal(("outline.bin", "AQID/g=="), ((string)outline["Name"], (string)outline["Content"]));
+                // One history record a task folder, kept under the User type, its path in lower case.
+                Assert.Equal(new[] { (Src + "/project", "Success", "3 Tasks"), (Src + "/home", "Success", "1 Tasks") },
+                             Mbx.History(job, "1", TypeEnum.User, Des).Select(h => (h.SourcePath, h.Status, h.UploadedBytes)));
                 Mbx.Completed(job, Src);
             }
         }

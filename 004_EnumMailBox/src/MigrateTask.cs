@@ -521,7 +521,7 @@ namespace EnumMailBox
                         // ",Process stopped".
                         finalRemark = string.Join(",", finalRemark, progressRemark);
                     }
-                    if(string.IsNullOrEmpty(status.Status) &&  string.IsNullOrEmpty(finalRemark))
+                    if (stats.Skipped == 0 && stats.Failed == 0 && string.IsNullOrEmpty(finalRemark))
                     {
                         status.Status = "Success";
                     }

@@ -331,16 +331,17 @@ namespace MOCommunicator
                         att.Load();
                         if (att is FileAttachment fa)
                         {
-                            // Only file attachments are copied; a failing attachment is written to
-                            // the console and skipped, and the appointment is still saved without
-                            // it.
+                            // Only file attachments are copied; a failing attachment ends the copy
+                            // with its error before anything is saved.
                             newAppointment.Attachments.AddFileAttachment(fa.Name, fa.Content);
                         }
                         // skip embedded/item attachments to keep simple
                     }
                     catch(Exception ex)
                     {
-                        Console.WriteLine(ex.Message);
+                        error = "Failed to copy attachment: " + ex.Message;
+                        m_objLogger?.WriteLog("CreateAppointmentInTarget: " + error + " user=" + targetUserSmtp);
+                        return null;
                     }
                 }
 

@@ -176,9 +176,9 @@ namespace MOCommunicator
                     Companies = sourceTask.Companies
                 };
 
-                // Each attachment is loaded and copied on its own. A failure is written to the
-                // console and that attachment is skipped, so the copy can end up with fewer
-                // attachments. Only file attachments are copied; item attachments are left out.
+                // Each attachment is loaded and copied on its own. A failure ends the copy with
+                // its error before anything is saved, so no task is made without an attachment.
+                // Only file attachments are copied; item attachments are left out.
                 foreach (var attachment in sourceTask.Attachments)
                 {
                     try
@@ -191,7 +191,9 @@ namespace MOCommunicator
                     }
                     catch (Exception p)
                     {
-                        Console.WriteLine(p.Message);
+                        error = "Failed to copy attachment: " + p.Message;
+                        m_objLogger?.WriteLog("CreateTaskInTarget: " + error + " targetUserSmtp=" + targetUserSmtp);
+                        return null;
                     }
                 }
                 // Copy reminder only if set

@@ -42,7 +42,9 @@ namespace CommonAPI
             }
             catch (Exception ex)
             {
-
+                // A failed read or save goes to the caller, so an unsaved total is not taken as
+                // saved.
+                throw;
             }
             finally
             {
