@@ -72,19 +72,19 @@ namespace Backend
 
                     // Drive and mailbox work share m_JobObj and objLogger and run at the same
                     // time.
-                    Task t1 = Task.Run(() =>
+                    Task driveTask = Task.Run(() =>
                     {
                         MigrateDrive(objLogger);
                     });
 
 
-                    Task t2 = Task.Run(() =>
+                    Task mailBoxTask = Task.Run(() =>
                     {
                         MigrateMailBox(objLogger);
                     });
 
-                    m_TasksList.Add(t1);
-                    m_TasksList.Add(t2);
+                    m_TasksList.Add(driveTask);
+                    m_TasksList.Add(mailBoxTask);
                     // Blocks until both finish; each task catches its own exceptions, so this wait
                     // does not throw for them.
                     Task.WhenAll(m_TasksList).Wait();

@@ -17,7 +17,7 @@ namespace Backend
                 return;
             }
 
-            string logFileFolderName = "main_TempLog";
+            string logFileNamePrefix = "main_TempLog";
 
             string jobId = args[0];
 
@@ -63,8 +63,8 @@ namespace Backend
                 isDrivePermissions = jobData.isDrivePermissions
             };
 
-            // Logs go to the fixed folder name together with the job id.
-            LogGenerator objLogger = new LogGenerator(logFileFolderName, jobId);
+            // Logs go to files named with the fixed prefix, under the job id.
+            LogGenerator objLogger = new LogGenerator(logFileNamePrefix, jobId);
 
             Migration objMigration = new Migration(job);
 
