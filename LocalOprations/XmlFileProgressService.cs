@@ -53,8 +53,7 @@ namespace LocalOprations
         {
             try
             {
-                string jobFolder = PathHelper.GetFileProgressFilePath(status.JobId);
-                string filePath = jobFolder;
+                string filePath = PathHelper.GetFileProgressFilePath(status.JobId);
 
                 // The mutex name comes from the job id only, so every writer and reader of the
                 // same job shares this lock.

@@ -56,8 +56,7 @@ namespace LocalOprations
         }
         private string GetFilePath()
         {
-            string userItemDirectory = PathHelper.GetUserItemDirPathForSession(this.m_JobId, this.m_SessionId);
-            return userItemDirectory;
+            return PathHelper.GetUserItemDirPathForSession(this.m_JobId, this.m_SessionId);
 
         }
 

@@ -26,11 +26,9 @@ namespace LocalOprations
         {
             try
             {
-                string jobFolder = PathHelper.GetUserProgressFilePath(status.JobId);
+                string filePath = PathHelper.GetUserProgressFilePath(status.JobId);
              
-                if (string.IsNullOrEmpty(jobFolder)) return null;
-
-                string filePath = jobFolder; 
+                if (string.IsNullOrEmpty(filePath)) return null;
 
                 // The file belongs to the whole job, so the lock is per job as well.
                 using (Mutex fileMutex = CreateMutex(status.JobId))
