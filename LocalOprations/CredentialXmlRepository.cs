@@ -13,10 +13,10 @@ namespace LocalOprations
     /// </summary>
     public class CredentialXmlRepository
     {
-        private EnumDomainRole m_Enum;
+        private EnumDomainRole m_DomainRole;
         public CredentialXmlRepository(EnumDomainRole enumDomainRole)
         {
-            m_Enum = enumDomainRole;
+            m_DomainRole = enumDomainRole;
         }
 
         // Encrypt credential before saving
@@ -52,15 +52,15 @@ namespace LocalOprations
         public List<Credential> ReadAll()
         {
             List<Credential> credentials = new List<Credential>();
-            List<Credential> tempCredential = new List<Credential>();
+            List<Credential> decryptedCredentials = new List<Credential>();
             try
             {
-                string m_FilePath = PathHelper.GetO365CredFactoryPath(m_Enum);
-                if (!File.Exists(m_FilePath))
+                string filePath = PathHelper.GetO365CredFactoryPath(m_DomainRole);
+                if (!File.Exists(filePath))
                     return new List<Credential>();
 
                 var serializer = new XmlSerializer(typeof(List<Credential>));
-                using (var fs = new FileStream(m_FilePath, FileMode.Open))
+                using (var fs = new FileStream(filePath, FileMode.Open))
                 {
                     credentials = (List<Credential>)serializer.Deserialize(fs);
                 }
@@ -71,7 +71,7 @@ namespace LocalOprations
                 {
                     try
                     {
-                        tempCredential.Add(DecryptCredential(credentials[iIndex]));
+                        decryptedCredentials.Add(DecryptCredential(credentials[iIndex]));
                     }
                     catch (Exception ex)
                     {
@@ -84,7 +84,7 @@ namespace LocalOprations
             {
                 throw;
             }
-            return tempCredential;
+            return decryptedCredentials;
         }
 
         /// <summary>
@@ -94,9 +94,9 @@ namespace LocalOprations
         {
             try
             {
-                string m_FilePath = PathHelper.GetO365CredFactoryPath(m_Enum);
+                string filePath = PathHelper.GetO365CredFactoryPath(m_DomainRole);
                 List<Credential> credentials = ReadAll();
-                List<Credential> tempCred = new List<Credential>();
+                List<Credential> encryptedCredentials = new List<Credential>();
 
 
                 // Entries are duplicates when TenantId, ClientId and ClientSecret match; Domain
@@ -112,7 +112,7 @@ namespace LocalOprations
                 {
                     try
                     {
-                        tempCred.Add(EncryptCredential(credentials[iIndex]));
+                        encryptedCredentials.Add(EncryptCredential(credentials[iIndex]));
                     }
                     catch (Exception ex)
                     {
@@ -120,14 +120,14 @@ namespace LocalOprations
                     }
                 }
                 credential = EncryptCredential(credential);
-                tempCred.Add(credential);
+                encryptedCredentials.Add(credential);
 
                 var serializer = new XmlSerializer(typeof(List<Credential>));
-                // FileMode.Create truncates the file, so entries left out of tempCred are lost
-                // from disk.
-                using (var fs = new FileStream(m_FilePath, FileMode.Create))
+                // FileMode.Create truncates the file, so entries left out of encryptedCredentials
+                // are lost from disk.
+                using (var fs = new FileStream(filePath, FileMode.Create))
                 {
-                    serializer.Serialize(fs, tempCred);
+                    serializer.Serialize(fs, encryptedCredentials);
                 }
             }
             catch (Exception)
@@ -167,12 +167,12 @@ namespace LocalOprations
         {
             try
             {
-                string m_FilePath = PathHelper.GetO365CredFactoryPath(m_Enum);
+                string filePath = PathHelper.GetO365CredFactoryPath(m_DomainRole);
                 var serializer = new XmlSerializer(typeof(List<Credential>));
                 // Encrypts in a single pass, so one encryption failure aborts the save and leaves
                 // the old file untouched.
                 List<Credential> encryptedCredentials = credentials.Select(x => EncryptCredential(x)).ToList();
-                using (var fs = new FileStream(m_FilePath, FileMode.Create))
+                using (var fs = new FileStream(filePath, FileMode.Create))
                 {
                     serializer.Serialize(fs, encryptedCredentials);
                 }
