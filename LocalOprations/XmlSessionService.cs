@@ -104,11 +104,11 @@ namespace LocalOprations
                 _mutex.WaitOne();
                 var data = Load();
 
-                var nextDigit = GetNextSessionId(data);
+                var nextSessionId = GetNextSessionId(data);
 
                 var session = new SessionInfo
                 {
-                    SessionId = nextDigit.ToString(),
+                    SessionId = nextSessionId.ToString(),
                     StartTime = DateTime.UtcNow,
                     Status = "Running"
                 };
@@ -232,11 +232,11 @@ namespace LocalOprations
                 _mutex.WaitOne();
                 var data = Load();
 
-                var session_tmp = data.Sessions.FirstOrDefault(s => s.SessionId == session.SessionId);
+                var storedSession = data.Sessions.FirstOrDefault(s => s.SessionId == session.SessionId);
                 if (session != null)
                 {
-                    session_tmp.EndTime = null;
-                    session_tmp.Status = "Interrupted";
+                    storedSession.EndTime = null;
+                    storedSession.Status = "Interrupted";
                 }
                 Save(data);
             }
