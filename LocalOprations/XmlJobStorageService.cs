@@ -168,12 +168,12 @@ namespace LocalOprations
 
         public Job GetJob(string JobId)
         {
-            Job policyJob = null;
+            Job job = null;
             try
             {
                 if(_filePath == null)
                 {
-                    return policyJob;
+                    return job;
                 }
                 
                 JobCollection collection = LoadCollection();
@@ -181,14 +181,14 @@ namespace LocalOprations
                 {
                     // ElementAt(0) throws when no job matches; the empty catch turns that into a
                     // null return.
-                    policyJob = collection.Jobs.Where(p => p.Id == JobId).ElementAt(0); 
+                    job = collection.Jobs.Where(p => p.Id == JobId).ElementAt(0); 
                 }
                
              }
             catch (Exception)
             {
             }
-            return policyJob;
+            return job;
         }
     }
 }
