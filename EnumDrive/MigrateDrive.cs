@@ -963,7 +963,7 @@ namespace EnumDrive
         {
             try
             {
-                // ── Step 1: Fetch source permissions ───────────────────────────────────
+                // Fetch source permissions
                 string fetchError = string.Empty;
                 List<CommonAPI.PermissionModel> sourcePermissions = srcOps.GetFilePermissions(srcUser, srcItemId, ref fetchError);
                 if (!string.IsNullOrEmpty(fetchError))
@@ -984,7 +984,7 @@ namespace EnumDrive
 
                 logger.WriteLog($"MigratePermissions — fetched {sourcePermissions.Count} source permission(s).", 1106, "MigratePermissions");
 
-                // ── Step 2: Strip inherited permissions ────────────────────────────────
+                // Strip inherited permissions
                 sourcePermissions = sourcePermissions
                     .Where(p => !p.IsInherited)
                     .ToList();
@@ -996,7 +996,7 @@ namespace EnumDrive
                     return;
                 }
 
-                // ── Step 3: Fetch destination existing permissions ─────────────────────
+                // Fetch destination existing permissions
                 string fetchDesError = string.Empty;
                 List<CommonAPI.PermissionModel> destinationPermissions = desOps.GetFilePermissions(desUser, desItemId, ref fetchDesError);
                 if (!string.IsNullOrEmpty(fetchDesError))
@@ -1008,7 +1008,7 @@ namespace EnumDrive
 
                 logger.WriteLog($"MigratePermissions — fetched {destinationPermissions?.Count ?? 0} existing destination permission(s).", 1128, "MigratePermissions");
 
-                // ── Step 4: Diff and apply only what has changed ───────────────────────
+                // Diff and apply only what has changed
                 string applyError = string.Empty;
                 // A null destination list is replaced by an empty one, so every mapped source
                 // grant becomes an Add.
@@ -1044,7 +1044,7 @@ namespace EnumDrive
                     return;
                 }
 
-                // ── Step 14: Diff desired vs existing ──────────────────────────────────
+                // Diff desired vs existing
                 List<PermissionDiff> diffs = DiffPermissions(mappedSource, destinationPermissions, logger);
 
                 List<PermissionDiff> adds = diffs.Where(d => d.Action == PermissionAction.Add).ToList();
@@ -1055,7 +1055,7 @@ namespace EnumDrive
                     $"Permission diff — ADD: {adds.Count}, DELETE: {deletes.Count}, UPDATE: {updates.Count}",
                     1179, "ApplyPermissions");
 
-                // ── Step 15: Apply ADD — grouped by roles ──────────────────────────────
+                // Apply ADD — grouped by roles
                 List<RoleGroup> addGroups = GroupUsersByRoles(adds, logger);
                 // Adds run before deletes and updates. A failure in one group or item is only
                 // logged, so the remaining permission calls still run and error stays empty.
