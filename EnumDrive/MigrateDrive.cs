@@ -21,7 +21,7 @@ namespace EnumDrive
         string m_jobId = "";
         LicenseApi.LicenseController m_LicenceService;
         LicenseApi.ToolVersion m_licenseVersion;
-        LocalOprations.XmlFileProgressService m_objUserProgressService = new XmlFileProgressService();
+        LocalOprations.XmlFileProgressService m_objFileProgressService = new XmlFileProgressService();
         int m_ModuleIndex = 20;
         private readonly int m_chunkSize = 10 * 1024 * 1024;
         private bool m_DrivePermissionMigrationSelected = true;
@@ -205,7 +205,7 @@ namespace EnumDrive
             try
             {
                 CommonAPI.FileProgressStatus fileProgressStatus = LocalOprations.XmlFileProgressService.InitProgressStatus(user.srcUserId, m_jobId, new CommonAPI.MigrationStats(), "Root", "Root", "Fetching Data", logger, "Drive");
-                m_objUserProgressService.Write(fileProgressStatus);
+                m_objFileProgressService.Write(fileProgressStatus);
                 // From here on each user gets their own log, keyed by source user id plus "Drive".
                 logger = new CommonAPI.LogGenerator(user.srcUserId + "Drive", m_jobId);
 
