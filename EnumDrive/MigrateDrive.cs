@@ -1166,9 +1166,9 @@ namespace EnumDrive
                             // Roles are compared without regard to order or case, so
                             // ["Read","Write"] against ["write","read"] yields no Update.
                             List<string> exRoles = existingMap[kvp.Key].Roles?.Select(r => r.ToLower()).OrderBy(r => r).ToList() ?? new List<string>();
-                            List<string> desRoles = kvp.Value.Roles?.Select(r => r.ToLower()).OrderBy(r => r).ToList() ?? new List<string>();
+                            List<string> desiredRoles = kvp.Value.Roles?.Select(r => r.ToLower()).OrderBy(r => r).ToList() ?? new List<string>();
 
-                            if (!exRoles.SequenceEqual(desRoles))
+                            if (!exRoles.SequenceEqual(desiredRoles))
                             {
                                 diffs.Add(new PermissionDiff
                                 {
