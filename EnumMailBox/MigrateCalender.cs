@@ -30,7 +30,7 @@ namespace EnumMailBox
         private string m_DomainName = "";
         private string m_sessionId = string.Empty;
         private int MAX_Item_DEMO = 50;
-        private LocalOprations.XmlFileProgressService m_objUserProgressService = new LocalOprations.XmlFileProgressService();
+        private LocalOprations.XmlFileProgressService m_objFileProgressService = new LocalOprations.XmlFileProgressService();
         private Credentials SrcCred;
         private Credentials DesCred;
 
@@ -167,7 +167,7 @@ namespace EnumMailBox
                     return;
                 }
                 string errorString = "";
-                m_objUserProgressService.Write(progressStatus, false);
+                m_objFileProgressService.Write(progressStatus, false);
                 List<FolderInfo> srcSubFolders = srcService.GetCalendarFolders(srcUserId, currentSrcParentId, ref errorString);
                 if (!string.IsNullOrEmpty(errorString))
                 {
@@ -212,7 +212,7 @@ namespace EnumMailBox
                         }
                     }
                 }
-                m_objUserProgressService.Write(progressStatus, true);
+                m_objFileProgressService.Write(progressStatus, true);
                 foreach (FolderInfo srcFolder in srcSubFolders)
                 {
                     try
@@ -311,7 +311,7 @@ namespace EnumMailBox
             {
                 try
                 {
-                    m_objUserProgressService.Write(progressStatus, true);
+                    m_objFileProgressService.Write(progressStatus, true);
                 }
                 catch (Exception ex)
                 {
@@ -343,7 +343,7 @@ namespace EnumMailBox
                 {
                     return;
                 }
-                m_objUserProgressService.Write(fileProgressStatus, false);
+                m_objFileProgressService.Write(fileProgressStatus, false);
 
                 List<CalendarEvent> calendarEvents = srcService.GetCalendarEventsItem(srcUserId, srcFolderId, ref errorString);
 
@@ -390,7 +390,7 @@ namespace EnumMailBox
                 MigrateCalendarItems(calendarEvents, srcFolderId, new FolderId(desFolderId), logger, srcService, desService, srcUserId, desUserId,
                                      SrcPath: SrcPath, DesPath: DesPath,
                                      ref fileProgressStatus);
-                m_objUserProgressService.Write(fileProgressStatus, true);
+                m_objFileProgressService.Write(fileProgressStatus, true);
             }
             catch (Exception ex)
             {
@@ -401,7 +401,7 @@ namespace EnumMailBox
                 try
                 {
                     migrationHistoryService.Add(fileProgressStatus);
-                    m_objUserProgressService.Write(fileProgressStatus, true);
+                    m_objFileProgressService.Write(fileProgressStatus, true);
                 }
                 catch (Exception ex)
                 {
@@ -447,7 +447,7 @@ namespace EnumMailBox
                 fileProgressStatus.FileSize = calendarEvents.Count.ToString() + " Events";
                 fileProgressStatus.UploadedBytes = "0 Events";
 
-                m_objUserProgressService.Write(fileProgressStatus, false);
+                m_objFileProgressService.Write(fileProgressStatus, false);
 
                 foreach (CalendarEvent calendarEvent in calendarEvents)
                 {
@@ -520,7 +520,7 @@ namespace EnumMailBox
                         // Progress is written after every created event, so the count shown
                         // advances one event at a time.
                         fileProgressStatus.UploadedBytes = migratedCount.ToString() + " Events";
-                        m_objUserProgressService.Write(fileProgressStatus, false);
+                        m_objFileProgressService.Write(fileProgressStatus, false);
                     }
                     catch (Exception ex)
                     {
@@ -531,7 +531,7 @@ namespace EnumMailBox
                     }
                 }
 
-                m_objUserProgressService.Write(fileProgressStatus, true);
+                m_objFileProgressService.Write(fileProgressStatus, true);
 
                 StatusEnum exeStatus = m_objExecutionHandler.GetCurrentJobStatus();
             }

@@ -23,7 +23,7 @@ namespace EnumMailBox
         private string m_sessionId;
         private int MAX_Item_DEMO = 50;
         private CExecutionHandlerForBackend m_objExecutionHandler;
-        private XmlFileProgressService m_objUserProgressService = new XmlFileProgressService();
+        private XmlFileProgressService m_objFileProgressService = new XmlFileProgressService();
         private LicenseApi.ToolVersion m_licenseVersion;
 
         /// <summary>
@@ -178,7 +178,7 @@ namespace EnumMailBox
                 {
                     return;
                 }
-                m_objUserProgressService.Write(CalLogInit);
+                m_objFileProgressService.Write(CalLogInit);
                 var sourceFolders = srcService.GetContactFolders(ref ErrorForFetchingContacts, srcUserId, currentSrcParentId);
                 if (!string.IsNullOrEmpty(ErrorForFetchingContacts))
                 {
@@ -221,7 +221,7 @@ namespace EnumMailBox
                         }
                     }
                 }
-                m_objUserProgressService.Write(CalLogInit, true);
+                m_objFileProgressService.Write(CalLogInit, true);
                 foreach (var sourceFolder in sourceFolders)
                 {
                     try
@@ -331,7 +331,7 @@ namespace EnumMailBox
                     // The level's progress entry is rewritten on every exit, whether the level
                     // completed, returned early or threw.
                     CalLogInit = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "status", logger, "Contacts");
-                    m_objUserProgressService.Write(CalLogInit, true);
+                    m_objFileProgressService.Write(CalLogInit, true);
                 }
                 catch (Exception ex)
                 {
@@ -365,7 +365,7 @@ namespace EnumMailBox
                 CalLogInit.FileSize = "0 Contacts";
                 CalLogInit.UploadedBytes = "0 Contacts";
                 int counter = 0;
-                m_objUserProgressService.Write(CalLogInit, false);
+                m_objFileProgressService.Write(CalLogInit, false);
                 foreach (var Contacts in contacts)
                 {
                     try
@@ -376,7 +376,7 @@ namespace EnumMailBox
                         if (counter > 5)
                         {
                             CalLogInit = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, TotalStat, SrcPath, DesPath, "status", logger, "Contacts");
-                            m_objUserProgressService.Write(CalLogInit, false);
+                            m_objFileProgressService.Write(CalLogInit, false);
                             counter = 0;
                         }
 
@@ -438,7 +438,7 @@ namespace EnumMailBox
                     }
                 }
                 CalLogInit = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, TotalStat, SrcPath, DesPath, "status", logger, "Contact");
-                m_objUserProgressService.Write(CalLogInit, true);
+                m_objFileProgressService.Write(CalLogInit, true);
             }
             catch (Exception e)
             {

@@ -25,7 +25,7 @@ namespace EnumMailBox
         private LicenseApi.ToolVersion m_licenseVersion;
         private CExecutionHandlerForBackend m_objExecutionHandler;
         private XmlUserMappingService m_objMappingService = new XmlUserMappingService();
-        private XmlFileProgressService m_objUserProgressService = new XmlFileProgressService();
+        private XmlFileProgressService m_objFileProgressService = new XmlFileProgressService();
         private Semaphore m_SemaphoreForUsersControl = new Semaphore(2, 2);
         private const int QUEUE_CAPACITY = 50;
 
@@ -303,7 +303,7 @@ namespace EnumMailBox
             CancellationTokenSource objCancel = new CancellationTokenSource();
             try
             {
-                m_objUserProgressService.Write(progress);
+                m_objFileProgressService.Write(progress);
                 ItemsDb objItemsDb = new ItemsDb(objJob.DesDomainName, user.srcUserId, user.desUserId, TypeEnum.Mailbox, srcFolderId, logger);
                 QueueForGraphContacts objQueue = new QueueForGraphContacts(QUEUE_CAPACITY, objCancel.Token);
                 string startDate = objJob.isDateFilter ? objJob.StartDateForM : null;
@@ -348,7 +348,7 @@ namespace EnumMailBox
                     }
                     stats.Total = stats.Migrated + stats.Failed;
                     progress = XmlFileProgressService.InitProgressStatus(user.srcUserId, m_jobId, stats, srcPath, desPath, "Migrating Mails", logger, "Mail");
-                    m_objUserProgressService.Write(progress);
+                    m_objFileProgressService.Write(progress);
                 }
                 download.Wait();
             }
@@ -362,7 +362,7 @@ namespace EnumMailBox
                 try
                 {
                     stats.Total = stats.Migrated + stats.Failed + stats.Skipped;
-                    m_objUserProgressService.Write(progress, true);
+                    m_objFileProgressService.Write(progress, true);
                     progress = XmlFileProgressService.InitProgressStatus(user.srcUserId, m_jobId, stats, srcPath, desPath, "Success", logger, "Mail");
                     if (stats.Skipped != 0 || stats.Failed != 0)
                     {

@@ -38,7 +38,7 @@ namespace EnumMailBox
         /// </summary>
         private int MAX_Item_DEMO = 50;
 
-        private XmlFileProgressService m_objUserProgressService = new XmlFileProgressService();
+        private XmlFileProgressService m_objFileProgressService = new XmlFileProgressService();
         private ToolVersion m_licenseVersion;
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace EnumMailBox
                 if (statusofProcess == StatusEnum.Paused || statusofProcess == StatusEnum.Stopping)
                     return;
 
-                m_objUserProgressService.Write(status, false);
+                m_objFileProgressService.Write(status, false);
                 List<FolderInfo> sourceFolders = srcService.GetTaskFolders(srcUserId, currentSrcParentId, ref errfetch);
                 // A failed fetch at one level stops only this level and its subtree. Sibling
                 // folders at higher levels are still processed by their own calls.
@@ -233,7 +233,7 @@ namespace EnumMailBox
                     }
                 }
 
-                m_objUserProgressService.Write(status, true); // Completed fetching folders
+                m_objFileProgressService.Write(status, true); // Completed fetching folders
                 // One history record is used per folder level. Only folder creation failures are
                 // written to it here; task results are recorded by MigrateTasks.
                 MigrationHistoryService history = new MigrationHistoryService(m_JobId, m_SessionId, TypeEnum.User, desUserId);
@@ -314,7 +314,7 @@ namespace EnumMailBox
                 try
                 {
                     FileProgressStatus status1 = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "Uploading Folders", logger, "Tasks");
-                    m_objUserProgressService.Write(status1, true);
+                    m_objFileProgressService.Write(status1, true);
                 }
                 catch (Exception ex)
                 {
@@ -337,7 +337,7 @@ namespace EnumMailBox
                     return;
 
 
-                m_objUserProgressService.Write(status, false);
+                m_objFileProgressService.Write(status, false);
                 List<TaskInfo> tasks = srcService.GetTaskItemsList(srcUserId, srcFolderId, ref errFetch);
 
                 // A fetch error ends this folder only. Subfolders are still handled by the
@@ -376,7 +376,7 @@ namespace EnumMailBox
                     tasks = tasks.Take(remainingBudget).ToList();
                     logger.WriteLog($"Demo version limitation: Only migrating first 50 mails in folder (ID: {srcFolderId})");
                 }
-                m_objUserProgressService.Write(status, true);
+                m_objFileProgressService.Write(status, true);
                 MigrateTasks(tasks, srcFolderId, new Microsoft.Exchange.WebServices.Data.FolderId(desFolderId), logger, srcService, desService, srcUserId, desUserId, SrcPath, DesPath);
             }
             catch (Exception ex)
@@ -388,7 +388,7 @@ namespace EnumMailBox
                 try
                 {
                     FileProgressStatus status1 = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "Uploading Folders", logger, "Tasks");
-                    m_objUserProgressService.Write(status1, true);
+                    m_objFileProgressService.Write(status1, true);
                 }
                 catch (Exception ex)
                 {
@@ -419,7 +419,7 @@ namespace EnumMailBox
                 stats.Total = tasks.Count;
                 status = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, "Processing folder", logger, "Tasks");
                 stats.Migrated = 0;
-                m_objUserProgressService.Write(status, false);
+                m_objFileProgressService.Write(status, false);
                 int progress = 0;
                 foreach (var t in tasks)
                 {
@@ -431,7 +431,7 @@ namespace EnumMailBox
                         if (progress > 5)
                         {
                             status = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, "Processing folder", logger, "Tasks");
-                            m_objUserProgressService.Write(status, false);
+                            m_objFileProgressService.Write(status, false);
                             progress = 0;
                         }
                         progress = progress + 1;
@@ -495,7 +495,7 @@ namespace EnumMailBox
                     }
                 }
                 status = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, "Processing folder", logger, "Tasks");
-                m_objUserProgressService.Write(status, true);
+                m_objFileProgressService.Write(status, true);
             }
             catch (Exception ex)
             {
