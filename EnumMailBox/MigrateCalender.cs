@@ -50,7 +50,7 @@ namespace EnumMailBox
                 LocalOprations.XmlExecutionStatusService executionStatusService = new LocalOprations.XmlExecutionStatusService();
                 m_JobId = objJob.Id;
                 m_sessionId = objJob.SessionId;
-                LogGenerator m = new LogGenerator(user.srcUserId + "Calendar", m_JobId);
+                LogGenerator objLogger = new LogGenerator(user.srcUserId + "Calendar", m_JobId);
 
                 DesCred = new Credentials
                 {
@@ -68,12 +68,12 @@ namespace EnumMailBox
                 // This Function Migrate user...
                 try
                 {
-                    MigrateUser(user, m, ref errorForFetchingCalendars);
-                    m.WriteLog("Process end for Calendar for User id :" + user.srcUserId);
+                    MigrateUser(user, objLogger, ref errorForFetchingCalendars);
+                    objLogger.WriteLog("Process end for Calendar for User id :" + user.srcUserId);
                 }
                 catch (Exception ex)
                 {
-                    m.WriteLog("[Expection] in Migrate StartMigration forloop of User  of migrateContects   " + ex.Message + " ");
+                    objLogger.WriteLog("[Expection] in Migrate StartMigration forloop of User  of migrateContects   " + ex.Message + " ");
                     errorForFetchingCalendars = ex.Message;
                 }
             }

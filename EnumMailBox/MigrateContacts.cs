@@ -164,11 +164,11 @@ namespace EnumMailBox
         {
             // The progress entry is created before the try block, so the finally block and the
             // early returns always have an entry to update.
-            var CalLogInit = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), "Fetching Data", "Fetching Data", "Uploading Folders", logger, "Contacts");
+            var progressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), "Fetching Data", "Fetching Data", "Uploading Folders", logger, "Contacts");
             MigrationHistoryService MigrationHisObj = new MigrationHistoryService(m_JobId, m_sessionId, TypeEnum.Mailbox, desUserId);
-            CalLogInit.Type = "Contact";
-            CalLogInit.UploadedBytes = "0 Contacts";
-            CalLogInit.FileSize = "0 Contacts";
+            progressStatus.Type = "Contact";
+            progressStatus.UploadedBytes = "0 Contacts";
+            progressStatus.FileSize = "0 Contacts";
             try
             {
                 //Get Src Folder list
@@ -178,7 +178,7 @@ namespace EnumMailBox
                 {
                     return;
                 }
-                m_objFileProgressService.Write(CalLogInit);
+                m_objFileProgressService.Write(progressStatus);
                 var sourceFolders = srcService.GetContactFolders(ref ErrorForFetchingContacts, srcUserId, currentSrcParentId);
                 if (!string.IsNullOrEmpty(ErrorForFetchingContacts))
                 {
@@ -221,7 +221,7 @@ namespace EnumMailBox
                         }
                     }
                 }
-                m_objFileProgressService.Write(CalLogInit, true);
+                m_objFileProgressService.Write(progressStatus, true);
                 foreach (var sourceFolder in sourceFolders)
                 {
                     try
@@ -235,10 +235,10 @@ namespace EnumMailBox
                         string SrcPathNew = Path.Combine(SrcPath, sourceFolder.displayName);
                         string DesPathNew = Path.Combine(DesPath, sourceFolder.displayName);
                         logger.WriteLog("Migrating: " + SrcPath + " -> " + DesPath, 268);
-                        var MailLogInit = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPathNew, DesPathNew, "Uploading Folders", logger, "Contacts");
-                        MailLogInit.Type = "Contact";
-                        MailLogInit.UploadedBytes = "0 Contacts";
-                        MailLogInit.FileSize = "0 Contacts";
+                        var fileProgress = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPathNew, DesPathNew, "Uploading Folders", logger, "Contacts");
+                        fileProgress.Type = "Contact";
+                        fileProgress.UploadedBytes = "0 Contacts";
+                        fileProgress.FileSize = "0 Contacts";
                         status = m_objExecutionHandler.GetCurrentJobStatus();
                         if (status == StatusEnum.Stopping || status == StatusEnum.Completed)
                         {
@@ -250,7 +250,7 @@ namespace EnumMailBox
                         // the destination instead of creating a second one.
                         if (destinationFoldersDict.ContainsKey(normalizedDisplayName))
                         {
-                            MailLogInit.Status = "Duplicate";
+                            fileProgress.Status = "Duplicate";
                             destinationFolderId = destinationFoldersDict[normalizedDisplayName];
                             logger.WriteLog("Folder already exists: " + sourceFolder.displayName, 293);
                         }
@@ -259,9 +259,9 @@ namespace EnumMailBox
                             destinationFolderId = desService.CreateContactFolder(ref ErrorForFetchingContacts, desUserId, sourceFolder.displayName, currentDesParentId);
                             if (!string.IsNullOrEmpty(ErrorForFetchingContacts))
                             {
-                                MailLogInit.Remark = ErrorForFetchingContacts;
-                                MailLogInit.Status = "Failed";
-                                MigrationHisObj.Add(MailLogInit);
+                                fileProgress.Remark = ErrorForFetchingContacts;
+                                fileProgress.Status = "Failed";
+                                MigrationHisObj.Add(fileProgress);
                                 logger.WriteLog("Failed to create folder: " + sourceFolder.displayName + " Error: " + ErrorForFetchingContacts, 311);
                                 // When a folder cannot be created, its contacts and its whole
                                 // subtree are left out, because there is no destination parent to
@@ -270,7 +270,7 @@ namespace EnumMailBox
                             }
                             else
                             {
-                                MailLogInit.Status = "Success";
+                                fileProgress.Status = "Success";
                                 // A newly created folder is added to the lookup, so a later source
                                 // sibling whose normalized name is the same is treated as a
                                 // duplicate and merged into the same destination folder.
@@ -330,8 +330,8 @@ namespace EnumMailBox
                 {
                     // The level's progress entry is rewritten on every exit, whether the level
                     // completed, returned early or threw.
-                    CalLogInit = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "status", logger, "Contacts");
-                    m_objFileProgressService.Write(CalLogInit, true);
+                    progressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "status", logger, "Contacts");
+                    m_objFileProgressService.Write(progressStatus, true);
                 }
                 catch (Exception ex)
                 {
@@ -346,37 +346,37 @@ namespace EnumMailBox
         /// </summary>
         private void MigrateContact(List<Contact> contacts, string sourceParentId, string destinationParentId, LogGenerator logger, ContactOprations srcService, ContactOprations desService, string srcUserId, string desUserId, string SrcPath, string DesPath)
         {
-            var CalLogInit = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "Processing folder", logger, "Contacts");
+            var progressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "Processing folder", logger, "Contacts");
             MigrationHistoryService MigrationHisObj = new MigrationHistoryService(m_JobId, m_sessionId, TypeEnum.Mailbox, desUserId);
             HashSet<string> errors = new HashSet<string>();
             var TotalStat = new MigrationStats();
-            ItemsDb CalendarMem = null;
+            ItemsDb objItemsDb = null;
             try
             {
-                CalendarMem = new ItemsDb(m_DomainName, srcUserId, desUserId, TypeEnum.EnumeratedItem, sourceParentId, logger);
+                objItemsDb = new ItemsDb(m_DomainName, srcUserId, desUserId, TypeEnum.EnumeratedItem, sourceParentId, logger);
                 // The total is set before the empty check, so an empty folder still reports a
                 // total of zero in its history record.
                 TotalStat.Total = contacts?.Count ?? 0;
-                CalLogInit = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, TotalStat, SrcPath, DesPath, "status", logger, "Contacts");
+                progressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, TotalStat, SrcPath, DesPath, "status", logger, "Contacts");
                 if (contacts == null || contacts.Count == 0)
                 {
                     return;
                 }
-                CalLogInit.FileSize = "0 Contacts";
-                CalLogInit.UploadedBytes = "0 Contacts";
+                progressStatus.FileSize = "0 Contacts";
+                progressStatus.UploadedBytes = "0 Contacts";
                 int counter = 0;
-                m_objFileProgressService.Write(CalLogInit, false);
-                foreach (var Contacts in contacts)
+                m_objFileProgressService.Write(progressStatus, false);
+                foreach (var contact in contacts)
                 {
                     try
                     {
-                        string id = Contacts.Id;
+                        string id = contact.Id;
                         // Progress is rewritten every few contacts rather than on every one, which
                         // limits writes to the progress file during large folders.
                         if (counter > 5)
                         {
-                            CalLogInit = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, TotalStat, SrcPath, DesPath, "status", logger, "Contacts");
-                            m_objFileProgressService.Write(CalLogInit, false);
+                            progressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, TotalStat, SrcPath, DesPath, "status", logger, "Contacts");
+                            m_objFileProgressService.Write(progressStatus, false);
                             counter = 0;
                         }
 
@@ -384,7 +384,7 @@ namespace EnumMailBox
                         // The skip check runs before the stop check, so contacts already recorded
                         // in the item store are counted as skipped even after the job has been
                         // stopped, until the first contact that still needs uploading.
-                        if (CalendarMem.ItemExists(id))
+                        if (objItemsDb.ItemExists(id))
                         {
                             TotalStat.Skipped++;
                             continue;
@@ -414,7 +414,7 @@ namespace EnumMailBox
                         // A failed upload leaves the ID unrecorded and adds its message to the
                         // error set. Because the set removes repeats, the same message shows only
                         // once in the remark.
-                        desService.UploadContact(Contacts, desUserId, destinationParentId, ref ErrorStr);
+                        desService.UploadContact(contact, desUserId, destinationParentId, ref ErrorStr);
                         if (!string.IsNullOrEmpty(ErrorStr))
                         {
                             errors.Add(ErrorStr);
@@ -427,7 +427,7 @@ namespace EnumMailBox
                             // An item ID is recorded only after a clean upload, so a failed or
                             // interrupted contact is tried again on the next run, while a recorded
                             // one is skipped.
-                            CalendarMem.InsertItems(id);
+                            objItemsDb.InsertItems(id);
                             TotalStat.Migrated = TotalStat.Migrated + 1;
                         }
                     }
@@ -437,8 +437,8 @@ namespace EnumMailBox
                         logger.WriteLog("Exception while in loop of contacts migrating contact:  " + e.Message, 514);
                     }
                 }
-                CalLogInit = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, TotalStat, SrcPath, DesPath, "status", logger, "Contact");
-                m_objFileProgressService.Write(CalLogInit, true);
+                progressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, TotalStat, SrcPath, DesPath, "status", logger, "Contact");
+                m_objFileProgressService.Write(progressStatus, true);
             }
             catch (Exception e)
             {
@@ -448,29 +448,29 @@ namespace EnumMailBox
             {
                 try
                 {
-                    CalLogInit.UploadedBytes = TotalStat.Migrated + " Contacts";
+                    progressStatus.UploadedBytes = TotalStat.Migrated + " Contacts";
                     string Remarks = string.Join(",", errors);
-                    string Finalize = "";
+                    string finalRemark = "";
                     // The counts summary replaces the status only when something was skipped or
                     // failed. A run with neither, and no error remarks, is marked Success.
                     if (TotalStat.Skipped != 0 || TotalStat.Failed != 0)
                     {
-                        CalLogInit.Status = string.Format("(Total Processed :{0}, Total Duplicate : {1}, Total Failed : {2})", TotalStat.Migrated, TotalStat.Skipped, TotalStat.Failed);
+                        progressStatus.Status = string.Format("(Total Processed :{0}, Total Duplicate : {1}, Total Failed : {2})", TotalStat.Migrated, TotalStat.Skipped, TotalStat.Failed);
                     }
 
                     if (!string.IsNullOrEmpty(Remarks))
                     {
                         // Joining with an empty first value puts a leading comma in front of the
                         // remarks.
-                        Finalize = String.Join(",", Finalize, Remarks);
+                        finalRemark = String.Join(",", finalRemark, Remarks);
                     }
 
-                    if (TotalStat.Skipped == 0 && TotalStat.Failed == 0 && string.IsNullOrEmpty(Finalize))
+                    if (TotalStat.Skipped == 0 && TotalStat.Failed == 0 && string.IsNullOrEmpty(finalRemark))
                     {
-                        CalLogInit.Status = "Success";
+                        progressStatus.Status = "Success";
                     }
 
-                    CalLogInit.Remark = Finalize;
+                    progressStatus.Remark = finalRemark;
                 }
                 catch (Exception e)
                 {
@@ -478,7 +478,7 @@ namespace EnumMailBox
                 }
                 // The history record is added outside the inner try, so it is written even if
                 // building the status or remark throws.
-                MigrationHisObj.Add(CalLogInit);
+                MigrationHisObj.Add(progressStatus);
             }
         }
     }

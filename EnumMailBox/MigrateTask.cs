@@ -241,7 +241,7 @@ namespace EnumMailBox
                 {
                     try
                     {
-                        FileProgressStatus status1 = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, $"Processing folder: {srcFolder.DisplayName}", logger, "Tasks");
+                        FileProgressStatus folderStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, $"Processing folder: {srcFolder.DisplayName}", logger, "Tasks");
 
                         statusofProcess = m_objExecutionHandler.GetCurrentJobStatus();
                         // Pause or stop is checked before each folder, so a running job stops
@@ -256,18 +256,18 @@ namespace EnumMailBox
                         string newSrcPath = SrcPath + "/" + folderNameLower;
                         string newDesPath = DesPath + "/" + folderNameLower;
 
-                        status1.Type = "Tasks";
-                        status1.SourcePath = newSrcPath;
-                        status1.DestinationPath = newDesPath;
-                        status1.FileSize = "0 Tasks";
-                        status1.UploadedBytes = "0 Tasks";
+                        folderStatus.Type = "Tasks";
+                        folderStatus.SourcePath = newSrcPath;
+                        folderStatus.DestinationPath = newDesPath;
+                        folderStatus.FileSize = "0 Tasks";
+                        folderStatus.UploadedBytes = "0 Tasks";
                         string destinationFolderId = null;
                         // An existing destination folder is reused, not recreated. Its tasks and
                         // subfolders are still migrated into it, so repeated runs merge into the
                         // same tree.
                         if (desFolderMap.ContainsKey(folderNameLower))
                         {
-                            status1.Status = "Duplicate";
+                            folderStatus.Status = "Duplicate";
                             destinationFolderId = desFolderMap[folderNameLower];
                             logger.WriteLog($"Info: Task folder already exists in destination: {srcFolder.DisplayName}");
                         }
@@ -277,9 +277,9 @@ namespace EnumMailBox
                             if (!string.IsNullOrEmpty(errfetch) || newFolder == null)
                             {
                                 logger.WriteLog($"Error: Failed to create task folder '{srcFolder.DisplayName}'. Error: {errfetch}");
-                                status1.Status = "Failed";
-                                status1.Remark = errfetch;
-                                history.Add(status1);
+                                folderStatus.Status = "Failed";
+                                folderStatus.Remark = errfetch;
+                                history.Add(folderStatus);
                                 // When the folder cannot be created, its tasks and whole subtree
                                 // are skipped, since there is no destination id to put them under.
                                 continue;
