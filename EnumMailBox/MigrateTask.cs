@@ -313,8 +313,7 @@ namespace EnumMailBox
             {
                 try
                 {
-                    FileProgressStatus status1 = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "Uploading Folders", logger, "Tasks");
-                    m_objFileProgressService.Write(status1, true);
+                    m_objFileProgressService.Write(XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "Uploading Folders", logger, "Tasks"), true);
                 }
                 catch (Exception ex)
                 {
@@ -387,8 +386,7 @@ namespace EnumMailBox
             {
                 try
                 {
-                    FileProgressStatus status1 = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "Uploading Folders", logger, "Tasks");
-                    m_objFileProgressService.Write(status1, true);
+                    m_objFileProgressService.Write(XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "Uploading Folders", logger, "Tasks"), true);
                 }
                 catch (Exception ex)
                 {
