@@ -116,7 +116,7 @@ namespace EnumMailBox
                 ContactOprations SrcContactOp = new ContactOprations(SrcToken, logger, m_objExecutionHandler);
                 ContactOprations DesContactOp = new ContactOprations(DesToken, logger, m_objExecutionHandler);
                 ErrorForFetchingContacts = "";
-                //************** 1. Root Level Migration ***************//
+                // Root Level Migration
                 // Get contacts from root level of source
                 List<Contact> RootContacts = SrcContactOp.GetContactItemsList(ref ErrorForFetchingContacts, sourceUserId, null);
                 if (m_licenseVersion == LicenseApi.ToolVersion.Demo)
@@ -137,7 +137,7 @@ namespace EnumMailBox
                 // have already been copied.
                 MigrateContact(RootContacts, null, null, logger, SrcContactOp, DesContactOp, sourceUserId, destUserId, Root, DestRoot);
 
-                // *********** 2. Folder Level Migration *********** //
+                // Folder Level Migration
                 MigrateFoldersRecursive(
                     SrcContactOp,
                     DesContactOp,

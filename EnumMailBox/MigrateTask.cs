@@ -98,7 +98,7 @@ namespace EnumMailBox
         {
             try
             {
-                // 1. Check Job Status
+                // Check Job Status
                 CommonAPI.StatusEnum statusofProcess = m_objExecutionHandler.GetCurrentJobStatus();
                 // A paused or stopped job returns before any token is requested.
                 // errorForFetchingTasks stays untouched, so the caller sees no error.
@@ -110,7 +110,7 @@ namespace EnumMailBox
                 string srcId = objMappedUsers.srcUserId;
                 string desId = objMappedUsers.desUserId;
 
-                // 2. Initialize Tokens and Exchange Services (Locally instantiate handlers)
+                // Initialize Tokens and Exchange Services (Locally instantiate handlers)
                 TokkenHandler srcTokenHandler = new TokkenHandler(SrcCred.TenantId, SrcCred.ClientId, SrcCred.ClientSecret, logger);
                 // The source token is requested first and checked on its own. That way a bad
                 // source credential is reported before the destination tenant is contacted.
@@ -143,7 +143,7 @@ namespace EnumMailBox
                     return;
                 }
 
-                // 3. Initialize Task Operations
+                // Initialize Task Operations
                 TaskOperations srcTaskOps = new TaskOperations(srcExchangeService, logger, srcTokenHandler, m_objExecutionHandler);
                 TaskOperations desTaskOps = new TaskOperations(desExchangeService, logger, desTokenHandler, m_objExecutionHandler);
 
