@@ -38,7 +38,7 @@ namespace EnumMailBox
         /// </summary>
         private int MAX_Item_DEMO = 50;
 
-        private XmlFileProgressService m_objUserProgressService = new XmlFileProgressService();
+        private XmlFileProgressService m_objFileProgressService = new XmlFileProgressService();
         private ToolVersion m_licenseVersion;
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace EnumMailBox
         {
             try
             {
-                // 1. Check Job Status
+                // Check Job Status
                 CommonAPI.StatusEnum statusofProcess = m_objExecutionHandler.GetCurrentJobStatus();
                 // A paused or stopped job returns before any token is requested.
                 // errorForFetchingTasks stays untouched, so the caller sees no error.
@@ -110,7 +110,7 @@ namespace EnumMailBox
                 string srcId = objMappedUsers.srcUserId;
                 string desId = objMappedUsers.desUserId;
 
-                // 2. Initialize Tokens and Exchange Services (Locally instantiate handlers)
+                // Initialize Tokens and Exchange Services (Locally instantiate handlers)
                 TokkenHandler srcTokenHandler = new TokkenHandler(SrcCred.TenantId, SrcCred.ClientId, SrcCred.ClientSecret, logger);
                 // The source token is requested first and checked on its own. That way a bad
                 // source credential is reported before the destination tenant is contacted.
@@ -143,7 +143,7 @@ namespace EnumMailBox
                     return;
                 }
 
-                // 3. Initialize Task Operations
+                // Initialize Task Operations
                 TaskOperations srcTaskOps = new TaskOperations(srcExchangeService, logger, srcTokenHandler, m_objExecutionHandler);
                 TaskOperations desTaskOps = new TaskOperations(desExchangeService, logger, desTokenHandler, m_objExecutionHandler);
 
@@ -181,7 +181,7 @@ namespace EnumMailBox
                 if (statusofProcess == StatusEnum.Paused || statusofProcess == StatusEnum.Stopping)
                     return;
 
-                m_objUserProgressService.Write(status, false);
+                m_objFileProgressService.Write(status, false);
                 List<FolderInfo> sourceFolders = srcService.GetTaskFolders(srcUserId, currentSrcParentId, ref errfetch);
                 // A failed fetch at one level stops only this level and its subtree. Sibling
                 // folders at higher levels are still processed by their own calls.
@@ -233,7 +233,7 @@ namespace EnumMailBox
                     }
                 }
 
-                m_objUserProgressService.Write(status, true); // Completed fetching folders
+                m_objFileProgressService.Write(status, true); // Completed fetching folders
                 // One history record is used per folder level. Only folder creation failures are
                 // written to it here; task results are recorded by MigrateTasks.
                 MigrationHistoryService history = new MigrationHistoryService(m_JobId, m_SessionId, TypeEnum.User, desUserId);
@@ -241,7 +241,7 @@ namespace EnumMailBox
                 {
                     try
                     {
-                        FileProgressStatus status1 = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, $"Processing folder: {srcFolder.DisplayName}", logger, "Tasks");
+                        FileProgressStatus folderStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, $"Processing folder: {srcFolder.DisplayName}", logger, "Tasks");
 
                         statusofProcess = m_objExecutionHandler.GetCurrentJobStatus();
                         // Pause or stop is checked before each folder, so a running job stops
@@ -256,18 +256,18 @@ namespace EnumMailBox
                         string newSrcPath = SrcPath + "/" + folderNameLower;
                         string newDesPath = DesPath + "/" + folderNameLower;
 
-                        status1.Type = "Tasks";
-                        status1.SourcePath = newSrcPath;
-                        status1.DestinationPath = newDesPath;
-                        status1.FileSize = "0 Tasks";
-                        status1.UploadedBytes = "0 Tasks";
+                        folderStatus.Type = "Tasks";
+                        folderStatus.SourcePath = newSrcPath;
+                        folderStatus.DestinationPath = newDesPath;
+                        folderStatus.FileSize = "0 Tasks";
+                        folderStatus.UploadedBytes = "0 Tasks";
                         string destinationFolderId = null;
                         // An existing destination folder is reused, not recreated. Its tasks and
                         // subfolders are still migrated into it, so repeated runs merge into the
                         // same tree.
                         if (desFolderMap.ContainsKey(folderNameLower))
                         {
-                            status1.Status = "Duplicate";
+                            folderStatus.Status = "Duplicate";
                             destinationFolderId = desFolderMap[folderNameLower];
                             logger.WriteLog($"Info: Task folder already exists in destination: {srcFolder.DisplayName}");
                         }
@@ -277,9 +277,9 @@ namespace EnumMailBox
                             if (!string.IsNullOrEmpty(errfetch) || newFolder == null)
                             {
                                 logger.WriteLog($"Error: Failed to create task folder '{srcFolder.DisplayName}'. Error: {errfetch}");
-                                status1.Status = "Failed";
-                                status1.Remark = errfetch;
-                                history.Add(status1);
+                                folderStatus.Status = "Failed";
+                                folderStatus.Remark = errfetch;
+                                history.Add(folderStatus);
                                 // When the folder cannot be created, its tasks and whole subtree
                                 // are skipped, since there is no destination id to put them under.
                                 continue;
@@ -313,8 +313,7 @@ namespace EnumMailBox
             {
                 try
                 {
-                    FileProgressStatus status1 = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "Uploading Folders", logger, "Tasks");
-                    m_objUserProgressService.Write(status1, true);
+                    m_objFileProgressService.Write(XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "Uploading Folders", logger, "Tasks"), true);
                 }
                 catch (Exception ex)
                 {
@@ -337,7 +336,7 @@ namespace EnumMailBox
                     return;
 
 
-                m_objUserProgressService.Write(status, false);
+                m_objFileProgressService.Write(status, false);
                 List<TaskInfo> tasks = srcService.GetTaskItemsList(srcUserId, srcFolderId, ref errFetch);
 
                 // A fetch error ends this folder only. Subfolders are still handled by the
@@ -376,7 +375,7 @@ namespace EnumMailBox
                     tasks = tasks.Take(remainingBudget).ToList();
                     logger.WriteLog($"Demo version limitation: Only migrating first 50 mails in folder (ID: {srcFolderId})");
                 }
-                m_objUserProgressService.Write(status, true);
+                m_objFileProgressService.Write(status, true);
                 MigrateTasks(tasks, srcFolderId, new Microsoft.Exchange.WebServices.Data.FolderId(desFolderId), logger, srcService, desService, srcUserId, desUserId, SrcPath, DesPath);
             }
             catch (Exception ex)
@@ -387,8 +386,7 @@ namespace EnumMailBox
             {
                 try
                 {
-                    FileProgressStatus status1 = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "Uploading Folders", logger, "Tasks");
-                    m_objUserProgressService.Write(status1, true);
+                    m_objFileProgressService.Write(XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, "Uploading Folders", logger, "Tasks"), true);
                 }
                 catch (Exception ex)
                 {
@@ -419,7 +417,7 @@ namespace EnumMailBox
                 stats.Total = tasks.Count;
                 status = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, "Processing folder", logger, "Tasks");
                 stats.Migrated = 0;
-                m_objUserProgressService.Write(status, false);
+                m_objFileProgressService.Write(status, false);
                 int progress = 0;
                 foreach (var t in tasks)
                 {
@@ -431,7 +429,7 @@ namespace EnumMailBox
                         if (progress > 5)
                         {
                             status = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, "Processing folder", logger, "Tasks");
-                            m_objUserProgressService.Write(status, false);
+                            m_objFileProgressService.Write(status, false);
                             progress = 0;
                         }
                         progress = progress + 1;
@@ -495,7 +493,7 @@ namespace EnumMailBox
                     }
                 }
                 status = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, "Processing folder", logger, "Tasks");
-                m_objUserProgressService.Write(status, true);
+                m_objFileProgressService.Write(status, true);
             }
             catch (Exception ex)
             {
