@@ -19,7 +19,7 @@ namespace MOCommunicator
         {
             bool disconnectionLogged = false;
 
-            // 🔹 STEP 1: Wait till internet works
+            // Wait till internet works
             while (true)
             {
                 try
@@ -35,7 +35,7 @@ namespace MOCommunicator
                         break;
 
                     }
-                    // ✅ Check stop request while waiting
+                    // Check stop request while waiting
                     if (m_CExeHandler != null && m_CExeHandler.GetCurrentJobStatus() == StatusEnum.Stopping)
                     {
                         break; // Exit guard if stop requested

@@ -842,7 +842,7 @@ namespace MOCommunicator
                         var user = item["grantedToV2"]?["user"];
                         // The permission counts as inherited only when inheritedFrom is present
                         // and not JSON null.
-                        var inherritedFrom = item["inheritedFrom"] != null && item["inheritedFrom"].Type != JTokenType.Null; // 🔹 Inherited detection
+                        var inherritedFrom = item["inheritedFrom"] != null && item["inheritedFrom"].Type != JTokenType.Null; // Inherited detection
 
                         var Id = item["id"]?.ToString();
 
@@ -854,7 +854,7 @@ namespace MOCommunicator
                                 Id = Id,
                                 Roles = roles,
                                 UserId = user["email"]?.ToString(),
-                                IsInherited = inherritedFrom // ✅ true if from parent
+                                IsInherited = inherritedFrom // true if from parent
                             });
                         }
                     }
