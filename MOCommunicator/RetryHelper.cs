@@ -129,14 +129,14 @@ namespace MOCommunicator
 		{
 			
 			// True only on the first attempt, so any failure there is retried whatever its status.
-			bool Octr = true;   
+			bool isFirstAttempt = true;   
 			for (int attempt = 1; attempt <= maxRetries; attempt++)
 			{
 				try
 				{
 					if(attempt > 1)
 					{
-						Octr  = false;
+						isFirstAttempt  = false;
 
 					}
                     // A stop request yields an empty RestResponse with error set, not null.
@@ -186,12 +186,12 @@ namespace MOCommunicator
 					bool isThrottling = response != null && (response.StatusCode == (HttpStatusCode)429); 
 					var ServiceUnavailable = response != null && (response.StatusCode == HttpStatusCode.ServiceUnavailable);
 					var IsConnectionTimeout = response != null && response.ErrorException != null;
-					var CheckStatus0 = response != null && (response.StatusCode == (HttpStatusCode)0);
+					var isUnknownError = response != null && (response.StatusCode == (HttpStatusCode)0);
 
 					var IsTheBadRequest = response != null && (response.StatusCode == HttpStatusCode.BadRequest);
 					var checkIfNotComplete = response != null && response.ResponseStatus != ResponseStatus.Completed;
-					// Octr makes the first failure always retryable, including a 400.
-					bool RetreiveFlag = ServiceUnavailable || CheckStatus0 || IsConnectionTimeout || checkIfNotComplete||Octr;
+					// isFirstAttempt makes the first failure always retryable, including a 400.
+					bool shouldRetry = ServiceUnavailable || isUnknownError || IsConnectionTimeout || checkIfNotComplete||isFirstAttempt;
 
 
 					if (isThrottling)
@@ -223,7 +223,7 @@ namespace MOCommunicator
 							return HandleThrottling(action, logger, cExecutionStatus);
 						}
 					}
-					else if ((RetreiveFlag && attempt < maxRetries) )
+					else if ((shouldRetry && attempt < maxRetries) )
 					{
 
 						logger.WriteLog($"[Error] Something went wrong ( RETRY ACTIVE) Error attempt {attempt} retry after {attempt}s ");
@@ -296,7 +296,7 @@ namespace MOCommunicator
 
                         var ServiceUnavailable = response != null && response.StatusCode == HttpStatusCode.ServiceUnavailable;
                         var IsConnectionTimeout = response != null && response.ErrorException != null;
-                        var CheckStatus0 = response != null && response.StatusCode == (HttpStatusCode)0;
+                        var isUnknownError = response != null && response.StatusCode == (HttpStatusCode)0;
                         var IsTheBadRequest = response != null && (response.StatusCode == HttpStatusCode.BadRequest);
                         var checkIfNotComplete = response != null && response.ResponseStatus != ResponseStatus.Completed;
 
