@@ -293,8 +293,8 @@ namespace MOCommunicator
                     {
                         // Checked before every attempt, including the first. A pause or cancel
                         // ends the loop with folderId still empty.
-                        CommonAPI.StatusEnum status1 = m_CExeHandler.GetCurrentJobStatus();
-                        if (status1 == CommonAPI.StatusEnum.Paused || status1 == CommonAPI.StatusEnum.Stopping)
+                        CommonAPI.StatusEnum status = m_CExeHandler.GetCurrentJobStatus();
+                        if (status == CommonAPI.StatusEnum.Paused || status == CommonAPI.StatusEnum.Stopping)
                         {
                             Error = "Stopped by User";
                             break;
@@ -533,8 +533,8 @@ namespace MOCommunicator
                 int pageCount = 0;
                 while (!string.IsNullOrEmpty(nextUrl))
                 {
-                    CommonAPI.StatusEnum status1 = m_CExeHandler.GetCurrentJobStatus();
-                    if (status1 == CommonAPI.StatusEnum.Paused || status1 == CommonAPI.StatusEnum.Stopping)
+                    CommonAPI.StatusEnum status = m_CExeHandler.GetCurrentJobStatus();
+                    if (status == CommonAPI.StatusEnum.Paused || status == CommonAPI.StatusEnum.Stopping)
                     {
                         error = "Stopped by User";
                         break;
@@ -694,8 +694,8 @@ namespace MOCommunicator
                 while (!string.IsNullOrEmpty(nextUrl))
                 {
                      
-                    CommonAPI.StatusEnum status1 = m_CExeHandler.GetCurrentJobStatus();
-                    if (status1 == CommonAPI.StatusEnum.Paused || status1 == CommonAPI.StatusEnum.Stopping)
+                    CommonAPI.StatusEnum status = m_CExeHandler.GetCurrentJobStatus();
+                    if (status == CommonAPI.StatusEnum.Paused || status == CommonAPI.StatusEnum.Stopping)
                     {
                         // A pause or cancel is reported to the consumer through the end marker,
                         // not through an exception.
@@ -888,8 +888,8 @@ namespace MOCommunicator
                 {
                     try
                     {
-                        CommonAPI.StatusEnum status1 = m_CExeHandler.GetCurrentJobStatus();
-                        if (status1 == CommonAPI.StatusEnum.Paused || status1 == CommonAPI.StatusEnum.Stopping)
+                        CommonAPI.StatusEnum status = m_CExeHandler.GetCurrentJobStatus();
+                        if (status == CommonAPI.StatusEnum.Paused || status == CommonAPI.StatusEnum.Stopping)
                         {
                             Error = "Stopped by User";
                             break;
