@@ -876,7 +876,7 @@ namespace MOCommunicator
                 string endpoint = $"{CommonAPI.ServiceUrls.Graph}/v1.0/users/" + Uri.EscapeDataString(UserId) + "/mailfolders/" + Uri.EscapeDataString(ParentFolderId) + "/messages";
 
 
-                var state = System.Text.Json.JsonSerializer.Serialize(objMessageToBeUploaded, new System.Text.Json.JsonSerializerOptions
+                var jsonBody = System.Text.Json.JsonSerializer.Serialize(objMessageToBeUploaded, new System.Text.Json.JsonSerializerOptions
                 {
                     WriteIndented = true,
                     DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
@@ -908,7 +908,7 @@ namespace MOCommunicator
                         }
                         var request = new RestRequest(endpoint, Method.Post);
                         request.AddHeader("Authorization", $"Bearer {accessToken}");
-                        request.AddStringBody(state, ContentType.Json);
+                        request.AddStringBody(jsonBody, ContentType.Json);
 
                         m_objLogger?.WriteLog("[INFO] Sending mail upload request.");
                         var response = client.Execute(request);

@@ -153,12 +153,12 @@ namespace MOCommunicator
 
                             if (response.Headers != null)
                             {
-                                var Headers = response.Headers.FirstOrDefault(h => h.Name.Equals("Retry-After", System.StringComparison.OrdinalIgnoreCase));
-                                if (Headers != null)
+                                var retryAfter = response.Headers.FirstOrDefault(h => h.Name.Equals("Retry-After", System.StringComparison.OrdinalIgnoreCase));
+                                if (retryAfter != null)
                                 {
                                     // A Retry-After value that is missing or not an integer adds
                                     // no extra wait.
-                                    if (int.TryParse(Headers.Value?.ToString(), out int SleepTime))
+                                    if (int.TryParse(retryAfter.Value?.ToString(), out int SleepTime))
                                     {
                                         System.Threading.Thread.Sleep(SleepTime * 1000);
                                     }
@@ -297,10 +297,10 @@ namespace MOCommunicator
 
                             if (response.Headers != null)
                             {
-                                var Headers = response.Headers.FirstOrDefault(h => h.Name.Equals("Retry-After", System.StringComparison.OrdinalIgnoreCase));
-                                if (Headers!= null)
+                                var retryAfter = response.Headers.FirstOrDefault(h => h.Name.Equals("Retry-After", System.StringComparison.OrdinalIgnoreCase));
+                                if (retryAfter!= null)
                                 {
-                                    if (int.TryParse(Headers.Value?.ToString(), out int SleepTime))
+                                    if (int.TryParse(retryAfter.Value?.ToString(), out int SleepTime))
                                     {
                                         System.Threading.Thread.Sleep(SleepTime * 1000);
                                     }
@@ -430,10 +430,10 @@ namespace MOCommunicator
 
                             if (response.Headers != null)
                             {
-                                var Headers = response.Headers.FirstOrDefault(h => h.Name.Equals("Retry-After", System.StringComparison.OrdinalIgnoreCase));
-                                if (Headers != null)
+                                var retryAfter = response.Headers.FirstOrDefault(h => h.Name.Equals("Retry-After", System.StringComparison.OrdinalIgnoreCase));
+                                if (retryAfter != null)
                                 {
-                                    if (int.TryParse(Headers.Value?.ToString(), out int SleepTime))
+                                    if (int.TryParse(retryAfter.Value?.ToString(), out int SleepTime))
                                     {
                                         System.Threading.Thread.Sleep(SleepTime * 1000);
                                     }
@@ -545,10 +545,10 @@ namespace MOCommunicator
 
                             if (res.Headers != null)
                             {
-                                var Headers = res.Headers.FirstOrDefault(h => h.Name.Equals("Retry-After", System.StringComparison.OrdinalIgnoreCase));
-                                if (Headers != null)
+                                var retryAfter = res.Headers.FirstOrDefault(h => h.Name.Equals("Retry-After", System.StringComparison.OrdinalIgnoreCase));
+                                if (retryAfter != null)
                                 {
-                                    if (int.TryParse(Headers.Value?.ToString(), out int SleepTime))
+                                    if (int.TryParse(retryAfter.Value?.ToString(), out int SleepTime))
                                     {
                                         System.Threading.Thread.Sleep(SleepTime * 1000);
                                     }
@@ -842,7 +842,7 @@ namespace MOCommunicator
                         var user = item["grantedToV2"]?["user"];
                         // The permission counts as inherited only when inheritedFrom is present
                         // and not JSON null.
-                        var inherritedFrom = item["inheritedFrom"] != null && item["inheritedFrom"].Type != JTokenType.Null; // Inherited detection
+                        var isInherited = item["inheritedFrom"] != null && item["inheritedFrom"].Type != JTokenType.Null; // Inherited detection
 
                         var Id = item["id"]?.ToString();
 
@@ -854,7 +854,7 @@ namespace MOCommunicator
                                 Id = Id,
                                 Roles = roles,
                                 UserId = user["email"]?.ToString(),
-                                IsInherited = inherritedFrom // true if from parent
+                                IsInherited = isInherited // true if from parent
                             });
                         }
                     }
