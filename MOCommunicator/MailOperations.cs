@@ -226,7 +226,7 @@ namespace MOCommunicator
                 }
 
                 objResult.IsSuccess = true;
-                objResult.MimeBytes = (byte[])response.RawBytes;
+                objResult.MimeBytes = response.RawBytes;
 
                 m_objLogger?.WriteLog($"[SUCCESS] MIME content fetched successfully. messageId={MessageId}, Size={response.RawBytes?.Length}");
                 return objResult;
@@ -355,7 +355,7 @@ namespace MOCommunicator
                             // 30 s when it is absent or not an integer. The next iteration still
                             // adds its own backoff. For example, a 429 on the first attempt with
                             // Retry-After 5 waits 5 s and then 10 s before the second attempt.
-                            if (response.StatusCode == (HttpStatusCode)429)
+                            if (response.StatusCode == HttpStatusCode.TooManyRequests)
                             {
                                 var retryAfter = response.Headers?.FirstOrDefault(h => h.Name.Equals("Retry-After", StringComparison.OrdinalIgnoreCase));
                                 int retrySeconds = 30;

@@ -183,7 +183,7 @@ namespace MOCommunicator
 
 					// A null response is counted as none of these, so it falls through to the
 					// final return.
-					bool isThrottling = response != null && (response.StatusCode == (HttpStatusCode)429); 
+					bool isThrottling = response != null && (response.StatusCode == HttpStatusCode.TooManyRequests); 
 					var ServiceUnavailable = response != null && (response.StatusCode == HttpStatusCode.ServiceUnavailable);
 					var IsConnectionTimeout = response != null && response.ErrorException != null;
 					var isUnknownError = response != null && (response.StatusCode == (HttpStatusCode)0);
@@ -292,7 +292,7 @@ namespace MOCommunicator
                             return response; 
                         }
                         ConnectivityGuard.WaitUntilInternetAvailable(logger, cExecutionStatus);
-                        bool isThrottling = response != null && (response.StatusCode == (HttpStatusCode)429);
+                        bool isThrottling = response != null && (response.StatusCode == HttpStatusCode.TooManyRequests);
 
                         var ServiceUnavailable = response != null && response.StatusCode == HttpStatusCode.ServiceUnavailable;
                         var IsConnectionTimeout = response != null && response.ErrorException != null;
