@@ -226,7 +226,7 @@ namespace MOCommunicator
                 }
 
                 objResult.IsSuccess = true;
-                objResult.MimeBytes = (byte[])response.RawBytes;
+                objResult.MimeBytes = response.RawBytes;
 
                 m_objLogger?.WriteLog($"[SUCCESS] MIME content fetched successfully. messageId={MessageId}, Size={response.RawBytes?.Length}");
                 return objResult;
@@ -293,8 +293,8 @@ namespace MOCommunicator
                     {
                         // Checked before every attempt, including the first. A pause or cancel
                         // ends the loop with folderId still empty.
-                        CommonAPI.StatusEnum status1 = m_CExeHandler.GetCurrentJobStatus();
-                        if (status1 == CommonAPI.StatusEnum.Paused || status1 == CommonAPI.StatusEnum.Stopping)
+                        CommonAPI.StatusEnum status = m_CExeHandler.GetCurrentJobStatus();
+                        if (status == CommonAPI.StatusEnum.Paused || status == CommonAPI.StatusEnum.Stopping)
                         {
                             Error = "Stopped by User";
                             break;
@@ -355,7 +355,7 @@ namespace MOCommunicator
                             // 30 s when it is absent or not an integer. The next iteration still
                             // adds its own backoff. For example, a 429 on the first attempt with
                             // Retry-After 5 waits 5 s and then 10 s before the second attempt.
-                            if (response.StatusCode == (HttpStatusCode)429)
+                            if (response.StatusCode == HttpStatusCode.TooManyRequests)
                             {
                                 var retryAfter = response.Headers?.FirstOrDefault(h => h.Name.Equals("Retry-After", StringComparison.OrdinalIgnoreCase));
                                 int retrySeconds = 30;
@@ -533,8 +533,8 @@ namespace MOCommunicator
                 int pageCount = 0;
                 while (!string.IsNullOrEmpty(nextUrl))
                 {
-                    CommonAPI.StatusEnum status1 = m_CExeHandler.GetCurrentJobStatus();
-                    if (status1 == CommonAPI.StatusEnum.Paused || status1 == CommonAPI.StatusEnum.Stopping)
+                    CommonAPI.StatusEnum status = m_CExeHandler.GetCurrentJobStatus();
+                    if (status == CommonAPI.StatusEnum.Paused || status == CommonAPI.StatusEnum.Stopping)
                     {
                         error = "Stopped by User";
                         break;
@@ -694,8 +694,8 @@ namespace MOCommunicator
                 while (!string.IsNullOrEmpty(nextUrl))
                 {
                      
-                    CommonAPI.StatusEnum status1 = m_CExeHandler.GetCurrentJobStatus();
-                    if (status1 == CommonAPI.StatusEnum.Paused || status1 == CommonAPI.StatusEnum.Stopping)
+                    CommonAPI.StatusEnum status = m_CExeHandler.GetCurrentJobStatus();
+                    if (status == CommonAPI.StatusEnum.Paused || status == CommonAPI.StatusEnum.Stopping)
                     {
                         // A pause or cancel is reported to the consumer through the end marker,
                         // not through an exception.
@@ -876,7 +876,7 @@ namespace MOCommunicator
                 string endpoint = $"{CommonAPI.ServiceUrls.Graph}/v1.0/users/" + Uri.EscapeDataString(UserId) + "/mailfolders/" + Uri.EscapeDataString(ParentFolderId) + "/messages";
 
 
-                var state = System.Text.Json.JsonSerializer.Serialize(objMessageToBeUploaded, new System.Text.Json.JsonSerializerOptions
+                var jsonBody = System.Text.Json.JsonSerializer.Serialize(objMessageToBeUploaded, new System.Text.Json.JsonSerializerOptions
                 {
                     WriteIndented = true,
                     DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
@@ -888,8 +888,8 @@ namespace MOCommunicator
                 {
                     try
                     {
-                        CommonAPI.StatusEnum status1 = m_CExeHandler.GetCurrentJobStatus();
-                        if (status1 == CommonAPI.StatusEnum.Paused || status1 == CommonAPI.StatusEnum.Stopping)
+                        CommonAPI.StatusEnum status = m_CExeHandler.GetCurrentJobStatus();
+                        if (status == CommonAPI.StatusEnum.Paused || status == CommonAPI.StatusEnum.Stopping)
                         {
                             Error = "Stopped by User";
                             break;
@@ -908,7 +908,7 @@ namespace MOCommunicator
                         }
                         var request = new RestRequest(endpoint, Method.Post);
                         request.AddHeader("Authorization", $"Bearer {accessToken}");
-                        request.AddStringBody(state, ContentType.Json);
+                        request.AddStringBody(jsonBody, ContentType.Json);
 
                         m_objLogger?.WriteLog("[INFO] Sending mail upload request.");
                         var response = client.Execute(request);
