@@ -41,7 +41,7 @@ namespace MOCommunicator
             {
                 m_objLogger?.WriteLog($"[INFO] GetContactFolders started. userId={userId}, folderId={folderId}", 261, "GetContactFolders");
 
-                // Step 1: Decide which Graph API endpoint to call
+                // Decide which Graph API endpoint to call
                 string url;
                 if (string.IsNullOrEmpty(folderId))
                 {
@@ -93,7 +93,7 @@ namespace MOCommunicator
                         return folders;
                     }
 
-                    // Step 4: Deserialize response into wrapper
+                    // Deserialize response into wrapper
                     var folderResponse = JsonConvert.DeserializeObject<GraphContactFolderResponse>(response.Content);
                     if (folderResponse?.value != null && folderResponse.value.Count > 0)
                     {
@@ -105,7 +105,7 @@ namespace MOCommunicator
                         m_objLogger?.WriteLog("[DEBUG] No folders found in this page.", 323, "GetContactFolders");
                     }
 
-                    // Step 5: Use NextLink for pagination (loop until all pages fetched)
+                    // Use NextLink for pagination (loop until all pages fetched)
                     if (!string.IsNullOrEmpty(folderResponse?.NextLink))
                     {
                         m_objLogger?.WriteLog("[DEBUG] Moving to next folder page.", 328, "GetContactFolders");
@@ -143,14 +143,14 @@ namespace MOCommunicator
             error = string.Empty;
             var contacts = new List<Contact>();
 
-            // Step 0: Always request all properties
+            // Always request all properties
             var query = $"$top=100&$select=*";
 
             try
             {
                 m_objLogger?.WriteLog($"[INFO] GetContactItemsList started. userId={userId}, folderId={folderId}", 358, "GetContactItemsList");
 
-                // Step 1: Build base URL
+                // Build base URL
                 string url;
                 if (string.IsNullOrEmpty(folderId))
                 {
@@ -165,7 +165,7 @@ namespace MOCommunicator
                     m_objLogger?.WriteLog($"[INFO] Fetching contacts from folderId={folderId}", 372, "GetContactItemsList");
                 }
 
-                // Step 2: Loop pages while NextLink exists
+                // Loop pages while NextLink exists
                 var pageCount = 0;
                 while (!string.IsNullOrEmpty(url))
                 {
@@ -198,7 +198,7 @@ namespace MOCommunicator
                         return contacts;
                     }
 
-                    // Step 3: Deserialize
+                    // Deserialize
                     var contactResponse = JsonConvert.DeserializeObject<GraphContactsResponse>(response.Content);
                     if (contactResponse?.Value != null && contactResponse.Value.Count > 0)
                     {
@@ -221,7 +221,7 @@ namespace MOCommunicator
                         m_objLogger?.WriteLog("[DEBUG] No contacts found in this page.", 435, "GetContactItemsList");
                     }
 
-                    // Step 4: Next page handling
+                    // Next page handling
                     url = contactResponse?.NextLink;
                 }
 
@@ -247,14 +247,14 @@ namespace MOCommunicator
             error = string.Empty;
             var contacts = new List<Contact>();
 
-            // Step 0: Always request all properties
+            // Always request all properties
             var query = $"$top=100&$select=*";
 
             try
             {
                 m_objLogger?.WriteLog($"[INFO] GetContactItemsList started. userId={userId}, folderId={folderId}", 463, "GetContactItemsListInResponse");
 
-                // Step 1: Build base URL
+                // Build base URL
                 string url;
                 if (string.IsNullOrEmpty(folderId))
                 {
@@ -267,7 +267,7 @@ namespace MOCommunicator
                     m_objLogger?.WriteLog($"[INFO] Fetching contacts from folderId={folderId}", 475, "GetContactItemsListInResponse");
                 }
 
-                // Step 2: Loop pages while NextLink exists
+                // Loop pages while NextLink exists
                 var pageCount = 0;
                 while (!string.IsNullOrEmpty(url))
                 {
@@ -301,7 +301,7 @@ namespace MOCommunicator
                         return contacts;
                     }
 
-                    // Step 3: Deserialize
+                    // Deserialize
                     var contactResponse = JsonConvert.DeserializeObject<GraphContactsResponse>(response.Content);
                     if (contactResponse?.Value != null && contactResponse.Value.Count > 0)
                     {
@@ -313,7 +313,7 @@ namespace MOCommunicator
                         m_objLogger?.WriteLog("[DEBUG] No contacts found in this page.", 525, "GetContactItemsListInResponse");
                     }
 
-                    // Step 4: Next page handling
+                    // Next page handling
                     if (!string.IsNullOrEmpty(contactResponse?.NextLink))
                     {
                         m_objLogger?.WriteLog("[DEBUG] Moving to next contact page.", 530, "GetContactItemsListInResponse");
@@ -348,7 +348,7 @@ namespace MOCommunicator
             {
                 m_objLogger?.WriteLog($"[INFO] UploadMapiContact started. userId={userId}, folderId={folderId}", 909, "UploadContact");
 
-                // Step 1: Validate input
+                // Validate input
                 if (contact == null)
                 {
                     error = "MapiContact is null.";
@@ -356,7 +356,7 @@ namespace MOCommunicator
                     return;
                 }
 
-                // Step 2: Ensure draft/sendable contact
+                // Ensure draft/sendable contact
                 if (contact.Id != null)
                 {
                     contact.Id = null;
@@ -436,7 +436,7 @@ namespace MOCommunicator
                 });
                 m_objLogger?.WriteLog($"[DEBUG] Contact mapped to Graph JSON. Size={jsonBody?.Length}", 1017, "UploadContact");
 
-                // Step 5: Build endpoint (create contact in specific folder if provided)
+                // Build endpoint (create contact in specific folder if provided)
                 string endpoint;
                 if (string.IsNullOrWhiteSpace(folderId))
                 {
@@ -473,7 +473,7 @@ namespace MOCommunicator
                     return client.Execute(request);
                 }, ref error, m_objLogger, m_CExeHandler);
 
-                // Step 7: Handle response
+                // Handle response
                 if (!response.IsSuccessful)
                 {
                     error = $"Graph API Error: {response.StatusCode} - {response.Content}";
@@ -580,7 +580,7 @@ namespace MOCommunicator
             {
                 m_objLogger?.WriteLog($"[INFO] CreateContactFolder started. userId={userId}, displayName={displayName}, parentFolderId={parentFolderId}", 1180, "CreateContactFolder");
 
-                // Step 1: Validate inputs
+                // Validate inputs
                 if (string.IsNullOrWhiteSpace(userId))
                 {
                     errorMessage = "User ID is required.";
@@ -594,11 +594,11 @@ namespace MOCommunicator
                     return null;
                 }
 
-                // Step 2: Build API client
+                // Build API client
 
                 using var client = new RestClient(BaseUrl);
 
-                // Step 3: Build endpoint (root or child folder)
+                // Build endpoint (root or child folder)
                 RestRequest request;
                 if (string.IsNullOrEmpty(parentFolderId))
                 {
@@ -609,7 +609,7 @@ namespace MOCommunicator
                     request = new RestRequest($"users/{userId}/contactFolders/{parentFolderId}/childFolders", Method.Post);
                 }
 
-                // Step 4: Headers and body
+                // Headers and body
                 request.AddHeader("Content-Type", "application/json");
                 // The anonymous object is sent as a JSON body with a single displayName field.
                 request.AddJsonBody(new { displayName });
@@ -634,7 +634,7 @@ namespace MOCommunicator
                     return client.Execute(request);
                 }, ref errorMessage, m_objLogger, m_CExeHandler);
 
-                // Step 6: Handle failure
+                // Handle failure
                 if (!response.IsSuccessful)
                 {
                     errorMessage = $"Graph API Error: {response.StatusCode} - {response.Content}";
@@ -642,7 +642,7 @@ namespace MOCommunicator
                     return null;
                 }
 
-                // Step 7: Extract new folder ID
+                // Extract new folder ID
                 var json = Newtonsoft.Json.Linq.JObject.Parse(response.Content);
                 // Returns an empty string, not null, when the response has no id, so callers must
                 // check for both.

@@ -144,7 +144,7 @@ namespace MOCommunicator
                     return null;
                 }
 
-                // STEP 1: Get & impersonate EWS
+                // Get & impersonate EWS
                 _service = m_objTokenHandler.GetExchangeService(ref error);
                 if (_service == null || !string.IsNullOrEmpty(error))
                 {
@@ -153,10 +153,10 @@ namespace MOCommunicator
                     return null;
                 }
 
-                // STEP 2: Resolve target folder
+                // Resolve target folder
                 var targetFolderIdResolved = targetFolderId ?? new Microsoft.Exchange.WebServices.Data.FolderId(WellKnownFolderName.Tasks);
 
-                // STEP 3: Create new Task item
+                // Create new Task item
                 var newTask = new Microsoft.Exchange.WebServices.Data.Task(_service)
                 {
                     Subject = sourceTask.Subject,

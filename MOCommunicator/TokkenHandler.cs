@@ -37,7 +37,7 @@ namespace MOCommunicator
             m_objLogger = logger;
         }
 
-        // ================== EWS TOKEN HANDLING ==================
+        // EWS token handling
 
         private bool ValidateEWSToken()
         {
@@ -62,7 +62,7 @@ namespace MOCommunicator
         {
             try
             {
-                // STEP 1: Reuse existing EWS token if still valid
+                // Reuse existing EWS token if still valid
                 if (ValidateEWSToken())
                 {
                     m_objLogger?.WriteLog("EWS token is still valid, reusing cached token.");
@@ -77,7 +77,7 @@ namespace MOCommunicator
 
                 request.AddParameter("client_id", m_StrÇlientID);
                 request.AddParameter("client_secret", m_StrSecretID);
-                request.AddParameter("scope", "https://outlook.office365.com/.default"); // ✅ EWS permission
+                request.AddParameter("scope", "https://outlook.office365.com/.default"); // EWS permission
                 request.AddParameter("grant_type", "client_credentials");
 
                 // This setting is process-wide and is made before the request so the token
@@ -140,7 +140,7 @@ namespace MOCommunicator
                     return null;
                 }
 
-                // STEP 2: Reuse ExchangeService if valid
+                // Reuse ExchangeService if valid
                 if (m_ExchangeService != null && token == m_ExchangeServiceToken && ValidateEWSToken())
                 {
                     m_objLogger?.WriteLog("Reusing existing ExchangeService instance.");
@@ -167,7 +167,7 @@ namespace MOCommunicator
             }
         }
 
-        // ================== ALREADY EXISTING GRAPH TOKEN METHODS ==================
+        // Graph token methods
 
         public string GetToken(ref string Error)
         {
