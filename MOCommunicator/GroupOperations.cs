@@ -44,19 +44,19 @@ namespace MOCommunicator
                         return groups;
                     }
                     var json = Newtonsoft.Json.Linq.JObject.Parse(response.Content);
-                    var userArray = json["value"] as Newtonsoft.Json.Linq.JArray;
-                    if (userArray != null)
+                    var groupArray = json["value"] as Newtonsoft.Json.Linq.JArray;
+                    if (groupArray != null)
                     {
-                        foreach (var item in userArray)
+                        foreach (var item in groupArray)
                         {
                             try
                             {
-                                var user = new GroupDetail()
+                                var group = new GroupDetail()
                                 {
                                     Id = item["id"]?.ToString(),
                                     DisplayName = item["displayName"]?.ToString(),
                                 };
-                                groups.Add(user);
+                                groups.Add(group);
                             }
                             catch (Exception ex)
                             {

@@ -189,9 +189,9 @@ namespace MOCommunicator
                             newTask.Attachments.AddFileAttachment(fileAttachment.Name, fileAttachment.Content);
                         }
                     }
-                    catch (Exception p)
+                    catch (Exception ex)
                     {
-                        error = "Failed to copy attachment: " + p.Message;
+                        error = "Failed to copy attachment: " + ex.Message;
                         m_objLogger?.WriteLog("CreateTaskInTarget: " + error + " targetUserSmtp=" + targetUserSmtp);
                         return null;
                     }

@@ -16,7 +16,7 @@ namespace MOCommunicator
     {
         LogGenerator m_objLogger ;
         private string m_StrTenantID = "";
-        private string m_StrÇlientID = "";
+        private string m_StrClientID = "";
         private string m_StrSecretID = "";
 
         ExchangeService m_ExchangeService;
@@ -32,7 +32,7 @@ namespace MOCommunicator
         public TokkenHandler(string TenantId, string ClientID, string Secret, LogGenerator logger = null)
         {
             m_StrTenantID = TenantId;
-            m_StrÇlientID = ClientID;
+            m_StrClientID = ClientID;
             m_StrSecretID = Secret;
             m_objLogger = logger;
         }
@@ -75,7 +75,7 @@ namespace MOCommunicator
                 var request = new RestRequest("", Method.Post);
                 request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
 
-                request.AddParameter("client_id", m_StrÇlientID);
+                request.AddParameter("client_id", m_StrClientID);
                 request.AddParameter("client_secret", m_StrSecretID);
                 request.AddParameter("scope", "https://outlook.office365.com/.default"); // EWS permission
                 request.AddParameter("grant_type", "client_credentials");
@@ -186,7 +186,7 @@ namespace MOCommunicator
                 request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
 
                 request.AddParameter("grant_type", "client_credentials");
-                request.AddParameter("client_id", m_StrÇlientID);
+                request.AddParameter("client_id", m_StrClientID);
                 request.AddParameter("client_secret", m_StrSecretID);
                 request.AddParameter("scope", scope);
 
