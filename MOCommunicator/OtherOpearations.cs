@@ -29,8 +29,7 @@ namespace MOCommunicator
 
                 // On a failed call the body is still parsed; a non-JSON body throws and the catch
                 // returns an empty string with Error set, and no default domain gives null.
-                var domain = JsonConvert.DeserializeObject<DomainResponse>(response.Content).value?.FirstOrDefault(d => d.isDefault)?.id;
-                DomainName = domain;
+                DomainName = JsonConvert.DeserializeObject<DomainResponse>(response.Content).value?.FirstOrDefault(d => d.isDefault)?.id;
                 return DomainName;
 
 
