@@ -265,21 +265,21 @@ namespace CommonAPI
         /// </summary>
         public static string GetDatabaseFilePath(string domain, string SrcUserId, string DesUserId, TypeEnum type, string folderId)
         {
-            // 1️⃣ Get executable directory
+            // Get executable directory
             string appDir = Path.GetDirectoryName(Path.GetFullPath(Assembly.GetExecutingAssembly().Location));
 
-            // 2️⃣ DB folder path
+            // DB folder path
             string baseDir = Path.Combine("DB", domain ?? "root", SrcUserId, DesUserId, type.ToString());
             string baseFolder = Path.Combine(appDir, baseDir);
             Directory.CreateDirectory(baseFolder);
 
-            // 3️⃣ Create safe file name
+            // Create safe file name
             string dbFileName = SafeFileName(folderId ?? "root") + ".db";
 
-            // 4️⃣ Full DB path
+            // Full DB path
             string dbFullPath = Path.Combine(baseFolder, dbFileName);
 
-            // 5️⃣ Ensure folders exist before DB creation
+            // Ensure folders exist before DB creation
             Directory.CreateDirectory(Path.GetDirectoryName(dbFullPath));
 
             return LongPathHandler.EnsureLongPath(dbFullPath);

@@ -48,7 +48,7 @@ namespace CommonAPI
                 {
                     logger?.WriteLog($"[INFO] EWS attempt {attempt} started.");
 
-                    action(); // 🚀 Main EWS action
+                    action(); // Main EWS action
 
                     logger?.WriteLog($"[INFO] EWS attempt {attempt} succeeded.");
                     return true;
@@ -112,7 +112,7 @@ namespace CommonAPI
                 {
                     logger?.WriteLog($"[INFO] EWS attempt {attempt} started.");
 
-                    T result = action();  // 🚀 Main EWS action
+                    T result = action();  // Main EWS action
 
                     logger?.WriteLog($"[INFO] EWS attempt {attempt} succeeded.");
                     return result;
