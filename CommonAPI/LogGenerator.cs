@@ -15,7 +15,7 @@ namespace CommonAPI
         private string m_FilePath = "";
         private string m_FileName = "";
         private string CurrentFilePath = "";
-        Int32 m_MaxFileSize = (Int32)10 * 1024 * 1024;
+        Int32 m_MaxFileSize = 10 * 1024 * 1024;
         public LogGenerator(String FileNamePrefix,String JobId)
         {
             m_FileName = FileNamePrefix;            
