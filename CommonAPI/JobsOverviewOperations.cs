@@ -58,7 +58,7 @@ namespace CommonAPI
 
         public int GetIntValue()
         {
-            int nDefaultRetryCount = 0;
+            int nStoredTotal = 0;
             try
             {
                 string filePath = PathHelper.GetAllJobsCountFilePath();
@@ -68,8 +68,8 @@ namespace CommonAPI
 
                 XDocument doc = XDocument.Load(filePath);
                 // A missing element makes the cast throw; the catch then yields 0.
-                nDefaultRetryCount = (int)doc.Root.Element("RetryCount");
-                return nDefaultRetryCount;
+                nStoredTotal = (int)doc.Root.Element("RetryCount");
+                return nStoredTotal;
             }
             catch (Exception ex)
             {
@@ -82,7 +82,7 @@ namespace CommonAPI
                 }
                 catch (Exception ex){ }
             }
-            return nDefaultRetryCount;
+            return nStoredTotal;
         }
     }
 }
