@@ -25,7 +25,7 @@ namespace CommonAPI
         /// ExecuteWithRetry resets it to 0.
         /// </summary>
         static DateTime m_dateTimeForCurrentSession = DateTime.Now.AddSeconds(10);
-        static int m_SecondsToSleep = 0;  // to add time between the requests 
+        static int m_MillisecondsToSleep = 0;  // to add time between the requests 
         public static bool ExecuteWithRetryEWS(Action action, ref string error, LogGenerator logger , LocalOprations.CExecutionHandlerForBackend cExecutionStatus , int maxRetries = 3, int defaultDelayMilliseconds = 10000)
         {
             // Leaves error null on success; each failed attempt overwrites it, so after failure it
@@ -170,7 +170,7 @@ namespace CommonAPI
                 {
                     // Carries the throttle delay set by HandleThrottling into every later REST
                     // call until a success resets it.
-                    Thread.Sleep(m_SecondsToSleep);
+                    Thread.Sleep(m_MillisecondsToSleep);
 
                     if (attempt > 1)
                     {
@@ -242,7 +242,7 @@ namespace CommonAPI
                     if (response != null && response.IsSuccessful)
                     {
                         // A success clears the carried throttle delay.
-                        m_SecondsToSleep = 0;
+                        m_MillisecondsToSleep = 0;
                         error = null;
                         return response;  // Successful request
                     }
@@ -359,7 +359,7 @@ namespace CommonAPI
                 int maxThrottleDelay = 10000; // Default if no Retry-After
                 while (true)
                 {
-                    Thread.Sleep(m_SecondsToSleep);
+                    Thread.Sleep(m_MillisecondsToSleep);
                     // Assigned here but not read in this loop.
                     bool shouldRetryRequest = true;
                     try
@@ -405,7 +405,7 @@ namespace CommonAPI
                                     logger.WriteLog("Throttling Occured waiting for :" + suggestedDelay.ToString());
                                     // Stores the wait for later calls too, so callers keep pausing
                                     // until a success in ExecuteWithRetry resets it.
-                                    m_SecondsToSleep = suggestedDelay + 2000;
+                                    m_MillisecondsToSleep = suggestedDelay + 2000;
                                 }
                             }
 
