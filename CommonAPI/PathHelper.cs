@@ -238,7 +238,7 @@ namespace CommonAPI
             if (string.IsNullOrEmpty(input))
                 return "root";
 
-            // Invalid characters combine kar lo
+            // Combine the invalid characters
             var invalid = Path.GetInvalidFileNameChars()
                               .Concat(new[] {
             Path.DirectorySeparatorChar,
@@ -386,7 +386,7 @@ namespace CommonAPI
             // not exist yet.
             if (files.Count == 0)
             {
-                // Agar koi file nahi hai, hum guarantee banayenge ke pehli file ka path mile
+                // With no file yet, the list still holds the path of the first file
                 string defaultFile = Path.Combine(directory, "0.xml");
                 files.Add(defaultFile); }
 

@@ -257,7 +257,7 @@ namespace CommonAPI
                        $"Message: {response?.ErrorMessage}";
                     logger.WriteLog("Error there is error in req execution " + error);
                     // Check if response was null first
-                    bool isThrottled = response != null && response.StatusCode == (HttpStatusCode)429; // Too Many Requests
+                    bool isThrottled = response != null && response.StatusCode == HttpStatusCode.TooManyRequests;
                     bool isServiceUnavailable = response != null && response.StatusCode == HttpStatusCode.ServiceUnavailable; // 503
                     bool hasException = response != null && response.ErrorException != null;
                     bool isUnknownError = response != null && response.StatusCode == (HttpStatusCode)0; // Status code 0
@@ -383,7 +383,7 @@ namespace CommonAPI
 
                         ConnectivityGuard.WaitUntilInternetAvailable(logger, cExecutionStatus);
 
-                        bool isThrottled = response != null && response.StatusCode == (HttpStatusCode)429; // Too Many Requests
+                        bool isThrottled = response != null && response.StatusCode == HttpStatusCode.TooManyRequests;
                         bool isServiceUnavailable = response != null && response.StatusCode == HttpStatusCode.ServiceUnavailable; // 503
 
                         bool hasException = response != null && response.ErrorException != null;
