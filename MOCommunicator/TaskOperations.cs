@@ -144,7 +144,7 @@ namespace MOCommunicator
                     return null;
                 }
 
-                // Get & impersonate EWS
+                // Get EWS
                 _service = m_objTokenHandler.GetExchangeService(ref error);
                 if (_service == null || !string.IsNullOrEmpty(error))
                 {
