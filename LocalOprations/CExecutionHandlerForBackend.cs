@@ -50,17 +50,17 @@ namespace LocalOprations
         {
             try
             {
-                StatusEnum eOldStatus;
+                StatusEnum eCurrentStatus;
                 do
                 {
                     ExecutionStatus status = new ExecutionStatus();
                     status.Status = StatusEnum.Paused;
                     m_ExeServiceobj.Update(this.m_JobId, status);
-                    eOldStatus = StatusEnum.Unknown;
+                    eCurrentStatus = StatusEnum.Unknown;
                     System.Threading.Thread.Sleep(5000);
-                    eOldStatus = m_ExeServiceobj.Read(this.m_JobId).Status;
+                    eCurrentStatus = m_ExeServiceobj.Read(this.m_JobId).Status;
 
-                } while (StatusEnum.Paused == eOldStatus || StatusEnum.Pausing == eOldStatus);
+                } while (StatusEnum.Paused == eCurrentStatus || StatusEnum.Pausing == eCurrentStatus);
 
             }
             catch (Exception ex)
